@@ -1,0 +1,12 @@
+namespace DalveTro.Models
+{
+    /// <summary>
+    /// NotProcessed is the zero value, so it is the default for new items.
+    /// </summary>
+    public enum PlayerItemStatus
+    {
+        NotProcessed,
+        Processed,
+        Error
+    }
+}

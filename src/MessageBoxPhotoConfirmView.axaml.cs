@@ -15,10 +15,10 @@ public partial class MessageBoxPhotoConfirmView : UserControl
       DataContext = new ConfirmPhotoViewModel(
           title: "Photos Already Exist",
           message: "1420 photos already exist for this event. The following values may change to match the values in the folder.",
-          confirmText: "Yes, add this card",
-          cancelText: "No",
+          acceptText: "Yes, add this card",
+          rejectText: "No",
           photographer: "1531",
-          date: "250810",
+          photoDate: "250810",
           startNumber: "1421",
           NotificationType.Warning
       );

@@ -233,7 +233,7 @@ public class CustomCodeReceiver : ICodeReceiver {
 			// listener, which ends the background loop.
 			return await tcs.Task.WaitAsync(TimeSpan.FromMinutes(5), ct);
 		} finally {
-			listener?.Dispose() ;
+			((IDisposable?)listener)?.Dispose() ;
 		}
 	} // End of Method LaunchLocalPickerAsync
 

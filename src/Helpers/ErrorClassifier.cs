@@ -12,7 +12,7 @@ namespace DalveTro.Helpers
     public enum ErrorKind
     {
         /// <summary>
-        /// Members take implicit values 0 to 8 in declaration order, so NetworkUnreachable is the
+        /// Members take implicit values in declaration order, so NetworkUnreachable is the
         /// default ErrorKind. New kinds added at the end keep the existing values.
         /// </summary>
         NetworkUnreachable,
@@ -23,7 +23,19 @@ namespace DalveTro.Helpers
         AuthError,
         ValidationError,
         Cancelled,
-        Unknown
+        Unknown,
+        Authorization,
+        NotFound,
+        Conflict,
+
+        // The classifier and the tether page name some kinds otherwise; these are the same kinds.
+        Network = NetworkUnreachable,
+        NetworkConnection = NetworkUnreachable,
+        ServiceUnavailable = ServerError,
+        RateLimit = RateLimited,
+        PermanentClientError = ClientError,
+        Authentication = AuthError,
+        Validation = ValidationError
     }
 
     /// <param name="Kind">The category of the failure.</param>

@@ -1,5 +1,6 @@
 using System.Drawing;
 using Avalonia.Media.Imaging;
+using Bitmap = Avalonia.Media.Imaging.Bitmap;
 using Avalonia.Platform;
 using PDFtoImage;
 using Serilog;

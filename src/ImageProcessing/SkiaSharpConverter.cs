@@ -436,12 +436,12 @@ public class SkiaSharpConverter
                         .Where(k => !String.IsNullOrEmpty(k)).ToList();
                     foreach (var iptcKeyword in iptcCleanedList)
                     {
-                        iptcProfile.SetValue(IptcTag.Keywords, iptcKeyword);
+                        iptcProfile.SetValue(IptcTag.Keyword, iptcKeyword);
                     }
                 }
                 else
                 {
-                    iptcProfile.SetValue(IptcTag.Keywords, metaData.Iptc.Keywords);
+                    iptcProfile.SetValue(IptcTag.Keyword, metaData.Iptc.Keywords);
                 }
             }
 

@@ -7,6 +7,10 @@ namespace DalveTro.Models
     {
         NotProcessed,
         Processed,
-        Error
+        Error,
+
+        // A roster's "Photographed" column reads as these.
+        AlreadyPhotographed = Processed,
+        NotCompleted = NotProcessed
     }
 }

@@ -139,11 +139,11 @@ public sealed class SmbRcloneClient
 		if (validationError is not null)
 		{
 			return new SmbDirectoryListingResult(
-				Success: false,
+				IsSuccessful: false,
 				DirectoryExists: false,
 				Files: [],
 				ExitCode: -1,
-				ErrorMessage: validationError);
+				SanitizedError: validationError);
 		}
 
 		var normalizedRelativePath = NormalizePathPart(relativePath);
@@ -168,29 +168,29 @@ public sealed class SmbRcloneClient
 				if (!string.IsNullOrEmpty(normalizedRelativePath) && IsMissingDirectoryError(result.StandardError))
 				{
 					return new SmbDirectoryListingResult(
-						Success: true,
+						IsSuccessful: true,
 						DirectoryExists: false,
 						Files: [],
 						ExitCode: result.ExitCode,
-						ErrorMessage: null);
+						SanitizedError: null);
 				}
 
 				return new SmbDirectoryListingResult(
-					Success: false,
+					IsSuccessful: false,
 					DirectoryExists: false,
 					Files: [],
 					ExitCode: result.ExitCode,
-					ErrorMessage: BuildFailureMessage(result.StandardError, "Could not list the configured SMB folder."));
+					SanitizedError: BuildFailureMessage(result.StandardError, "Could not list the configured SMB folder."));
 			}
 
 			var files = ParseDirectoryListing(result.StandardOutput, normalizedRelativePath);
 
 			return new SmbDirectoryListingResult(
-				Success: true,
+				IsSuccessful: true,
 				DirectoryExists: true,
 				Files: files,
 				ExitCode: result.ExitCode,
-				ErrorMessage: null);
+				SanitizedError: null);
 		}
 		catch (OperationCanceledException)
 		{
@@ -209,11 +209,11 @@ public sealed class SmbRcloneClient
 				recursive);
 
 			return new SmbDirectoryListingResult(
-				Success: false,
+				IsSuccessful: false,
 				DirectoryExists: false,
 				Files: [],
 				ExitCode: -1,
-				ErrorMessage: "The SMB folder listing returned an unexpected response.");
+				SanitizedError: "The SMB folder listing returned an unexpected response.");
 		}
 		catch (Exception ex)
 		{
@@ -224,11 +224,11 @@ public sealed class SmbRcloneClient
 				recursive);
 
 			return new SmbDirectoryListingResult(
-				Success: false,
+				IsSuccessful: false,
 				DirectoryExists: false,
 				Files: [],
 				ExitCode: -1,
-				ErrorMessage: "Could not list the configured SMB folder.");
+				SanitizedError: "Could not list the configured SMB folder.");
 		}
 	}
 
@@ -328,7 +328,7 @@ public sealed class SmbRcloneClient
 				bytesTransferred,
 				totalBytes,
 				latestStats?.Progress.SpeedMbps ?? 0,
-				EstimatedSeconds: 0));
+				EtaSeconds: 0));
 
 			return new SmbTransferResult(
 				true,
@@ -819,8 +819,8 @@ public sealed class SmbRcloneClient
 				var fullPath = string.Join('/', new[] { parentPath, itemPath }.Where(part => part.Length > 0));
 
 				return new SmbRemoteFile(
-					Path: fullPath,
-					Name: string.IsNullOrWhiteSpace(item.Name) ? Path.GetFileName(itemPath) : item.Name,
+					RemotePath: fullPath,
+					FileName: string.IsNullOrWhiteSpace(item.Name) ? Path.GetFileName(itemPath) : item.Name,
 					Size: item.Size,
 					IsDirectory: item.IsDir);
 			})

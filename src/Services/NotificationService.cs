@@ -120,7 +120,7 @@ namespace DalveTro.Services
                 var close = showClose ?? _defaultShowClose;
                 var cls = classes ?? _defaultClasses;
 
-                _ursaNotificationManager.Show(content, type, exp, icon, close, cls: cls);
+                _ursaNotificationManager.Show(content, type, exp, icon, close, classes: cls);
             });
         }
 
@@ -149,10 +149,10 @@ namespace DalveTro.Services
         public void ShowActionCard(
         string title,
         string message,
-        string primaryText,
-        Action onPrimary,
-        string? secondaryText,
-        Action? onSecondary,
+        string actionButtonText,
+        Action onActionButtonClicked,
+        string? dismissButtonText,
+        Action? onDismissButtonClicked,
         NotificationType type = NotificationType.Information,
         TimeSpan? expiration = null,
         string[]? classes = null)
@@ -164,10 +164,10 @@ namespace DalveTro.Services
                 var vm = new DalveTro.ViewModels.UpdateNotificationViewModel(
                     title,
                     message,
-                    primaryText,
-                    onPrimary,
-                    secondaryText,
-                    onSecondary);
+                    actionButtonText,
+                    onActionButtonClicked,
+                    dismissButtonText,
+                    onDismissButtonClicked);
 
                 var view = new UpdateNotificationView
                 {
@@ -197,7 +197,7 @@ namespace DalveTro.Services
                     expiration ?? TimeSpan.Zero,
                     null,
                     null,
-                    cls: cls);
+                    classes: cls);
             });
         }
     }

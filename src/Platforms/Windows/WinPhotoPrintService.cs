@@ -5,6 +5,7 @@ using DalveTro.Models;
 using DalveTro.Services.AutoPrint;
 using Microsoft.Extensions.Logging;
 using PDFtoImage;
+using Image = System.Drawing.Image;
 
 namespace DalveTro.Platforms.Windows;
 

@@ -1,0 +1,8 @@
+namespace DalveTro.Helpers;
+
+public enum InternetProbeResult
+{
+    Online,
+    CaptivePortalOrIntercepted,
+    OfflineOrBlocked
+}

@@ -1,0 +1,12 @@
+namespace DalveTro.Helpers;
+
+public enum NetworkErrorKind
+{
+    None,
+    DnsFailure,
+    NoNetwork,
+    EndpointUnreachable,
+    ConnectionDropped,
+    Timeout,
+    OtherNetwork
+}

@@ -1,0 +1,9 @@
+namespace DalveTro.Helpers;
+
+public enum PathType
+{
+    Folder,
+    ImageFile,
+    OtherFile,
+    Invalid
+}

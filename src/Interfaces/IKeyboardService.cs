@@ -1,0 +1,9 @@
+namespace DalveTro.Interfaces;
+
+public interface IKeyboardService
+{
+    bool IsShiftKeyDown();
+    bool IsControlKeyDown();
+    bool IsCommandKeyDown();
+    bool IsAltKeyDown();
+}

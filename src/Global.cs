@@ -22,12 +22,23 @@ public static class Global
     public static Version? AppVersion { get; private set; }
     public static void SetVersion(Version version) => AppVersion = version;
 
+    /// <summary>The GF web API's base addresses (DALVETRO_GF_API_URL, DALVETRO_GF_STAGING_API_URL).</summary>
+    public static string? GfApiUrl => Setting("DALVETRO_GF_API_URL");
+    public static string? GfStagingApiUrl => Setting("DALVETRO_GF_STAGING_API_URL");
+
+    /// <summary>The update feed's base address (DALVETRO_UPDATE_URL).</summary>
+    public static string UpdateFeedUrl => Setting("DALVETRO_UPDATE_URL") ?? "https://updates.example/";
+
+    /// <summary>The internet probe (DALVETRO_CONNECTIVITY_URL).</summary>
+    public static string ConnectivityProbeUrl => Setting("DALVETRO_CONNECTIVITY_URL") ?? "http://www.msftconnecttest.com/connecttest.txt";
+
     /// <summary>An S3-compatible server to use instead of AWS (DALVETRO_S3_URL); unset means AWS itself.</summary>
     public static string? S3ServiceUrl => Setting("DALVETRO_S3_URL");
     public static string AwsRegion => Setting("AWS_REGION") ?? "us-east-1";
 
     public static string HiResAwsBucket { get; set; } = "gf-events-hires";
     public static string LowResAwsBucket { get; set; } = "gf-events-lowres";
+    public static string LogAwsBucket { get; set; } = "gf-app-logs";
 
     public static string? TenantID { get; set; }
     public static string? TenantInitials { get; set; }

@@ -15,7 +15,7 @@ namespace DalveTro
         private CancellationTokenSource? _cts;
         private Task? _worker;
 
-        private readonly string _updateInfoUrl = "https://updates.example/mac/version.json";
+        private readonly string _updateInfoUrl = Global.UpdateFeedUrl + "mac/version.json";
         private bool _updateNotificationVisible;
         private readonly TimeSpan _firstDelay = TimeSpan.FromSeconds(2); // allow app to settle
         private readonly TimeSpan _period = TimeSpan.FromMinutes(10); // check cadence

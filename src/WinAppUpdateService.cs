@@ -21,7 +21,7 @@ namespace DalveTro
         private CancellationTokenSource? _cts;
         private Task? _worker;
 
-        private readonly string _updateInfoUrlBase = "https://updates.example/a/{0}/version.json";
+        private readonly string _updateInfoUrlBase = Global.UpdateFeedUrl + "a/{0}/version.json";
 
         private bool _updateNotificationVisible =
             false; // to ensures that once the update check is done , notification is displayed only one and clear once user confirms dowload / dismiss

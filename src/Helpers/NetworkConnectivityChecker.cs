@@ -8,7 +8,7 @@ public static class NetworkConnectivityChecker
     /// Bounds each whole probe; a response slower than 5 seconds counts as offline.
     /// </summary>
     private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(5);
-    private const string MicrosoftConnectTestUrl = "http://www.msftconnecttest.com/connecttest.txt";
+    private static readonly string MicrosoftConnectTestUrl = Global.ConnectivityProbeUrl;
     private const string ExpectedMicrosoftConnectTestBody = "Microsoft Connect Test";
 
     /// <summary>

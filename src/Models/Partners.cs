@@ -16,4 +16,7 @@ public class Partners
     [JsonPropertyName("Season Pass")]
 
     public int? SeasonPass { get; set; }
+
+    /// <summary>The pages this partner may open, by name (Tether, GetOrders, AutoPrint, ...).</summary>
+    public List<string>? Pages { get; set; }
 }

@@ -12,7 +12,6 @@ using DalveTro.Enums;
 using DalveTro.Helpers;
 using DalveTro.Interfaces;
 using DalveTro.Rclone;
-using DalveTro.Resources;
 using Serilog;
 
 namespace DalveTro.ViewModels

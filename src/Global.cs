@@ -8,7 +8,7 @@ namespace DalveTro;
 /// partner (tenant) with the pages that partner may open. The tenant part is filled at log-in
 /// and cleared at log-out.
 /// </summary>
-public static class Global
+public static partial class Global
 {
     public static string BaseAppDataDir { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DalveTro");

@@ -8,7 +8,7 @@ namespace DalveTro;
 /// The program's S3 work: log reports, the listings that check an upload, downloads of photos.
 /// The client is the one <see cref="AwsBootstrapper"/> registers.
 /// </summary>
-public class S3Helper(IAmazonS3 s3Client)
+public partial class S3Helper(IAmazonS3 s3Client)
 {
     /// <summary>Uploads one log file under AppLogs/&lt;tenant&gt;/&lt;machine&gt;/&lt;date&gt;/ in the log bucket.</summary>
     public async Task UploadLogFileToS3(string path)

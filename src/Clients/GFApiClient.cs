@@ -11,7 +11,7 @@ namespace DalveTro.Clients;
 /// once the server accepts it. Production and staging are two settings
 /// (<see cref="Global.GfApiUrl"/>, <see cref="Global.GfStagingApiUrl"/>).
 /// </summary>
-public class GFApiClient(IHttpClientFactory httpClientFactory)
+public partial class GFApiClient(IHttpClientFactory httpClientFactory)
 {
     private string? _apiKey;
     private bool _isStaging;
@@ -51,7 +51,7 @@ public class GFApiClient(IHttpClientFactory httpClientFactory)
         return reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("success", out var success) && success.GetBoolean();
     }
 
-    private async Task<T?> SendAsync<T>(HttpMethod method, string path, object? body = null, string? apiKey = null, bool? isStaging = null)
+    internal async Task<T?> SendAsync<T>(HttpMethod method, string path, object? body = null, string? apiKey = null, bool? isStaging = null)
     {
         var baseUrl = (isStaging ?? _isStaging) ? Global.GfStagingApiUrl : Global.GfApiUrl;
         if (string.IsNullOrWhiteSpace(baseUrl))

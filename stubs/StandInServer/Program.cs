@@ -178,6 +178,8 @@ app.MapGet("/_state", () =>
         return Results.Text(JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }), "application/json");
 });
 
+AreaRoutes.MapAll(app, gf, state);
+
 app.Run();
 
 record StatusUpdate(

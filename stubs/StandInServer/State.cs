@@ -90,7 +90,7 @@ public sealed class SeedMainEvent
     public List<Event> Events { get; set; } = new();
 }
 
-public sealed class State
+public sealed partial class State
 {
     /// <summary>Take this lock around every read or write of the fields below.</summary>
     public readonly object Gate = new();

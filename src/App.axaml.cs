@@ -196,21 +196,21 @@ public partial class App : Application
     private static void RegisterViews()
     {
         ViewLocator.Register<WelcomeViewModel, WelcomeView>();
-        ViewLocator.Register<MainViewModel, MainView>(enablePersistence: true);
+        ViewLocator.Register<MainViewModel, MainView>(cache: true);
         ViewLocator.Register<EditStationDisplayNameViewModel, EditStationDisplayNameView>();
-        ViewLocator.Register<OnSitePrintingViewModel, OnsitePrintingView>(enablePersistence: true);
+        ViewLocator.Register<OnSitePrintingViewModel, OnsitePrintingView>(cache: true);
         ViewLocator.Register<OnsitePrintingSettingsViewModel, OnSitePrintingSettingsView>();
         ViewLocator.Register<PrinterSettingsModalViewModel, PrinterSettingsModalView>();
-        ViewLocator.Register<ProcessPhotosViewModel, ProcessPhotosView>(enablePersistence: true);
+        ViewLocator.Register<ProcessPhotosViewModel, ProcessPhotosView>(cache: true);
         ViewLocator.Register<SettingsViewModel, SettingsView>();
-        ViewLocator.Register<UploaderViewModel, UploaderView>(enablePersistence: true);
+        ViewLocator.Register<UploaderViewModel, UploaderView>(cache: true);
         ViewLocator.Register<TagPhotosViewModel, TagPhotosView>();
         ViewLocator.Register<GetOrderViewModel, GetOrdersView>();
         ViewLocator.Register<TeamPhotosViewModel, TeamPhotosView>();
         ViewLocator.Register<SetLogoViewModel, SetLogoView>();
         ViewLocator.Register<EditTeamNameViewModel, EditTeamNameView>();
         ViewLocator.Register<AddNewPlayerViewModel, AddNewPlayerView>();
-        ViewLocator.Register<TetherViewModel, TetherView>(enablePersistence: true);
+        ViewLocator.Register<TetherViewModel, TetherView>(cache: true);
         ViewLocator.Register<AutoPrintViewModel, AutoPrintView>();
         ViewLocator.Register<AutoPrintSettingsViewModel, AutoPrintSettingsView>();
     }
@@ -302,7 +302,7 @@ public partial class App : Application
             services.AddSingleton<IPrinterJobOptionsResolver, DalveTro.Platforms.Windows.WindowsPrinterJobOptionsResolver>();
             services.AddSingleton<IPhotoPreviewService, WinPhotoPreviewService>();
         }
-        else if (OperatingSystem.IsMacOS())
+        else if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
         {
             services.AddSingleton<IKeyboardService, MacOsKeyboardService>();
             services.AddSingleton<ISystemThumbnailService, MacOsThumbnailService>();

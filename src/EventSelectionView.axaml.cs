@@ -10,5 +10,12 @@ namespace DalveTro;
         {
             // Loads the markup; its bindings expect an EventSelectionViewModel DataContext.
             InitializeComponent();
+
+            // Main events are loaded the first time the picker shows; the button reloads them.
+            Loaded += (_, _) =>
+            {
+                if (DataContext is EventSelectionViewModel { MainEventsCollection.Count: 0, IsLoadingEvents: false } vm)
+                    vm.RefreshMainEventDataCommand.Execute(null);
+            };
         }
     }

@@ -281,8 +281,8 @@ public partial class App : Application
         services.AddSingleton(sp =>
         {
             var logger = sp.GetRequiredService<ILogger<ZaldeviaSignalRClient>>();
-            return new ZaldeviaSignalRClient("https://queue-socket.example/hubs/queue",
-                "YOUR_SOCKET_ACCESS_KEY", logger);
+            return new ZaldeviaSignalRClient(Global.QueueHubUrl,
+                Global.QueueHubKey, logger);
         });
 
         // AWS clients

@@ -22,11 +22,6 @@ namespace DalveTro;
 
 public partial class TetherPlayerTabView : UserControl
 {
-    public TetherPlayerTabView()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         var nameScope = new NameScope();

@@ -13,7 +13,6 @@ using DalveTro.Enums;
 using DalveTro.Models;
 using DalveTro.ViewModels;
 using DalveTro.Interfaces;
-using ElementFlowDirection = Avalonia.Layout.FlowDirection;
 using AvaloniaApplication = Avalonia.Application;
 using Serilog;
 
@@ -460,7 +459,7 @@ namespace DalveTro
             {
                 // alwaysPrompt opens the prompt even when a name is already set; cancelling leaves
                 // the pairing as it is.
-                var saved = await vm.PromptForStationDisplayNameAsync(alwaysPrompt: true);
+                var saved = await vm.PromptForStationDisplayNameAsync(forceEdit: true);
                 if (!saved)
                     return; // user cancelled
 

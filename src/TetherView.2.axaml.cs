@@ -9,11 +9,6 @@ using System.Collections.Concurrent;
 
 public partial class TetherView : UserControl
 {
-    public TetherView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Chains to the parameterless constructor so the XAML loads before DataContext is assigned.
     /// </summary>

@@ -11,7 +11,7 @@ namespace DalveTro.ImageProcessing;
 /// Resizes with SkiaSharp and writes metadata with Magick.NET. Outputs always keep the aspect ratio
 /// inside a fixed bounding box.
 /// </summary>
-public class SkiaSharpConverter
+public partial class SkiaSharpConverter
 {
     /// <summary>
     /// Bounding boxes in pixels: 300x300 for thumbnails and 1000x1000 for previews. The side that

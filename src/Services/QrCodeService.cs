@@ -35,4 +35,13 @@ public class QrCodeService
 
         return bitmap;
     }
+
+    /// <summary>The QR code of <paramref name="url"/> as an Avalonia bitmap (about 300 px, 2-module quiet zone).</summary>
+    public Avalonia.Media.Imaging.Bitmap GenerateQrBitmap(string url)
+    {
+        using var bitmap = GenerateQrSkBitmap(url, 300, 2);
+        using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        using var stream = new MemoryStream(data.ToArray());
+        return new Avalonia.Media.Imaging.Bitmap(stream);
+    }
 }

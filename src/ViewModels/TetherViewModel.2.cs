@@ -4,9 +4,7 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using DalveTro.Actions.Settings;
 using DalveTro.Clients;
-using DalveTro.Controls;
 using DalveTro.Enums;
 using DalveTro.Helpers;
 using DalveTro.ImageProcessing;
@@ -455,9 +453,8 @@ public partial class TetherViewModel : ViewModelBase
 			{
 				// The old bitmap is disposed on the UI thread before it is replaced, so the bound
 				// image never points at a disposed bitmap.
-				MainImage?.Dispose();
-				MainImage = preview;
-				TetherProgress.ProcessedPhotos = MainImage is null ? "00 photos" : "   01 photo";
+				PreviewImageSource?.Dispose();
+				PreviewImageSource = preview;
 			});
 		}
 		catch (OperationCanceledException)

@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Google.Apis.Drive.v3;
 using DalveTro.Clients;
 using DalveTro.Models;
 using DalveTro.Models.Templified;
@@ -24,7 +23,6 @@ using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using Ursa.Controls;
 using Vanara.PInvoke;
-using static DalveTro.Load;
 
 namespace DalveTro.ViewModels
 {
@@ -375,7 +373,7 @@ namespace DalveTro.ViewModels
                     Photographed: p.Photographed,
                     ParentPhone: p.ParentPhone,
                     StationId: StationId,
-                    Action: "existing",
+                    MessageType: "existing",
                     CustomerStationId: customerStationId ?? string.Empty))
                 .ToList();
         }
@@ -444,7 +442,7 @@ namespace DalveTro.ViewModels
                 var job = e?.Job;
                 // Only player photo jobs refresh the files pane. Other job types and jobs without
                 // a player are ignored.
-                if (job is null || job.JobType != TetherPhotoUploadJobType.PlayerPhoto)
+                if (job is null || job.JobType != JobType.ProcessPhoto)
                 {
                     return;
                 }
@@ -461,7 +459,8 @@ namespace DalveTro.ViewModels
 
                 OnUi(() =>
                 {
-                    UpdateFilesPane();
+                    // The processor has stored the look's link; the on-screen row takes it too.
+                    if (hasLook) FindPlayerByRowNumber(playerUploaded.RowNumber)?.UpsertLookPhoto(lookName!, lookUrl!);
                 });
             }
             catch (Exception ex)
@@ -780,7 +779,7 @@ namespace DalveTro.ViewModels
 
                 TemplifiedOrganizationName = config.Organization.Name?.Trim() ?? string.Empty;
                 TemplifiedStatus = config.Ingress.Ready
-                    ? TemplifiedConnectionStatus.Connected
+                    ? TemplifiedConnectionStatus.Ready
                     : TemplifiedConnectionStatus.NotReady;
             }
             catch (OperationCanceledException) when (currentCts.IsCancellationRequested)

@@ -5,11 +5,8 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DalveTro.Helpers;
-using DalveTro.HTTP;
 using DalveTro.Models;
-using DalveTro.Persistance.GoogleSheets;
 using DalveTro.Services;
-using Google.Apis.Sheets.v4;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
 using Polly;
@@ -17,13 +14,10 @@ using System.Diagnostics;
 
 using DalveTro.Enums;
 using DalveTro.Exceptions;
-using DalveTro.Models.PhotoUploadMessage;
 using LiteDB;
 
 using System.IO;
 
-using Google.Apis.Drive.v3;
-using Google.Apis.Sheets.v4.Data;
 using System.Linq.Expressions;
 
 namespace DalveTro.ViewModels

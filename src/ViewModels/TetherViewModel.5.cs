@@ -6,23 +6,12 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DalveTro.Clients;
-using DalveTro.Data;
 using DalveTro.Enums;
 using DalveTro.Messages;
 using DalveTro.Models;
-using DalveTro.Persistance;
-using DalveTro.Printing;
 using DalveTro.Services;
-using DalveTro.Settings;
-using DalveTro.Tethers;
-using DalveTro.Utilities;
-using DalveTro.Utilities.Common;
-using DalveTro.Utilities.Logging;
-using DalveTro.EmbeddedLangResources;
-using DalveTro.Drivers.Interfaces;
+using Microsoft.Extensions.Logging;
 using DalveTro.Exceptions;
-using Google.Apis.Sheets.v4;
-using Google.Apis.Sheets.v4.Data;
 using PDFtoImage;
 using Polly;
 using SkiaSharp;
@@ -36,9 +25,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
 using Vanara.PInvoke;
-using static DalveTro.Tethers.TetherFactory;
 using static Vanara.PInvoke.User32;
-using GA = DalveTro.EmbeddedLangResources.GA;
 using Window = Avalonia.Controls.Window;
 
 namespace DalveTro.ViewModels
@@ -449,7 +436,7 @@ namespace DalveTro.ViewModels
             // needed. Otherwise the trimmed target values are compared with the current selection.
             var needSwitch =
                 !isFlattened &&
-                (!Eq(SelectedAgeGroup, targetAge) || !Eq(SelectedTeam, targetTeam));
+                (!AreSameText(SelectedAgeGroup, targetAge) || !AreSameText(SelectedTeam, targetTeam));
 
             if (hadSearch)
             {
@@ -549,21 +536,21 @@ namespace DalveTro.ViewModels
                     return;
 
                 var request = new PlayerUpdateRequest(
-                    rowNumber: player.RowNumber,
-                    barcode: player.Barcode ?? string.Empty,
-                    firstName: player.FirstName ?? string.Empty,
-                    lastName: player.LastName ?? string.Empty,
-                    jerseyNumber: player.JerseyNumber ?? string.Empty,
-                    ageGroup: player.AgeGroup ?? string.Empty,
-                    team: player.Team ?? string.Empty,
-                    mainEventCode: player.MainEventCode ?? string.Empty,
-                    eventCode: player.EventCode ?? string.Empty,
-                    updated: player.Updated.HasValue,
-                    photographed: true,
-                    parentPhone: player.ParentPhone,
-                    sourceId: StationId,
-                    requestType: "update",
-                    eventId: StationId);
+                    RowNumber: player.RowNumber,
+                    Barcode: player.Barcode ?? string.Empty,
+                    FirstName: player.FirstName ?? string.Empty,
+                    LastName: player.LastName ?? string.Empty,
+                    JerseyNumber: player.JerseyNumber ?? string.Empty,
+                    AgeGroup: player.AgeGroup ?? string.Empty,
+                    Team: player.Team ?? string.Empty,
+                    MainEventCode: player.MainEventCode ?? string.Empty,
+                    EventCode: player.EventCode ?? string.Empty,
+                    Updated: player.Updated.HasValue,
+                    Photographed: true,
+                    ParentPhone: player.ParentPhone,
+                    StationId: StationId,
+                    MessageType: "update",
+                    CustomerStationId: StationId);
 
                 await _zaldeviaSignalRClient.EnqueuePlayerUpdateAsync(request, StationId).ConfigureAwait(false);
             }
@@ -668,6 +655,11 @@ namespace DalveTro.ViewModels
                 }
             }
         }
+
+        /// <summary>True once a main-event list has been loaded, so the player tab refreshes it on load.</summary>
+        public bool IsAvailableMainEvent => MainEventsCollection.Count > 0;
+
+        public Task FetchMainEvents() => RefreshMainEventSourceDataCore();
 
         /// <summary>
         /// Only 500, 502, 503 and 504 count as transient Google API errors, and 4xx errors do not.

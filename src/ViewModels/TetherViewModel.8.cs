@@ -160,12 +160,5 @@ namespace DalveTro.ViewModels
             => string.Equals((first ?? string.Empty).Trim(), (second ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase);
 
         #endregion
-
-        private enum PlayerEventValidationResult
-        {
-            Continue,
-            Stop,
-            Reload
-        }
     }
 }

@@ -13,12 +13,10 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using Avalonia.Media.Imaging;
-using System.Threading.RateLimiting;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using DalveTro.Clients;
-using DalveTro.Data;
 using DalveTro.Enums;
 using DalveTro.Interfaces;
 using DalveTro.Models;
@@ -52,7 +50,7 @@ namespace DalveTro.ViewModels
         private readonly ZapierClient _zapierClient;
         private readonly TemplifiedApiClient _templifiedApiClient;
         private readonly GFApiClient _gfApiClient;
-        private readonly Helpers.S3Helper _s3Helper;
+        private readonly S3Helper _s3Helper;
         private readonly EventSelectionViewModel _eventSelectionViewModel;
         private readonly TetherPhotoUploadJobProcessor _uploadJobProcessor;
         private readonly DownloadClient _downloadClient;
@@ -85,7 +83,7 @@ namespace DalveTro.ViewModels
         [NotifyPropertyChangedFor(nameof(IsBusyOverlayVisible))]
         [NotifyPropertyChangedFor(nameof(BusyOverlayText))]
         private bool isLoadingPhoto = false;
-        private readonly string tetherTempFolder = AppPaths.GetTempSubPath("Tether");
+        private readonly string tetherTempFolder;
         private readonly Polly.ResiliencePipeline _retryPipeline;
         private bool isTeamChangeHandlerSuspended;
         private readonly ZaldeviaSignalRClient _zaldeviaSignalRClient;
@@ -184,7 +182,7 @@ namespace DalveTro.ViewModels
         private string? fileNameExpression;
 
         [ObservableProperty]
-        private string? webhookUrl = AppConfig.WebhookUrl;
+        private string? webhookUrl;
 
         [ObservableProperty]
         private bool isWebhookUrlEnabled = false;

@@ -16,6 +16,7 @@ builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamin
 var seedPath = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
 var state = State.Load(seedPath);
 builder.Services.AddSingleton(state);
+builder.Services.AddSignalR();
 
 var app = builder.Build();
 app.Logger.LogInformation("Seeded from {SeedPath}: {Partners} partners, {MainEvents} main events",

@@ -194,6 +194,16 @@ export DALVETRO_SMB_HOST=127.0.0.1
 export DALVETRO_SMB_SHARE=photos
 export DALVETRO_SMB_USER=gfuser
 export DALVETRO_SMB_PASSWORD=gfpass
+export DALVETRO_GOOGLE_OAUTH_URL=http://127.0.0.1:5080/google/oauth/auth
+export DALVETRO_GOOGLE_TOKEN_URL=http://127.0.0.1:5080/google/oauth/token
+export DALVETRO_GOOGLE_SHEETS_URL=http://127.0.0.1:5080/google/sheets/
+export DALVETRO_GOOGLE_CLIENT_ID=standin-client
+export DALVETRO_GOOGLE_CLIENT_SECRET=standin-secret
+export DALVETRO_GOOGLE_API_KEY=standin-api-key
+export DALVETRO_GOOGLE_APP_ID=standin-app
+export DALVETRO_TEMPLIFIED_API_URL=http://127.0.0.1:5080/templified/
+export DALVETRO_QUEUE_HUB_URL=http://127.0.0.1:5080/hubs/queue
+export DALVETRO_QUEUE_HUB_KEY=standin-hub-key
 ENV
 log "all stand-ins up; PIDs in $RUN/pids; source $RUN/env for:"
 cat "$RUN/env"

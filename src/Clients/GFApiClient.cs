@@ -41,17 +41,19 @@ public partial class GFApiClient(IHttpClientFactory httpClientFactory)
     public async Task<IEnumerable<Event>> GetAllEvents(string? mainEventId) =>
         (await SendAsync<ApiResponse<List<Event>>>(HttpMethod.Get, $"main-events/{Uri.EscapeDataString(mainEventId ?? string.Empty)}/events"))?.Data ?? [];
 
-    public Task<Event?> GetEvent(string? mainEventId, string? eventCode) =>
-        SendAsync<Event>(HttpMethod.Get, $"main-events/{Uri.EscapeDataString(mainEventId ?? string.Empty)}/events/{Uri.EscapeDataString(eventCode ?? string.Empty)}");
+    public Task<Event?> GetEvent(string? mainEventId, string? eventCode, CancellationToken cancellationToken = default) =>
+        SendAsync<Event>(HttpMethod.Get, $"main-events/{Uri.EscapeDataString(mainEventId ?? string.Empty)}/events/{Uri.EscapeDataString(eventCode ?? string.Empty)}",
+            cancellationToken: cancellationToken);
 
-    public async Task<bool> UpdateEventStatus(string eventId, bool? isActive, int statusCode)
+    public async Task<bool> UpdateEventStatus(string eventId, bool? isActive, int statusCode, CancellationToken cancellationToken = default)
     {
         var reply = await SendAsync<JsonElement>(HttpMethod.Put, $"events/{Uri.EscapeDataString(eventId)}/status",
-            new Dictionary<string, object?> { ["is_active"] = isActive, ["status_code"] = statusCode });
+            new Dictionary<string, object?> { ["is_active"] = isActive, ["status_code"] = statusCode }, cancellationToken: cancellationToken);
         return reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("success", out var success) && success.GetBoolean();
     }
 
-    internal async Task<T?> SendAsync<T>(HttpMethod method, string path, object? body = null, string? apiKey = null, bool? isStaging = null)
+    internal async Task<T?> SendAsync<T>(HttpMethod method, string path, object? body = null, string? apiKey = null, bool? isStaging = null,
+        CancellationToken cancellationToken = default)
     {
         var baseUrl = (isStaging ?? _isStaging) ? Global.GfStagingApiUrl : Global.GfApiUrl;
         if (string.IsNullOrWhiteSpace(baseUrl))
@@ -63,8 +65,8 @@ public partial class GFApiClient(IHttpClientFactory httpClientFactory)
             request.Content = JsonContent.Create(body);
 
         using var client = httpClientFactory.CreateClient(nameof(GFApiClient));
-        using var response = await client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
+        using var response = await client.SendAsync(request, cancellationToken);
+        var text = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             throw new ApiHttpException(ReadMessage(text) ?? $"The server answered {(int)response.StatusCode}.",

@@ -94,12 +94,12 @@ public partial class UploadJob : ObservableObject
     /// <summary>
     /// ETA and speed are runtime values only and reset to defaults on reload.
     /// </summary>
-    [BsonIgnore]
+    [property: BsonIgnore]
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ETADisplay))]
     private double? eta;
 
-    [BsonIgnore]
+    [property: BsonIgnore]
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SpeedDisplay))]
     private double speedMbps;

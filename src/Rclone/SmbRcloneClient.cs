@@ -767,7 +767,7 @@ public sealed class SmbRcloneClient
 
 		// The first matching category wins, so output that mentions both authentication and access
 		// reports authentication.
-		if (ContainsAny(normalized, "authentication failed", "logon failure", "invalid username or password"))
+		if (ContainsAny(normalized, "authentication failed", "logon failure", "attempted logon is invalid", "invalid username or password"))
 		{
 			return "Authentication failed. Please verify the username and password.";
 		}

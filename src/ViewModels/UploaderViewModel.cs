@@ -9,7 +9,6 @@ using DalveTro.Messages;
 using DalveTro.Models;
 using DalveTro.Rclone;
 using DalveTro.Services;
-using GoogleMain.Models;
 using Polly;
 using Polly.Retry;
 using Serilog;
@@ -317,7 +316,7 @@ namespace DalveTro.ViewModels
                 {
                     try
                     {
-                        if (uploadJob?.JobProcess is Process process && !process.HasExited)
+                        if (uploadJob?.JobProcess is RcloneProcess process)
                         {
                             // Set paused first so RcloneProcess_UploadCompleted() doesn't mark the job failed on exit.
                             await OnUiAsync(() =>
@@ -329,31 +328,13 @@ namespace DalveTro.ViewModels
 
                             try
                             {
-                                // Each step has its own catch, so a process that exits between the
-                                // check and the kill is still closed and disposed.
-                                process.Kill();
+                                // Stops every rclone process of the job; one that has already
+                                // exited is passed over.
+                                process.Stop();
                             }
                             catch
                             {
                                 // ignore kill failure if already exited
-                            }
-
-                            try
-                            {
-                                process.Close();
-                            }
-                            catch
-                            {
-                                //ignore failure on close
-                            }
-
-                            try
-                            {
-                                process.Dispose();
-                            }
-                            catch
-                            {
-                                //ignore failure on dispose
                             }
                         }
                     }
@@ -756,7 +737,7 @@ namespace DalveTro.ViewModels
                     try
                     {
                         await _retryPipeline.ExecuteAsync(async token =>
-                            await PostJobCompletionToZapier(job), default);
+                            await PostJobCompletionToZapier(job), CancellationToken.None);
                     }
                     catch (Exception ex)
                     {
@@ -1377,7 +1358,7 @@ namespace DalveTro.ViewModels
             string eventsFolder = usingNetworkShare
                 ? "Events"
                 : Path.Combine(_settingsService.PhotoStorageFolder, "Events");
-            var sourceMode = usingNetworkShare ? PhotoStorageMode.NetworkShare : PhotoStorageMode.Local;
+            var sourceMode = usingNetworkShare ? PhotoStorageMode.NetworkShare : PhotoStorageMode.LocalFolder;
             if (!usingNetworkShare)
             {
                 if (!Directory.Exists(eventsFolder))

@@ -6,7 +6,8 @@ namespace DalveTro.Helpers;
 public static class BrowserUtils
 {
     /// <summary>
-    /// Windows opens the link through the shell and macOS through the open command. Other platforms
+    /// Windows opens the link through the shell; macOS and Linux (which stands in for it) through the
+    /// open command. Other platforms
     /// do nothing unless an exception reaches the shell fallback.
     /// </summary>
     public static void OpenUrl(string url)
@@ -20,7 +21,7 @@ public static class BrowserUtils
                     UseShellExecute = true
                 });
             }
-            else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 Process.Start("open", url);
             }

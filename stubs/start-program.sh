@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Starts the stand-ins and then the program against them (under Xvfb where there is no display).
+# Log in with the seed key demo-key-0001.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+bash "$here/native/build.sh"
+bash "$here/start-standins.sh"
+set -a; source "$here/.run/env"; set +a
+# The stand-ins for `open` (preview, links) record what the program asks to open.
+export PATH="$here/bin:$PATH"
+if [ -z "${DISPLAY:-}" ]; then
+    command -v xvfb-run >/dev/null || { apt-get update -qq && apt-get install -y -qq xvfb xauth >/dev/null; }
+    exec xvfb-run -a -s "-screen 0 1400x900x24" dotnet run --project "$here/../src/DalveTro.csproj" "$@"
+fi
+exec dotnet run --project "$here/../src/DalveTro.csproj" "$@"

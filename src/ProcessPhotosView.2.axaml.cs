@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using DalveTro.ViewModels;
-using DalveTro.Properties;
 using System.Timers;
 using Avalonia.Input;
 using Avalonia.Data;
@@ -25,11 +24,6 @@ namespace DalveTro;
 public partial class ProcessPhotosView : UserControl
 {
     private static readonly IBrush HeaderBackground = new ImmutableSolidColorBrush(0xFFF9F9F9u);
-
-    public ProcessPhotosView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Scrolling list with a header row for event code, age group and both teams.
@@ -128,7 +122,7 @@ public partial class ProcessPhotosView : UserControl
     /// is not found, the binding has no converter and passes the raw IsLocked value straight to the
     /// property.
     /// </summary>
-    private Binding CreateLockBinding(string converterKey) => new("IsLocked")
+    private Binding CreateLockBinding(string converterKey) => new("IsIngestionLocked")
     {
         Converter = this.TryFindResource(converterKey, out var converter) ? converter as IValueConverter : null
     };

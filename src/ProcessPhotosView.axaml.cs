@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -8,6 +9,7 @@ using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using DalveTro.Extensions;
+using DalveTro.Utility;
 using DalveTro.Helpers;
 using DalveTro.ImageProcessing;
 using DalveTro.Interfaces;
@@ -67,7 +69,7 @@ namespace DalveTro
             {
                 viewmodel.IsPageVisible = true;
                 viewmodel.OnAppearing();
-                if (Global.AppType == AppType.Brandup)
+                if (Global.AppType == Enums.ZALDEVIAAppType.Brandup)
                 {
                     panelPhotographer.IsVisible = false;
                     txtPhotoGrapher.IsVisible = false;
@@ -227,10 +229,16 @@ namespace DalveTro
                 var allPhotoPaths = vm.GetAllPhotos();
                 // Team reference photos are passed as a list copy. All photo paths are gathered
                 // once when the label is clicked.
-                TagPhotosViewModel tagPhotosViewModel = new TagPhotosViewModel(teamName, teamPhotos.ToList(), allPhotoPaths, ServiceHelper.GetRequiredService<SkiaSharpConverter>(), ServiceHelper.GetRequiredService<IMessageBoxService>(), ServiceHelper.GetRequiredService<IMessenger>(), ServiceHelper.GetRequiredService<ISystemThumbnailService>());
+                TagPhotosViewModel tagPhotosViewModel = new TagPhotosViewModel(teamName, teamPhotos.ToList(), allPhotoPaths, ServiceHelper.GetRequiredService<SkiaSharpConverter>(), ServiceHelper.GetRequiredService<IMessageBoxService>(), ServiceHelper.GetRequiredService<IMessenger>(), ServiceHelper.GetService<ISystemThumbnailService>());
                  // Closing the tagging view clears both the child view model and the open flag.
                  tagPhotosViewModel.CloseRequested += () =>
                 {
+                    // Submit hands the two picked photos back as the team's references.
+                    if (!tagPhotosViewModel.IsCanceled)
+                    {
+                        teamPhotos.Clear();
+                        teamPhotos.AddRange(tagPhotosViewModel.SelectedPhotoCollection.Select(p => p.PhotoPath));
+                    }
                     vm.CurrentChildViewModel = null;
                     vm.IsChildPageOpen = false;
                 };
@@ -374,7 +382,7 @@ namespace DalveTro
             {
                 // A TextBoxType of 1 selects the photographer field. Any other value goes to the
                 // event code and also opens its dropdown.
-                if (message.TextBoxType == 1)
+                if (message.TextBoxType == TextBoxType.Photographer)
                 {
                     txtPhotoGrapher.Focus();
                     txtPhotoGrapher.SelectAll();

@@ -204,6 +204,7 @@ export DALVETRO_GOOGLE_APP_ID=standin-app
 export DALVETRO_TEMPLIFIED_API_URL=http://127.0.0.1:5080/templified/
 export DALVETRO_QUEUE_HUB_URL=http://127.0.0.1:5080/hubs/queue
 export DALVETRO_QUEUE_HUB_KEY=standin-hub-key
+export DALVETRO_REMOVEBG_URL=http://127.0.0.1:5080/removebg/v1.0/removebg
 ENV
 log "all stand-ins up; PIDs in $RUN/pids; source $RUN/env for:"
 cat "$RUN/env"

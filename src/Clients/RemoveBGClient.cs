@@ -22,7 +22,7 @@ namespace DalveTro.Clients
     public class RemoveBGClient : IDisposable
     {
         private const int baseDelay = 1;
-        private const string removeBgApiURL = "https://api.remove.bg/v1.0/removebg";
+        private static string removeBgApiURL => Global.RemoveBgApiUrl;
         private const string removeBgApiKey = "YOUR_REMOVE_BG_API_KEY";
         private readonly IHttpClientFactory _httpclientFactory;
         private readonly HttpClient? httpClient;
@@ -63,13 +63,13 @@ namespace DalveTro.Clients
                 formData.Add(new StringContent("true"), "crop");
                 formData.Add(new StringContent("5px 10px 0px 10px"), "crop_margin");
             }            
-            var response = await resiliencePipeline.ExecuteAsync(async token => await httpClient!.PostAsync(removeBgApiURL, formData), default);
+            var response = await resiliencePipeline.ExecuteAsync(async token => await httpClient!.PostAsync(removeBgApiURL, formData), CancellationToken.None);
 
             if (!response.IsSuccessStatusCode)
             {
                 var errorContent = await response.Content.ReadAsStringAsync();
                 var errorDetails = JsonSerializer.Deserialize<ApiErrorResponse>(errorContent);
-                throw new RemoveBGException($"Error removing background.{errorDetails?.Errors?.FirstOrDefault()}{Environment.NewLine}ResponseCode:{response.StatusCode}");
+                throw new RemoveBGException($"Error removing background.{errorDetails?.Errors?.FirstOrDefault()?.Title}{Environment.NewLine}ResponseCode:{response.StatusCode}");
             }                        
             using var outputStream = new FileStream(outputPngFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
             await response.Content.CopyToAsync(outputStream);
@@ -93,13 +93,13 @@ namespace DalveTro.Clients
                 formData.Add(new StringContent("true"), "crop");
                 formData.Add(new StringContent("5px 10px 0px 10px"), "crop_margin");
             }            
-            var response = await resiliencePipeline.ExecuteAsync(async token => await httpClient!.PostAsync(removeBgApiURL, formData), default);
+            var response = await resiliencePipeline.ExecuteAsync(async token => await httpClient!.PostAsync(removeBgApiURL, formData), CancellationToken.None);
 
             if (!response.IsSuccessStatusCode)
             {
                 var errorContent = await response.Content.ReadAsStringAsync();
                 var errorDetails = JsonSerializer.Deserialize<ApiErrorResponse>(errorContent);
-                throw new RemoveBGException($"Error removing background.{errorDetails?.Errors?.FirstOrDefault()}{Environment.NewLine}ResponseCode:{response.StatusCode.ToString()}");
+                throw new RemoveBGException($"Error removing background.{errorDetails?.Errors?.FirstOrDefault()?.Title}{Environment.NewLine}ResponseCode:{response.StatusCode.ToString()}");
             }
             
             using var outputStream = new FileStream(outputPngFilePath, FileMode.Create, FileAccess.Write, FileShare.None);

@@ -357,7 +357,7 @@ namespace DalveTro.ViewModels
                         string sourceRelativePath = image.ImagePath;
                         // Only the local path is converted to backslashes; the cloud key built
                         // above is left with forward slashes.
-                        sourceRelativePath = sourceRelativePath.Replace("/", "\\");
+                        sourceRelativePath = sourceRelativePath.Replace('/', Path.DirectorySeparatorChar);
                         string fullSource = Path.Combine(baseSource, sourceRelativePath);
                         string destinationImagePath = Path.Combine(destinationPath, image.ImageName);
                         string fullSourcehiRes = fullSource.Replace("Thumbs", "HiRes");

@@ -95,7 +95,7 @@ namespace DalveTro.ViewModels
                 // Progress<T> captures the synchronization context when it is created, so this
                 // handler runs on the calling (UI) thread. The collections are changed only here,
                 // not by the parallel workers.
-                var progressReporter = new Progress<(TagPhoto Photo, int Index)>(tuple =>
+                IProgress<(TagPhoto Photo, int Index)> progressReporter = new Progress<(TagPhoto Photo, int Index)>(tuple =>
                 {
                     var (photo, index) = tuple;
 
@@ -186,11 +186,15 @@ namespace DalveTro.ViewModels
         [RelayCommand(CanExecute = nameof(CanSubmitPhotos))]
         private void Submit()
         {
-            IsCanceled = true;
+            IsCanceled = false;
             CloseRequested?.Invoke();
         }
 
         [RelayCommand]
-        private void Cancel() => CloseRequested?.Invoke();
+        private void Cancel()
+        {
+            IsCanceled = true;
+            CloseRequested?.Invoke();
+        }
     }
 }

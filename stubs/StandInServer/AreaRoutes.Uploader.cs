@@ -1,7 +1,7 @@
 // Stand-in server, uploader area: no routes of its own (the uploader uses the GF event status,
 // colour-correction and webhook routes of Program.cs), but a tenant of its own, so the uploader's
 // tests can change event statuses without touching the seed events other tests read:
-// API key upload-key-0003 (T300, "Uploader Test Studio"), main event 503 "UPLOAD26" with events
+// API key upload-key-0003 (T300, "Uploader Test Studio"), main event 513 "UPLOAD26" with events
 // 3001 (queued), 3002 (lowres uploaded) and 3003 (highres uploaded).
 namespace StandInServer;
 
@@ -34,7 +34,7 @@ public static partial class AreaRoutes
                 TenantID = "T300",
                 Info = new MainEvent
                 {
-                    MainEventName = "Upload Test Cup", MainEventID = "503", MainEventLocation = "Test Field",
+                    MainEventName = "Upload Test Cup", MainEventID = "513", MainEventLocation = "Test Field",
                     MainEventCode = "UPLOAD26", MainEventDisplayName = "Upload Test Cup 2026",
                 },
                 Events = [NewEvent(3001, "queued"), NewEvent(3002, "lowres uploaded"), NewEvent(3003, "highres uploaded")],

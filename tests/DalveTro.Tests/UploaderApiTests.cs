@@ -56,7 +56,7 @@ public class UploaderApiTests
         settings.WebHookUrl = $"{UploaderStandIn.BaseUrl}/hooks/{hookPath}";
         try
         {
-            await services.GetRequiredService<ZapierClient>().UpdateEvent("UPLOAD26", "503", "3001", "3001", UploadType.HiRes);
+            await services.GetRequiredService<ZapierClient>().UpdateEvent("UPLOAD26", "513", "3001", "3001", UploadType.HiRes);
         }
         finally
         {
@@ -69,7 +69,7 @@ public class UploaderApiTests
         Assert.Contains("application/json", hook.GetProperty("ContentType").GetString());
         using var body = JsonDocument.Parse(hook.GetProperty("Body").GetString()!);
         Assert.Equal("UPLOAD26", body.RootElement.GetProperty("MainEventCode").GetString());
-        Assert.Equal("503", body.RootElement.GetProperty("MainEventID").GetString());
+        Assert.Equal("513", body.RootElement.GetProperty("MainEventID").GetString());
         Assert.Equal("3001", body.RootElement.GetProperty("EventCode").GetString());
         Assert.Equal("3001", body.RootElement.GetProperty("EventID").GetString());
         Assert.Equal("HiRes", body.RootElement.GetProperty("UploadType").GetString());
@@ -85,7 +85,7 @@ public class UploaderApiTests
         try
         {
             var error = await Assert.ThrowsAsync<ApiHttpException>(() =>
-                services.GetRequiredService<ZapierClient>().UpdateEvent("UPLOAD26", "503", "3001", null, UploadType.LowRes));
+                services.GetRequiredService<ZapierClient>().UpdateEvent("UPLOAD26", "513", "3001", null, UploadType.LowRes));
             Assert.Equal(System.Net.HttpStatusCode.NotFound, error.StatusCode);
         }
         finally

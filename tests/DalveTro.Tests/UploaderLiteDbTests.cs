@@ -14,7 +14,7 @@ public class UploaderLiteDbTests
         var job = UploadJob.CreateNew();
         job.EventCode = eventCode;
         job.EventPath = $"Events/{eventCode}";
-        job.MainEventID = "503";
+        job.MainEventID = "513";
         job.UploadType = UploadType.LowRes;
         job.JobStatus = JobStatus.New;
         job.TotalImages = 12;

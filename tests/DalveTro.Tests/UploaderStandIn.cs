@@ -5,7 +5,7 @@ internal static class UploaderStandIn
 {
     /// <summary>The uploader's own tenant in the stand-in (AreaRoutes.Uploader.cs).</summary>
     public const string ApiKey = "upload-key-0003";
-    public const string MainEventId = "503";
+    public const string MainEventId = "513";
 
     public static string BaseUrl
     {

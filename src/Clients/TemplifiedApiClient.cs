@@ -11,7 +11,7 @@ namespace DalveTro.Clients;
 /// The Templified API (address DALVETRO_TEMPLIFIED_API_URL, no built-in one): its flow-ingress
 /// readiness and the ingest of tethered photos. Calls carry the partner's GF API key.
 /// </summary>
-public class TemplifiedApiClient(IHttpClientFactory httpClientFactory, GFApiClient gfApiClient)
+public partial class TemplifiedApiClient(IHttpClientFactory httpClientFactory, GFApiClient gfApiClient)
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 

@@ -1,11 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using DalveTro.Data;
-using DalveTro.Data.Configuration.SettingsNamespace;
-using DalveTro.Models.DB;
-using DalveTro.Models.Enums;
 using System.Text.Json;
 using Avalonia.Media;
-using DalveTro.Constants;
 
 namespace DalveTro.ViewModels;
 

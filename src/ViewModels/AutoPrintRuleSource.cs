@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Collections;
 using Avalonia.Media.Imaging;
 using MetadataExtractor;
-using SharedOrder = DalveTro.Shared.Contracts.Order;
-using SharedOrders = DalveTro.Shared.Contracts.Orders;
 using System.Net.Http;
 using System.Runtime.Intrinsics.X86;
 using System.Text.Json;

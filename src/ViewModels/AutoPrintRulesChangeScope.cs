@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DalveTro.ViewModels.OnSitePrintingDetails;
 using Avalonia.VisualTree;
 using System;
 

@@ -3,19 +3,14 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Collections;
 using Avalonia.Data;
-using DalveTro.Models.DB;
 using DalveTro.Services;
-using DalveTro.Views;
 using Projektanker.Icons.Avalonia;
-using DalveTro.Constants;
 using Avalonia.Media;
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 using DalveTro.Helpers;
 using System.Linq;
 using System.Collections.ObjectModel;
-using DalveTro.Data;
-using DalveTro.Models.Enums;
 using Avalonia;
 
 

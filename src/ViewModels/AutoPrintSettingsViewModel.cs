@@ -214,7 +214,7 @@ namespace DalveTro.ViewModels
                 HotFolderRules.Clear();
                 if (string.IsNullOrWhiteSpace(_settingsService.AutoPrintHotFolderRulesJson)) return;
 
-                var savedRules = JsonSerializer.Deserialize<List<AutoPrintHotFolderRuleSetting>>(_settingsService.AutoPrintHotFolderRulesJson, _jsonOptions) ?? new List<AutoPrintHotFolderRuleSetting>();
+                var savedRules = JsonSerializer.Deserialize<List<HotFolderAutoPrintRuleSetting>>(_settingsService.AutoPrintHotFolderRulesJson, _jsonOptions) ?? new List<HotFolderAutoPrintRuleSetting>();
 
                 foreach (var saved in savedRules)
                 {
@@ -276,7 +276,7 @@ namespace DalveTro.ViewModels
             if (_isLoadingRules) return;
             try
             {
-                var settingsList = HotFolderRules.Select(r => new AutoPrintHotFolderRuleSetting
+                var settingsList = HotFolderRules.Select(r => new HotFolderAutoPrintRuleSetting
                 {
                     PackageId = r.SelectedPrintToPackage?.PackageId ?? 0,
                     HotFolderPath = r.HotFolderPath

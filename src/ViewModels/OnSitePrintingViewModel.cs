@@ -698,7 +698,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 
 		if (pkgSettings.AddAditionalStrip)
 		{
-			builder.AddStrip();
+			builder.AddStrip(4f, 6f, 2f);
 
 			switch (pkgSettings.SelectedFileNameOption.Value)
 			{
@@ -718,7 +718,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 					builder.AddGraphicToStrip(pkgSettings.GraphicsFilePath);
 					// With a graphic, the text is drawn at the strip's end without auto-sizing,
 					// after the graphic.
-					builder.AddTextToStrip(additionStripText,autoSize:false, location: StripTextLocation.End);
+					builder.AddTextToStrip(additionStripText,autoSizeFont:false, location: StripTextLocation.End);
 					break;
 			}
 		}
@@ -774,7 +774,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 
 			if (pkgSettings.AddAditionalStrip)
 			{
-				builder.AddStrip();
+				builder.AddStrip(4f, 6f, 2f);
 
 				switch (pkgSettings.SelectedFileNameOption.Value)
 				{
@@ -792,7 +792,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 
 					case FileNameOption.GraphicsAndFileName:
 						builder.AddGraphicToStrip(pkgSettings.GraphicsFilePath);
-						builder.AddTextToStrip(additionStripText, autoSize: false, location: StripTextLocation.End);
+						builder.AddTextToStrip(additionStripText, autoSizeFont: false, location: StripTextLocation.End);
 						break;
 				}
 			}
@@ -870,7 +870,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 			builder.AddWatermark(pkgSettings.WatermarkFilePath);
 		if (pkgSettings.AddAditionalStrip)
 		{
-			builder.AddStrip();
+			builder.AddStrip(4f, 6f, 2f);
 			switch (pkgSettings.SelectedFileNameOption.Value)
 			{
 				case FileNameOption.NoText:
@@ -884,7 +884,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 					break;
 				case FileNameOption.GraphicsAndFileName:
 					builder.AddGraphicToStrip(pkgSettings.GraphicsFilePath);
-					builder.AddTextToStrip(additionStripText,autoSize:false, location: StripTextLocation.End);
+					builder.AddTextToStrip(additionStripText,autoSizeFont:false, location: StripTextLocation.End);
 					break;
 			}
 		}
@@ -1185,7 +1185,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 		{
 			if (PdfPreviewHelper.IsPdf(filePath))
 			{
-				return PdfPreviewHelper.CreateFirstPagePreviewOrPlaceholder(filePath, thumbnailSize: 256);
+				return PdfPreviewHelper.CreateFirstPagePreviewOrPlaceholder(filePath, maxDimension: 256);
 			}
 
 			// Fallback order is PDF first-page preview, then the system thumbnail, then a Skia
@@ -1194,7 +1194,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 			if (thumb != null)
 				return thumb;
 
-			return _skiaSharpConverter.CreateThumbnailImageSourceFromFile(filePath, thumbnailSize: 256);
+			return _skiaSharpConverter.CreateThumbnailImageSourceFromFile(filePath, imageSize: 256);
 		}
 		catch (Exception ex)
 		{

@@ -147,7 +147,7 @@ public partial class OnsitePrintingSettingsViewModel: ViewModelBase
     {
         var selectedPrinterName = package?.SelectedPrinterName;
         // Printer driver options are only available on macOS; elsewhere this command does nothing.
-        if (!OperatingSystem.IsMacOS() ||
+        if (!(OperatingSystem.IsMacOS() || OperatingSystem.IsLinux()) ||
             string.IsNullOrWhiteSpace(selectedPrinterName) ||
             package is null)
         {

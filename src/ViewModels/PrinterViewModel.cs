@@ -114,7 +114,7 @@ public partial class PrintPagePackageConfigViewModel : ViewModelBase
     [JsonIgnore]
     public bool IsSelectedPrinterOutputSelected => SelectedOutputOption?.Value == OutputOption.DefaultPrinter;
     [JsonIgnore]
-    public bool IsMacOs => OperatingSystem.IsMacOS();
+    public bool IsMacOs => OperatingSystem.IsMacOS() || OperatingSystem.IsLinux();
     /// <summary>
     /// False for the default option, whose null name fails this check.
     /// </summary>
@@ -309,6 +309,7 @@ public class FileNameOptionItem
 {
     public FileNameOption Value { get; set; }
     public string Description { get; set; }
+    public string? OptionText { get; set; }
 
     /// <summary>
     /// Equality rests on Value alone, so separate instances for the same option, such as one read

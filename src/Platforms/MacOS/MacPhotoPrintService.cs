@@ -304,6 +304,7 @@ public class MacPhotoPrintService : IPhotoPrintService
     /// </summary>
     private static (int ExitCode, string Output, string Error) RunCommand(ProcessStartInfo psi, CancellationToken cancellationToken)
     {
+        psi.Environment["LANG"] = psi.Environment["LC_ALL"] = "C"; // the parsing expects CUPS's English output
         using var process = Process.Start(psi);
         if (process is null)
         {

@@ -43,6 +43,7 @@ public sealed class MacPrinterPpdService
             process.StartInfo.ArgumentList.Add("-p");
             process.StartInfo.ArgumentList.Add(queueName);
             process.StartInfo.ArgumentList.Add("-l");
+            process.StartInfo.Environment["LANG"] = process.StartInfo.Environment["LC_ALL"] = "C"; // the parsing expects CUPS's English output
             process.Start();
             // Both streams are drained together so the child process cannot stall on a full pipe
             // while we wait for it to exit.

@@ -1,0 +1,80 @@
+using Amazon.S3;
+using Amazon.S3.Model;
+using DalveTro.Clients;
+using DalveTro.Models;
+using DalveTro.Platforms.MacOS;
+using DalveTro.Platforms.MacOS.Printing;
+using DalveTro.Services.AutoPrint;
+using DalveTro.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using static DalveTro.Tests.PrintingTestSupport;
+using MatchType = DalveTro.ViewModels.MatchType;
+
+namespace DalveTro.Tests;
+
+/// <summary>GF auto print: the matching packages' images come from the hi-res bucket (S3 stand-in) and go through the rule's package.</summary>
+public class PrintingGfOrderTests
+{
+    private readonly ServiceProvider _provider;
+    private readonly AutoPrintOrderProcessor _processor;
+
+    public PrintingGfOrderTests()
+    {
+        var services = new ServiceCollection().AddHttpClient();
+        AwsBootstrapper.RegisterAwsClients(services);
+        _provider = services.BuildServiceProvider();
+        _processor = new AutoPrintOrderProcessor(new GFApiClient(_provider.GetRequiredService<IHttpClientFactory>()), _provider.GetRequiredService<S3Helper>(),
+            new MacPhotoPrintService(NullLogger<MacPhotoPrintService>.Instance),
+            new MacPrinterJobOptionsResolver(NullLogger<MacPrinterJobOptionsResolver>.Instance), NullLogger<AutoPrintOrderProcessor>.Instance);
+    }
+
+    private static Order Order(params Package[] packages) => new() { OrderId = 7, InvoiceNumber = "AP-" + Guid.NewGuid().ToString("N")[..6], MainEventID = "501", Packages = [.. packages] };
+
+    private static AutoPrintRuleSnapshot[] Rules(PrintPagePackageConfigViewModel package) =>
+        [new() { Source = AutoPrintRuleSource.AlroVik, MatchType = MatchType.Contains, MatchText = "4x6", TargetPackage = package }];
+
+    [Fact]
+    public async Task MatchingPackageImagesAreDownloadedAndPrintedOncePerCopy()
+    {
+        var stem = "gf-" + Guid.NewGuid().ToString("N")[..8];
+        var key = $"autoprint-test/{stem}.jpg";
+        await _provider.GetRequiredService<IAmazonS3>().PutObjectAsync(new PutObjectRequest
+            { BucketName = Global.HiResAwsBucket, Key = key, FilePath = WriteJpeg(NewTempDir(), "p.jpg") });
+        var destination = NewTempDir();
+        var package = Package("Folder", OutputOption.Folder);
+        package.DestinationPath = destination;
+        var order = Order(
+            new Package { Name = "4x6 Print", Quantity = 2, Images = [new Image { ImageName = stem + ".jpg", ImagePath = key }] },
+            new Package { Name = "Digital Download", Quantity = 1, Images = [new Image { ImageName = "other.jpg", ImagePath = "autoprint-test/none.jpg" }] });
+        var progress = new List<string>();
+
+        var result = await _processor.ProcessAsync(new()
+        {
+            OrderToProcess = order, OrderKey = $"gf:501:{order.InvoiceNumber}", Rules = Rules(package),
+            ReportProgressAsync = p => { progress.Add(p.Status); return Task.CompletedTask; }
+        }, CancellationToken.None);
+
+        Assert.True(result.Success && result.ShouldMarkProcessed && !result.ShouldRetry);
+        Assert.Equal(("Printed", 2), (result.Status, result.PrintedCount));
+        Assert.Equal(2, Directory.GetFiles(destination, stem + "*.jpg").Length);
+        Assert.Equal(["Downloading", "Printing", "Printing", "Printed"], progress);
+    }
+
+    [Fact]
+    public async Task MissingImageAsksForARetryAndUnmatchedOrdersAreSkipped()
+    {
+        var package = Package("Folder", OutputOption.Folder);
+        package.DestinationPath = NewTempDir();
+        var missing = Order(new Package { Name = "4x6", Quantity = 1, Images = [new Image { ImageName = "m.jpg", ImagePath = "autoprint-test/missing-" + Guid.NewGuid() }] });
+        var unmatched = Order(new Package { Name = "Digital", Quantity = 1 });
+
+        var failed = await _processor.ProcessAsync(new() { OrderToProcess = missing, OrderKey = "gf:501:x", Rules = Rules(package) }, CancellationToken.None);
+        var skipped = await _processor.ProcessAsync(new() { OrderToProcess = unmatched, OrderKey = "gf:501:y", Rules = Rules(package) }, CancellationToken.None);
+
+        Assert.Equal("Failed", failed.Status);
+        Assert.True(failed.ShouldRetry && !failed.ShouldMarkProcessed);
+        Assert.Equal("Skipped", skipped.Status);
+        Assert.True(skipped.ShouldMarkProcessed && !skipped.ShouldRetry);
+    }
+}

@@ -179,6 +179,9 @@ rclone_t() {
 wait_for smb "$(pid_of smb)" rclone_t lsd T:photos
 log "smb: rclone lsd T:photos works"
 
+# ---------------------------------------------------------------- d. CUPS with a PDF queue (printer stand-in)
+bash "$HERE/cups-setup.sh"
+
 # ---------------------------------------------------------------- env for callers
 cat > "$RUN/env" <<'ENV'
 export DALVETRO_GF_API_URL=http://127.0.0.1:5080/gf/api/

@@ -162,6 +162,8 @@ public class CsvFileClient
             var newRowNumber = fileIsEmpty ? 1 : originalLines.Length;
             newPlayer.RowNumber = newRowNumber; // Assign the newly computed RowNumber in memory
 
+            var lastRowUnterminated = !fileIsEmpty && !(await File.ReadAllTextAsync(filePath)).EndsWith('\n');
+
             // Open file for appending (keep the file open while writing to avoid race conditions)
             using var stream = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.None);
             using var writer = new StreamWriter(stream, Encoding.UTF8);
@@ -172,6 +174,13 @@ public class CsvFileClient
             };
 
             using var csv = new CsvWriter(writer, config);
+
+            // A file whose last row has no line ending (as spreadsheet exports often do) gets one,
+            // so the new row starts on a line of its own.
+            if( lastRowUnterminated )
+            {
+                await writer.WriteLineAsync();
+            }
 
             // If file is empty write header first
             if( fileIsEmpty )

@@ -249,11 +249,13 @@ public partial class SkiaSharpConverter
                 using (var bitmap = SKBitmap.FromImage(image))
                 {
                     // Within one file, the preview and the thumbnail are made one after the other
-                    // from the same decoded bitmap.
-                    await ResizeAndSaveImage(bitmap, Path.Combine(previewDir, file.Name), pWidth, pHeight,
-                        exifData);
-                    await ResizeAndSaveImage(bitmap, Path.Combine(thumbsDir, file.Name), tWidth, tHeight,
-                        exifData);
+                    // from the same decoded bitmap. A null folder means that size is not wanted.
+                    if (previewDir != null)
+                        await ResizeAndSaveImage(bitmap, Path.Combine(previewDir, file.Name), pWidth, pHeight,
+                            exifData);
+                    if (thumbsDir != null)
+                        await ResizeAndSaveImage(bitmap, Path.Combine(thumbsDir, file.Name), tWidth, tHeight,
+                            exifData);
                 }
 
                 // Update progress after processing each file

@@ -129,6 +129,8 @@ namespace DalveTro.ViewModels
                 try
                 {
                     migration.ImportFromJsonFile(tempSettingsFilePath);
+                    // The settings page was built before log-in; it takes the imported values now.
+                    ServiceHelper.GetRequiredService<SettingsViewModel>().InitializeFromSettings();
 
 
 

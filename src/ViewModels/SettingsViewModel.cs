@@ -79,7 +79,7 @@ namespace DalveTro.ViewModels
         /// setters that set HasChanges. The reset at the end is what leaves the view model with no
         /// unsaved changes after a load.
         /// </summary>
-        private void InitializeFromSettings()
+        internal void InitializeFromSettings()
         {
             // Load all settings from service
             processPhotoStagingFolder = _settingsService.ProcessPhotoStagingFolder;

@@ -1,0 +1,98 @@
+using DalveTro.ImageProcessing;
+using ImageMagick;
+using SkiaSharp;
+
+namespace DalveTro.Tests;
+
+public class SkiaSharpConverterTests
+{
+    private readonly SkiaSharpConverter _converter = new();
+
+    private static void WritePhoto(string path, int width, int height, bool withMetadata)
+    {
+        using var image = new MagickImage(TestImages.Jpeg(SKColors.Orange, width, height));
+        if (withMetadata)
+        {
+            var exif = new ExifProfile();
+            exif.SetValue(ExifTag.DateTimeOriginal, "2024:05:01 10:00:00");
+            image.SetProfile(exif);
+            var iptc = new IptcProfile();
+            iptc.SetValue(IptcTag.CopyrightNotice, "B42");
+            iptc.SetValue(IptcTag.Keyword, "team");
+            iptc.SetValue(IptcTag.Keyword, "red");
+            iptc.SetValue(IptcTag.Byline, "Studio");
+            image.SetProfile(iptc);
+        }
+        image.Write(path);
+    }
+
+    private static (int, int) Size(string path)
+    {
+        using var image = new MagickImage(path);
+        return ((int)image.Width, (int)image.Height);
+    }
+
+    [Fact]
+    public async Task ThumbnailAndPreviewFitTheirBoxesAndKeepMetadata()
+    {
+        using var dir = new TempDir();
+        WritePhoto(dir.File("hi.jpg"), 2000, 1000, withMetadata: true);
+
+        await _converter.CreateThumbnailAndPreviews(dir.File("hi.jpg"), dir.File("t.jpg"), dir.File("p.jpg"));
+
+        Assert.Equal((300, 150), Size(dir.File("t.jpg")));
+        Assert.Equal((1000, 500), Size(dir.File("p.jpg")));
+        foreach (var output in new[] { "t.jpg", "p.jpg" })
+        {
+            var meta = ImageMetaDataHelper.GetImageMetaData(dir.File(output))!;
+            Assert.Equal(("B42", "team;red", "Studio"), (meta.Iptc.Copyright, meta.Iptc.Keywords, meta.Iptc.Byline));
+            Assert.Equal("2024:05:01 10:00:00", meta.Exif.DateTimeOriginal);
+        }
+    }
+
+    [Fact]
+    public async Task PortraitWithoutMetadataIsBoundByHeight()
+    {
+        using var dir = new TempDir();
+        WritePhoto(dir.File("hi.jpg"), 600, 1200, withMetadata: false);
+
+        await _converter.CreateThumbnailAndPreviews(dir.File("hi.jpg"), dir.File("t.jpg"), dir.File("p.jpg"));
+
+        Assert.Equal((150, 300), Size(dir.File("t.jpg")));
+        Assert.Equal((500, 1000), Size(dir.File("p.jpg")));
+    }
+
+    [Fact]
+    public async Task DirectoryRunSkipsHiddenPhotosAndDeletesUnreadableOnes()
+    {
+        using var dir = new TempDir();
+        var hiRes = Directory.CreateDirectory(dir.File("hi")).FullName;
+        WritePhoto(Path.Combine(hiRes, "good.jpg"), 400, 400, withMetadata: false);
+        WritePhoto(Path.Combine(hiRes, ".hidden.jpg"), 400, 400, withMetadata: false);
+        File.WriteAllText(Path.Combine(hiRes, "bad.jpg"), "not a jpeg");
+
+        await _converter.CreateThumbnailAndPreviewsForDirectory(hiRes, dir.File("t"), dir.File("p"));
+
+        Assert.Equal((300, 300), Size(Path.Combine(dir.Path, "t", "good.jpg")));
+        Assert.Equal(["good.jpg"], Directory.GetFiles(dir.File("p")).Select(Path.GetFileName));
+        Assert.False(File.Exists(Path.Combine(hiRes, "bad.jpg")));
+        Assert.True(File.Exists(Path.Combine(hiRes, ".hidden.jpg")));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task CopyrightIsWrittenOnlyIntoFilesThatHaveExif(bool withExif)
+    {
+        using var dir = new TempDir();
+        var path = dir.File("hi.jpg");
+        WritePhoto(path, 100, 100, withMetadata: withExif);
+        var before = File.ReadAllBytes(path);
+
+        await _converter.AddCopyRightsExifProfile(path, "B42");
+
+        using var image = new MagickImage(path);
+        Assert.Equal(withExif ? "B42" : null, image.GetExifProfile()?.GetValue(ExifTag.Copyright)?.Value);
+        if (!withExif) Assert.Equal(before, File.ReadAllBytes(path));
+    }
+}

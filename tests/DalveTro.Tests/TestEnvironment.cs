@@ -1,0 +1,49 @@
+using System.Runtime.CompilerServices;
+using SkiaSharp;
+
+namespace DalveTro.Tests;
+
+/// <summary>
+/// Points LocalApplicationData (and so Global.BaseAppDataDir and preferences.json) at a throw-away
+/// folder before any test touches Global, so tests never read or write the user's settings.
+/// </summary>
+internal static class TestEnvironment
+{
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        var dataHome = Path.Combine(Path.GetTempPath(), "dalvetro-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dataHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(dataHome, true); } catch (IOException) { }
+        };
+    }
+}
+
+/// <summary>A fresh folder per test, deleted on dispose.</summary>
+internal sealed class TempDir : IDisposable
+{
+    public string Path { get; } = Directory.CreateDirectory(
+        System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dalvetro-test-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public string File(string name) => System.IO.Path.Combine(Path, name);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Path, true); } catch (IOException) { }
+    }
+}
+
+internal static class TestImages
+{
+    /// <summary>A plain JPEG of one colour; different colours give different bytes.</summary>
+    public static byte[] Jpeg(SKColor color, int width = 64, int height = 48)
+    {
+        using var bitmap = new SKBitmap(width, height);
+        bitmap.Erase(color);
+        using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
+        return data.ToArray();
+    }
+}

@@ -37,13 +37,15 @@ public partial class AutoPrintView : UserControl
         KeyboardNavigation.SetTabNavigation(view, KeyboardNavigationMode.Once);
         view.Background = new ImmutableSolidColorBrush(0xFFF8FAFC);
 
-        view.Resources.AddDeferred("AutoPrintStatusToBackgroundConverter", _ => XamlClosure_6.Build_1(serviceProvider));
-        view.Resources.AddDeferred("AutoPrintStatusToForegroundConverter", _ => XamlClosure_6.Build_2(serviceProvider));
-        view.Resources.AddDeferred("SourceEnabledOpacity", _ => XamlClosure_6.Build_3(serviceProvider));
-        view.Resources.AddDeferred("SourceEnabledText", _ => XamlClosure_6.Build_4(serviceProvider));
-        view.Resources.AddDeferred("MainEventsDropdownItemTemplate", _ => XamlClosure_6.Build_5(serviceProvider));
-        view.Resources.AddDeferred("MainEventsSelectedItemTemplate", _ => XamlClosure_6.Build_7(serviceProvider));
-        view.Resources.AddDeferred("MainEventsLocationTemplate", _ => XamlClosure_6.Build_9(serviceProvider));
+        // AddDeferred is a ResourceDictionary member, not an IResourceDictionary one.
+        var resources = (ResourceDictionary)view.Resources;
+        resources.AddDeferred("AutoPrintStatusToBackgroundConverter", _ => XamlClosure_6.Build_1(serviceProvider));
+        resources.AddDeferred("AutoPrintStatusToForegroundConverter", _ => XamlClosure_6.Build_2(serviceProvider));
+        resources.AddDeferred("SourceEnabledOpacity", _ => XamlClosure_6.Build_3(serviceProvider));
+        resources.AddDeferred("SourceEnabledText", _ => XamlClosure_6.Build_4(serviceProvider));
+        resources.AddDeferred("MainEventsDropdownItemTemplate", _ => XamlClosure_6.Build_5(serviceProvider));
+        resources.AddDeferred("MainEventsSelectedItemTemplate", _ => XamlClosure_6.Build_7(serviceProvider));
+        resources.AddDeferred("MainEventsLocationTemplate", _ => XamlClosure_6.Build_9(serviceProvider));
 
         AddStyles(view);
 
@@ -486,7 +488,7 @@ public partial class AutoPrintView : UserControl
                 new DoubleTransition
                 {
                     Property = OpacityProperty,
-                    Duration = TimeSpan.FromDays(200)
+                    Duration = TimeSpan.FromMilliseconds(200)
                 }
             }
         };

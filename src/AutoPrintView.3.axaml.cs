@@ -125,7 +125,7 @@ public partial class AutoPrintView : UserControl
         // is drawn.
         border.BorderBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
         border.BorderThickness = new Thickness(0, 0, 0, 0);
-        border.Bind(ToolTip.TipProperty, new Binding("StatusTooltip"));
+        border.Bind(ToolTip.TipProperty, new Binding("StatusToolTip"));
         border.VerticalAlignment = VerticalAlignment.Center;
         border.Padding = new Thickness(10, 4, 10, 4);
 

@@ -12,11 +12,6 @@ namespace DalveTro;
 
 public partial class AutoPrintView : UserControl
 {
-    public AutoPrintView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildOrderText()
     {
         var textBlock = new TextBlock
@@ -27,7 +22,7 @@ public partial class AutoPrintView : UserControl
             Margin = new Thickness(12, 0, 0, 0)
         };
         textBlock.Classes.Add("Tertiary");
-        textBlock.Bind(TextBlock.TextProperty, new Binding("Status"));
+        textBlock.Bind(TextBlock.TextProperty, new Binding("Order"));
         return textBlock;
     }
 
@@ -41,12 +36,12 @@ public partial class AutoPrintView : UserControl
         };
 
         // Cancel order
-        var cancelButton = CreateOrderButton("CancelOrderCommand", "CanCancel", "Cancel order", "fas fa-xmark");
+        var cancelButton = CreateOrderButton("CancelOrderCommand", "CanCancelOrder", "Cancel order", "fas fa-xmark");
         AutomationProperties.SetName(cancelButton, "Cancel order");
         panel.Children.Add(cancelButton);
 
         // Redo order
-        var redoButton = CreateOrderButton("RedoOrderCommand", "CanRedo", "Redo order", "fas fa-rotate-left");
+        var redoButton = CreateOrderButton("RedoOrderCommand", "CanReplayOrder", "Redo order", "fas fa-rotate-left");
         panel.Children.Add(redoButton);
 
         return panel;

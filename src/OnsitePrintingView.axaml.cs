@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -29,6 +30,10 @@ public partial class OnsitePrintingView : UserControl
         {
             childContentGrid.IsVisible = false;
         }
+
+        // The folder nodes and the photo panel are built in code (OnsitePrintingView.3).
+        FolderTree.ItemTemplate = new FuncTreeDataTemplate<Models.FileSystemFolderNode>((_, _) => CreateFolderNodeContent(), node => node.Children);
+        photoListBox.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreatePhotoItemsPanel());
 
         Loaded += OnsitePrintingView_Loaded;
         // Tunnel routing lets the view see keys before the focused child, so Ctrl+A and the number
@@ -142,36 +147,12 @@ public partial class OnsitePrintingView : UserControl
         return false;
     }
 
-    private async void OnsitePrintingView_Loaded(object? sender, RoutedEventArgs e)
+    private void OnsitePrintingView_Loaded(object? sender, RoutedEventArgs e)
     {
         if (Design.IsDesignMode)
             return;
-    }
-
-    private async void TreeView_SelectionChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        // Cancelling the previous delay means only the last selection made within 500 ms loads
-        // files.
-        _cts?.Cancel();
-        _cts = new CancellationTokenSource();
-
-        if (DataContext is OnSitePrintingViewModel vm)
-            await vm.DeleteOldDownloadsAsync();
-
-        await Task.Delay(500, _cts.Token).ContinueWith(t =>
-        {
-            // The continuation runs even after cancellation, so this check is what skips the
-            // superseded load.
-            if (t.IsCanceled)
-            {
-                return;
-            }
-
-            if ((DataContext as OnSitePrintingViewModel)?.LoadFilesCommand is { } command && command.CanExecute(e))
-            {
-                command.Execute(e);
-            }
-        });
+        // Restores the saved root folder the first time the page shows.
+        InitializeOnFocus();
     }
 
     private async void ButtonBrowse_Click(object? sender, RoutedEventArgs e)

@@ -7,6 +7,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -22,6 +23,16 @@ namespace DalveTro;
 
 public partial class TetherPlayerTabView : UserControl
 {
+    // The named controls that the handlers use, as an .axaml's x:Name would declare them.
+    private TextBlock topHeader;
+    private ComboBox comboDataSource;
+    private TextBox textBoxPhotoGrapher;
+    private Button btnPairStation;
+    private Button btnBrowseLocalCsv;
+    private Button btnRefreshMainEventPlayers;
+    private TextBox textBoxJersey;
+    private ToggleSwitch toggleFileWatcher;
+
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
@@ -43,14 +54,14 @@ public partial class TetherPlayerTabView : UserControl
         var dataFileHeader = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         dataFileGroup.Header = dataFileHeader;
 
-        var topHeader = CreateTitle("Data File");
+        topHeader = CreateTitle("Data File");
         topHeader.Name = "topHeader";
         topHeader.Focusable = true;
         topHeader.IsTabStop = false;
         nameScope.Register("topHeader", topHeader);
         dataFileHeader.Children.Add(topHeader);
 
-        var comboDataSource = new ComboBox
+        comboDataSource = new ComboBox
         {
             Name = "comboDataSource",
             Width = 190,
@@ -60,7 +71,7 @@ public partial class TetherPlayerTabView : UserControl
         };
         nameScope.Register("comboDataSource", comboDataSource);
         Grid.SetColumn(comboDataSource, 1);
-        comboDataSource[!InputElement.IsEnabledProperty] = new Binding("CanChangeDataSource");
+        comboDataSource[!InputElement.IsEnabledProperty] = new Binding("!IsBusy");
         comboDataSource[!ItemsControl.ItemsSourceProperty] = new Binding("DataSourceModes");
         comboDataSource[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedDataSourceMode") { Mode = BindingMode.TwoWay };
         dataFileHeader.Children.Add(comboDataSource);
@@ -75,7 +86,7 @@ public partial class TetherPlayerTabView : UserControl
         var photographerGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 5 };
         photographerHeader.Content = photographerGrid;
 
-        var textBoxPhotoGrapher = new TextBox
+        textBoxPhotoGrapher = new TextBox
         {
             Name = "textBoxPhotoGrapher",
             MaxLength = 4,
@@ -95,7 +106,7 @@ public partial class TetherPlayerTabView : UserControl
         });
         photographerGrid.Children.Add(textBoxPhotoGrapher);
 
-        var btnPairStation = new Button
+        btnPairStation = new Button
         {
             Name = "btnPairStation",
             VerticalAlignment = VerticalAlignment.Center,
@@ -103,7 +114,7 @@ public partial class TetherPlayerTabView : UserControl
         };
         nameScope.Register("btnPairStation", btnPairStation);
         Grid.SetColumn(btnPairStation, 1);
-        btnPairStation[!InputElement.IsEnabledProperty] = new Binding("CanPairStation");
+        btnPairStation[!InputElement.IsEnabledProperty] = new Binding("!IsBusy");
         btnPairStation[!StyledElement.ThemeProperty] = new DynamicResourceExtension("OutlineButton");
         btnPairStation.Click += PairStationButton_Click;
         btnPairStation.Classes.Add("Btn");
@@ -121,14 +132,14 @@ public partial class TetherPlayerTabView : UserControl
         var pairFlyoutPanel = new StackPanel { Spacing = 10, Width = 260 };
         pairFlyoutBorder.Child = pairFlyoutPanel;
 
-        var pairQrImage = new Image
+        var pairQrImage = new Avalonia.Controls.Image
         {
             Width = 240,
             Height = 240,
             Stretch = Stretch.Uniform,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        pairQrImage[!Image.SourceProperty] = new Binding("PairQrCodeImage");
+        pairQrImage[!Avalonia.Controls.Image.SourceProperty] = new Binding("StationIdQrCode");
         pairFlyoutPanel.Children.Add(pairQrImage);
 
         var stationInfoGrid = new Grid
@@ -148,7 +159,7 @@ public partial class TetherPlayerTabView : UserControl
         var stationIdValue = new TextBlock { FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Left };
         Grid.SetRow(stationIdValue, 0);
         Grid.SetColumn(stationIdValue, 1);
-        stationIdValue[!TextBlock.TextProperty] = new Binding("StationQueueId");
+        stationIdValue[!TextBlock.TextProperty] = new Binding("StationId");
         stationInfoGrid.Children.Add(stationIdValue);
 
         var studioNameLabel = new TextBlock { Text = "Studio Name:", HorizontalAlignment = HorizontalAlignment.Left };
@@ -182,7 +193,7 @@ public partial class TetherPlayerTabView : UserControl
         };
         Grid.SetRow(pairedWithValue, 2);
         Grid.SetColumn(pairedWithValue, 1);
-        pairedWithValue[!TextBlock.TextProperty] = new Binding("PairedWith");
+        pairedWithValue[!TextBlock.TextProperty] = new Binding("PairedWebClientName");
         stationInfoGrid.Children.Add(pairedWithValue);
 
         FlyoutBase.SetAttachedFlyout(btnPairStation, pairFlyout);
@@ -196,7 +207,7 @@ public partial class TetherPlayerTabView : UserControl
         btnPairStation.Content = pairButtonContent;
 
         var pairStatusDot = new Ellipse { Width = 10, Height = 10 };
-        pairStatusDot[!Shape.FillProperty] = new Binding("PairStatus")
+        pairStatusDot[!Shape.FillProperty] = new Binding("CurrentPairStatus")
         {
             Converter = (IValueConverter)Resources["PairStatusToBrushConverter"]!
         };
@@ -209,8 +220,8 @@ public partial class TetherPlayerTabView : UserControl
         var headerGoogleSheetSource = CreateLabelHeader("Event", new Thickness(10, 1, 10, 10));
         headerGoogleSheetSource.Name = "headerGoogleSheetSource";
         nameScope.Register("headerGoogleSheetSource", headerGoogleSheetSource);
-        headerGoogleSheetSource[!InputElement.IsEnabledProperty] = new Binding("CanChangeDataSource");
-        headerGoogleSheetSource[!Visual.IsVisibleProperty] = new Binding("IsGoogleSheetSource");
+        headerGoogleSheetSource[!InputElement.IsEnabledProperty] = new Binding("!IsBusy");
+        headerGoogleSheetSource[!Visual.IsVisibleProperty] = new Binding("IsGoogleSheetsSource");
         dataFilePanel.Children.Add(headerGoogleSheetSource);
 
         var googleSheetGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 5 };
@@ -223,8 +234,8 @@ public partial class TetherPlayerTabView : UserControl
             ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSheetEventItem())
         };
         comboSheetEvent.Classes.Add("Medium");
-        comboSheetEvent[!ItemsControl.ItemsSourceProperty] = new Binding("SheetEvents");
-        comboSheetEvent[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedSheetEvent") { Mode = BindingMode.TwoWay };
+        comboSheetEvent[!ItemsControl.ItemsSourceProperty] = new Binding("GoogleSheetsCollection");
+        comboSheetEvent[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedGoogleSheet") { Mode = BindingMode.TwoWay };
         googleSheetGrid.Children.Add(comboSheetEvent);
 
         var btnRefreshGoogleSheetData = CreateIconButton("fas fa-sync");
@@ -238,7 +249,7 @@ public partial class TetherPlayerTabView : UserControl
         var headerLocalCsvSource = CreateLabelHeader("Event", new Thickness(10, 1, 10, 10));
         headerLocalCsvSource.Name = "headerLocalCsvSource";
         nameScope.Register("headerLocalCsvSource", headerLocalCsvSource);
-        headerLocalCsvSource[!InputElement.IsEnabledProperty] = new Binding("CanChangeDataSource");
+        headerLocalCsvSource[!InputElement.IsEnabledProperty] = new Binding("!IsBusy");
         headerLocalCsvSource[!Visual.IsVisibleProperty] = new Binding("IsLocalCsvSource");
         dataFilePanel.Children.Add(headerLocalCsvSource);
 
@@ -254,10 +265,10 @@ public partial class TetherPlayerTabView : UserControl
             Margin = new Thickness(0)
         };
         localCsvPath.Classes.Add("Normal");
-        localCsvPath[!TextBox.TextProperty] = new Binding("LocalCsvPath");
+        localCsvPath[!TextBox.TextProperty] = new Binding("LocalCsvFile");
         localCsvGrid.Children.Add(localCsvPath);
 
-        var btnBrowseLocalCsv = CreateIconButton("fas fa-upload");
+        btnBrowseLocalCsv = CreateIconButton("fas fa-upload");
         btnBrowseLocalCsv.Name = "btnBrowseLocalCsv";
         nameScope.Register("btnBrowseLocalCsv", btnBrowseLocalCsv);
         localCsvGrid.Children.Add(btnBrowseLocalCsv);
@@ -266,7 +277,7 @@ public partial class TetherPlayerTabView : UserControl
         var headerMainEventSource = CreateLabelHeader("Event", new Thickness(10, 1, 10, 10));
         headerMainEventSource.Name = "headerMainEventSource";
         nameScope.Register("headerMainEventSource", headerMainEventSource);
-        headerMainEventSource[!InputElement.IsEnabledProperty] = new Binding("CanChangeDataSource");
+        headerMainEventSource[!InputElement.IsEnabledProperty] = new Binding("!IsBusy");
         headerMainEventSource[!Visual.IsVisibleProperty] = new Binding("IsMainEventSource");
         dataFilePanel.Children.Add(headerMainEventSource);
 
@@ -283,8 +294,8 @@ public partial class TetherPlayerTabView : UserControl
             ItemTemplate = new FuncDataTemplate<MainEvents>((_, _) => BuildMainEventItem())
         };
         nameScope.Register("comboMainEventSource", comboMainEventSource);
-        comboMainEventSource[!ItemsControl.ItemsSourceProperty] = new Binding("MainEvents");
-        comboMainEventSource[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedMainEvent") { Mode = BindingMode.TwoWay };
+        comboMainEventSource[!ItemsControl.ItemsSourceProperty] = new Binding("MainEventsCollection");
+        comboMainEventSource[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedMainEventSource") { Mode = BindingMode.TwoWay };
         comboMainEventSource.Classes.Add("Medium");
         var mainEventPopupStyle = new Style(x => x.OfType<ComboBox>().Template().OfType<Popup>().Name("PART_Popup"));
         mainEventPopupStyle.Setters.Add(new Setter(Layoutable.MinWidthProperty, 550d));
@@ -292,7 +303,7 @@ public partial class TetherPlayerTabView : UserControl
         comboMainEventSource.Styles.Add(mainEventPopupStyle);
         mainEventGrid.Children.Add(comboMainEventSource);
 
-        var btnRefreshMainEventPlayers = CreateIconButton("fas fa-sync");
+        btnRefreshMainEventPlayers = CreateIconButton("fas fa-sync");
         btnRefreshMainEventPlayers.Name = "btnRefreshMainEventPlayers";
         nameScope.Register("btnRefreshMainEventPlayers", btnRefreshMainEventPlayers);
         ToolTip.SetTip(btnRefreshMainEventPlayers, "Reload players from selected main event");
@@ -313,41 +324,41 @@ public partial class TetherPlayerTabView : UserControl
             OnContent = "Flatten player list",
             OffContent = "Flatten player list"
         };
-        flattenToggle[!InputElement.IsEnabledProperty] = new Binding("CanFilter");
+        flattenToggle[!InputElement.IsEnabledProperty] = new Binding("HasLoadedPlayers");
         Grid.SetColumn(flattenToggle, 1);
         TextElement.SetFontWeight(flattenToggle, FontWeight.Normal);
-        flattenToggle[!ToggleButton.IsCheckedProperty] = new Binding("IsFlattened");
+        flattenToggle[!ToggleButton.IsCheckedProperty] = new Binding("FlattenPlayerList");
         filterHeader.Children.Add(flattenToggle);
 
         var filterPanel = new StackPanel();
-        filterPanel[!InputElement.IsEnabledProperty] = new Binding("CanFilter");
+        filterPanel[!InputElement.IsEnabledProperty] = new Binding("HasLoadedPlayers");
         filterGroup.Content = filterPanel;
 
         var ageGroupHeader = CreateLabelHeader("Age Group", new Thickness(10, 1, 10, 1));
-        ageGroupHeader[!InputElement.IsEnabledProperty] = new Binding("!IsFlattened");
+        ageGroupHeader[!InputElement.IsEnabledProperty] = new Binding("!FlattenPlayerList");
         filterPanel.Children.Add(ageGroupHeader);
 
         var comboAgeGroup = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0) };
-        comboAgeGroup[!ItemsControl.ItemsSourceProperty] = new Binding("AgeGroups");
+        comboAgeGroup[!ItemsControl.ItemsSourceProperty] = new Binding("AgeGroupCollection");
         comboAgeGroup[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedAgeGroup");
         comboAgeGroup.Classes.Add("Medium");
         ageGroupHeader.Content = comboAgeGroup;
 
         var teamFilterHeader = CreateLabelHeader("Team", new Thickness(10, 1, 10, 1));
-        teamFilterHeader[!InputElement.IsEnabledProperty] = new Binding("!IsFlattened");
+        teamFilterHeader[!InputElement.IsEnabledProperty] = new Binding("!FlattenPlayerList");
         filterPanel.Children.Add(teamFilterHeader);
 
         var teamFilterGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 5 };
         teamFilterHeader.Content = teamFilterGrid;
 
         var comboTeam = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0) };
-        comboTeam[!ItemsControl.ItemsSourceProperty] = new Binding("Teams");
+        comboTeam[!ItemsControl.ItemsSourceProperty] = new Binding("TeamCollection");
         comboTeam[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTeam");
         comboTeam.Classes.Add("Medium");
         teamFilterGrid.Children.Add(comboTeam);
 
         var btnEditTeam = CreateIconButton("fas fa-edit");
-        btnEditTeam[!Button.CommandProperty] = new Binding("EditTeamCommand");
+        btnEditTeam[!Button.CommandProperty] = new Binding("EditTeamNameCommand");
         teamFilterGrid.Children.Add(btnEditTeam);
 
         var searchHeader = CreateLabelHeader("Search by Barcode or Last Name", new Thickness(10, 1, 10, 10));
@@ -373,12 +384,12 @@ public partial class TetherPlayerTabView : UserControl
 
         var btnSaveChanges = new Button { Margin = new Thickness(10, 5, 10, 5), Content = "Save Changes" };
         Grid.SetColumn(btnSaveChanges, 1);
-        btnSaveChanges[!InputElement.IsEnabledProperty] = new Binding("CanSave");
+        btnSaveChanges[!InputElement.IsEnabledProperty] = new Binding("IsSaveEnabled");
         btnSaveChanges[!StyledElement.ThemeProperty] = new DynamicResourceExtension("SolidButton");
         btnSaveChanges.Classes.Add("Btn");
         btnSaveChanges.Classes.Add("Small");
         btnSaveChanges.Classes.Add("Success");
-        btnSaveChanges[!Button.CommandProperty] = new Binding("SaveChangesCommand");
+        btnSaveChanges[!Button.CommandProperty] = new Binding("SaveSelectedPlayerChangesCommand");
         playerHeader.Children.Add(btnSaveChanges);
 
         var playerGrid = new Grid
@@ -386,7 +397,7 @@ public partial class TetherPlayerTabView : UserControl
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto"),
             ColumnDefinitions = new ColumnDefinitions("5*,5*")
         };
-        playerGrid[!InputElement.IsEnabledProperty] = new Binding("HasSelectedPlayer");
+        playerGrid[!InputElement.IsEnabledProperty] = new Binding("IsAnyPlayerSelected");
         playerGroup.Content = playerGrid;
 
         var barcodePanel = new StackPanel
@@ -399,14 +410,14 @@ public partial class TetherPlayerTabView : UserControl
         Grid.SetColumnSpan(barcodePanel, 2);
         barcodePanel.Children.Add(new TextBlock { Text = "Barcode:", FontSize = 14 });
         var barcodeValue = new TextBlock { FontSize = 14, FontWeight = FontWeight.SemiBold };
-        barcodeValue[!TextBlock.TextProperty] = new Binding("Barcode") { Mode = BindingMode.OneWay };
+        barcodeValue[!TextBlock.TextProperty] = new Binding("EditBarcode") { Mode = BindingMode.OneWay };
         barcodePanel.Children.Add(barcodeValue);
         playerGrid.Children.Add(barcodePanel);
 
         var lastNameHeader = CreateLabelHeader("Last Name", new Thickness(10, 1, 5, 1));
         Grid.SetRow(lastNameHeader, 1);
         Grid.SetColumn(lastNameHeader, 0);
-        var lastNameBox = CreatePlayerTextBox("LastName", 14);
+        var lastNameBox = CreatePlayerTextBox("EditLastName", 14);
         AddRequiredBehavior(lastNameBox, false);
         lastNameHeader.Content = lastNameBox;
         playerGrid.Children.Add(lastNameHeader);
@@ -414,7 +425,7 @@ public partial class TetherPlayerTabView : UserControl
         var firstNameHeader = CreateLabelHeader("First Name", new Thickness(5, 1, 10, 1));
         Grid.SetRow(firstNameHeader, 1);
         Grid.SetColumn(firstNameHeader, 1);
-        var firstNameBox = CreatePlayerTextBox("FirstName", 14);
+        var firstNameBox = CreatePlayerTextBox("EditFirstName", 14);
         AddRequiredBehavior(firstNameBox, false);
         firstNameHeader.Content = firstNameBox;
         playerGrid.Children.Add(firstNameHeader);
@@ -422,19 +433,19 @@ public partial class TetherPlayerTabView : UserControl
         var ageHeader = CreateLabelHeader("Age", new Thickness(10, 1, 5, 1));
         Grid.SetRow(ageHeader, 2);
         Grid.SetColumn(ageHeader, 0);
-        ageHeader.Content = CreatePlayerTextBox("Age", 14);
+        ageHeader.Content = CreatePlayerTextBox("EditAgeGroup", 14);
         playerGrid.Children.Add(ageHeader);
 
         var teamHeader = CreateLabelHeader("Team", new Thickness(5, 1, 10, 1));
         Grid.SetRow(teamHeader, 2);
         Grid.SetColumn(teamHeader, 1);
-        teamHeader.Content = CreatePlayerTextBox("Team", 14);
+        teamHeader.Content = CreatePlayerTextBox("EditTeam", 14);
         playerGrid.Children.Add(teamHeader);
 
         var jerseyHeader = CreateLabelHeader("Jersey", new Thickness(10, 1, 5, 10));
         Grid.SetRow(jerseyHeader, 3);
         Grid.SetColumn(jerseyHeader, 0);
-        var textBoxJersey = CreatePlayerTextBox("Jersey", 24);
+        textBoxJersey = CreatePlayerTextBox("EditJerseyNumber", 24);
         textBoxJersey.Name = "textBoxJersey";
         textBoxJersey.FontWeight = FontWeight.Bold;
         nameScope.Register("textBoxJersey", textBoxJersey);
@@ -458,7 +469,7 @@ public partial class TetherPlayerTabView : UserControl
         };
         hotFolderCard.Child = hotFolderGrid;
 
-        var toggleFileWatcher = new ToggleSwitch
+        toggleFileWatcher = new ToggleSwitch
         {
             Name = "toggleFileWatcher",
             IsTabStop = false,
@@ -468,7 +479,7 @@ public partial class TetherPlayerTabView : UserControl
             OffContent = "Not Monitoring Hot Folder"
         };
         nameScope.Register("toggleFileWatcher", toggleFileWatcher);
-        toggleFileWatcher[!ToggleButton.IsCheckedProperty] = new Binding("IsMonitoringHotFolder") { Mode = BindingMode.TwoWay };
+        toggleFileWatcher[!ToggleButton.IsCheckedProperty] = new Binding("IsWatchingFiles") { Mode = BindingMode.OneWayToSource };
         Grid.SetColumn(toggleFileWatcher, 0);
         toggleFileWatcher[!ToolTip.TipProperty] = new Binding("HotFolderPath")
         {
@@ -493,7 +504,7 @@ public partial class TetherPlayerTabView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        loadingOverlay[!Visual.IsVisibleProperty] = new Binding("IsLoading");
+        loadingOverlay[!Visual.IsVisibleProperty] = new Binding("IsBusy");
         rootGrid.Children.Add(loadingOverlay);
 
         var loadingBorder = new Border
@@ -508,7 +519,7 @@ public partial class TetherPlayerTabView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetRow(loadingBorder, 0);
-        loadingBorder[!Visual.IsVisibleProperty] = new Binding("IsLoading");
+        loadingBorder[!Visual.IsVisibleProperty] = new Binding("IsBusy");
         loadingOverlay.Children.Add(loadingBorder);
 
         var loadingPanel = new StackPanel { Spacing = 10, Orientation = Orientation.Horizontal };
@@ -521,14 +532,39 @@ public partial class TetherPlayerTabView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         spinner[!SpinnerView.ForegroundProperty] = new DynamicResourceExtension("SemiGreen5");
-        spinner[!Visual.IsVisibleProperty] = new Binding("IsLoading");
-        spinner[!SpinnerView.IsRunningProperty] = new Binding("IsLoading");
+        spinner[!Visual.IsVisibleProperty] = new Binding("IsBusy");
+        spinner[!SpinnerView.IsRunningProperty] = new Binding("IsBusy");
         loadingPanel.Children.Add(spinner);
         loadingPanel.Children.Add(new TextBlock { Text = "Loading...", VerticalAlignment = VerticalAlignment.Center });
 
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
     }
+
+    /// <summary>
+    /// One data-source mode in the combo, shown through the display converter.
+    /// </summary>
+    private Control BuildDataSourceModeItem() => new TextBlock
+    {
+        [!TextBlock.TextProperty] = new Binding { Converter = (IValueConverter)Resources["DataSourceModeDisplayConverter"]! }
+    };
+
+    /// <summary>
+    /// One picked Google sheet (PickItem) by its name.
+    /// </summary>
+    private static Control BuildSheetEventItem() => new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(PickItem.Name)) };
+
+    /// <summary>
+    /// One main event by its display name, falling back to its name, as the event picker shows it.
+    /// </summary>
+    private static Control BuildMainEventItem() => new TextBlock
+    {
+        [!TextBlock.TextProperty] = new MultiBinding
+        {
+            Bindings = { new Binding(nameof(MainEvents.MainEventDisplayName)), new Binding(nameof(MainEvents.MainEventName)) },
+            Converter = new FuncMultiValueConverter<string?, string>(v => v.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? string.Empty)
+        }
+    };
 
     /// <summary>
     /// Looks in this control's resources first, then the application's; a key found in neither
@@ -614,12 +650,12 @@ public partial class TetherPlayerTabView : UserControl
     private static void AddRequiredBehavior(TextBox textBox, bool focusWhenInvalid)
     {
         var behavior = new RequiredTextBoxBehavior { FocusWhenInvalid = focusWhenInvalid };
-        // IsRequired follows HasSelectedPlayer, so an empty field is flagged only while a player
-        // is selected; the textBox is the binding anchor, so both bindings read its DataContext.
-        behavior.Bind(RequiredTextBoxBehavior.IsRequiredProperty, new Binding("HasSelectedPlayer"), textBox);
+        // IsRequired follows IsAnyPlayerSelected, so an empty field is flagged only while a player
+        // is selected; the behavior has no DataContext, so both bindings read the textBox's.
+        behavior.Bind(RequiredTextBoxBehavior.IsRequiredProperty, new Binding("DataContext.IsAnyPlayerSelected") { Source = textBox });
         // Feeds each SelectedPlayer change into the behavior, so a newly selected player's fields
         // are checked as well.
-        behavior.Bind(RequiredTextBoxBehavior.RevalidateOnProperty, new Binding("SelectedPlayer"), textBox);
+        behavior.Bind(RequiredTextBoxBehavior.RevalidateOnProperty, new Binding("DataContext.SelectedPlayer") { Source = textBox });
         Interaction.GetBehaviors(textBox).Add(behavior);
     }
 }

@@ -193,7 +193,7 @@ public partial class App : Application
         Global.SetVersion(ver);
     }
 
-    private static void RegisterViews()
+    internal static void RegisterViews()
     {
         ViewLocator.Register<WelcomeViewModel, WelcomeView>();
         ViewLocator.Register<MainViewModel, MainView>(cache: true);

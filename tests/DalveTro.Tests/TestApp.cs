@@ -1,16 +1,18 @@
 using Avalonia;
 using Avalonia.Headless;
-using Semi.Avalonia;
 
 [assembly: AvaloniaTestApplication(typeof(DalveTro.Tests.TestApp))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace DalveTro.Tests;
 
-/// <summary>The headless application the view tests run in, with the theme the views use.</summary>
-public class TestApp : Application
+/// <summary>The program's own App on the headless platform; its views are registered as at start.</summary>
+public static class TestApp
 {
-    public override void Initialize() => Styles.Add(new SemiTheme());
-
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .WithInterFont()
+            .AfterSetup(_ => App.RegisterViews());
 }

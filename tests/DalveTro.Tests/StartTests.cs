@@ -1,0 +1,49 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Messaging;
+using DalveTro.Messages;
+using DalveTro.Services;
+using DalveTro.ViewModels;
+
+namespace DalveTro.Tests;
+
+/// <summary>The start: the main window from the program's container, log-in, and every page from the menu.</summary>
+[Collection("Preferences")]
+public class StartTests
+{
+    /// <summary>Answers whatever prompt is open (first-run folders, pending uploads, resume auto print).</summary>
+    private static bool Settled(Func<bool> condition)
+    {
+        while (DialogHost.Instance.IsDialogOpen)
+            DialogHost.Instance.Close(false);
+        return condition();
+    }
+
+    [AvaloniaFact]
+    public async Task LogInShowsTheMainPageAndEachMenuItemOpensItsPage()
+    {
+        var window = new MainWindow();
+        window.Show();
+        var shell = Assert.IsType<MainWindowViewModel>(window.DataContext);
+        var welcome = Assert.IsType<WelcomeViewModel>(shell.CurrentPageViewModel);
+
+        welcome.ClientId = "demo-key-0001";
+        var login = welcome.LoginCommand.ExecuteAsync(null);
+        await TestWait.Until(() => Settled(() => login.IsCompleted && shell.CurrentPageViewModel is MainViewModel));
+        var main = (MainViewModel)shell.CurrentPageViewModel;
+
+        foreach (var item in main.NavMenuItems.Where(item => item.IsVisible).Append(new("Settings", nameof(SettingsViewModel))))
+        {
+            main.NavigateCommand.Execute(item.TargetPage);
+            await TestWait.Until(() => Settled(() => main.CurrentPageViewModel?.GetType().Name == item.TargetPage));
+            Dispatcher.UIThread.RunJobs();
+            Assert.Contains(window.GetVisualDescendants().OfType<UserControl>(), view => view.DataContext == main.CurrentPageViewModel);
+        }
+
+        ServiceHelper.GetRequiredService<IMessenger>().Send(new LogoutMessage());
+        await TestWait.Until(() => Settled(() => shell.CurrentPageViewModel is WelcomeViewModel && !welcome.IsLoggedIn));
+        window.Close();
+    }
+}

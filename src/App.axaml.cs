@@ -91,7 +91,8 @@ public partial class App : Application
                 WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen
             };
 
-            if (OperatingSystem.IsWindows())
+            // Linux has no activation event for links, so it takes links as arguments as Windows does.
+            if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
             {
                 // Initialize activation manager
                 activationManager = new ActivationManager();

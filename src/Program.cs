@@ -29,7 +29,7 @@ internal class Program
 
         if (!AppSingleton.IsPrimaryInstance())
         {
-            if (OperatingSystem.IsWindows())
+            if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
                 TrySendActivationAsync(args).GetAwaiter().GetResult();
 
             AppSingleton.Release();

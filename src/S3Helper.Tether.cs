@@ -13,7 +13,7 @@ public partial class S3Helper
         await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         await s3Client.PutObjectAsync(new PutObjectRequest
         {
-            BucketName = bucket, Key = key, InputStream = stream, ContentType = "image/jpeg",
+            BucketName = bucket, Key = key, InputStream = stream, ContentType = "image/jpeg", UseChunkEncoding = false,
         }, cancellationToken);
     }
 

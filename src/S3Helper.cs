@@ -15,7 +15,8 @@ public partial class S3Helper(IAmazonS3 s3Client)
     {
         var key = $"AppLogs/{Global.TenantID ?? "unknown"}/{Environment.MachineName}/{DateTime.UtcNow:yyyy-MM-dd}/{Path.GetFileName(path)}";
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        await s3Client.PutObjectAsync(new PutObjectRequest { BucketName = Global.LogAwsBucket, Key = key, InputStream = stream });
+        // One signature over the whole body: S3-compatible servers need not read chunk-signed bodies.
+        await s3Client.PutObjectAsync(new PutObjectRequest { BucketName = Global.LogAwsBucket, Key = key, InputStream = stream, UseChunkEncoding = false });
         Log.Information("Uploaded log {File} to {Key}", path, key);
     }
 }

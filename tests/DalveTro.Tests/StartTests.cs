@@ -34,6 +34,9 @@ public class StartTests
         await TestWait.Until(() => Settled(() => login.IsCompleted && shell.CurrentPageViewModel is MainViewModel));
         var main = (MainViewModel)shell.CurrentPageViewModel;
 
+        // The update check runs after log-in and offers the stand-in feed's newer version on a card.
+        await TestWait.Until(() => window.GetVisualDescendants().OfType<UpdateNotificationView>().Any());
+
         foreach (var item in main.NavMenuItems.Where(item => item.IsVisible).Append(new("Settings", nameof(SettingsViewModel))))
         {
             main.NavigateCommand.Execute(item.TargetPage);
@@ -42,8 +45,33 @@ public class StartTests
             Assert.Contains(window.GetVisualDescendants().OfType<UserControl>(), view => view.DataContext == main.CurrentPageViewModel);
         }
 
+        // The main-event picker on these pages loaded the partner's main events; choosing one loads its events.
+        var picker = ServiceHelper.GetRequiredService<EventSelectionViewModel>();
+        await TestWait.Until(() => picker.MainEventsCollection.Count > 0);
+        picker.SelectedItem = picker.MainEventsCollection.First(mainEvent => mainEvent.MainEventID == "501");
+        await TestWait.Until(() => picker.EventsCollection.Count > 0);
+        Assert.All(picker.EventsCollection, e => Assert.Equal("SPRING25", e.MainEventCode));
+
         ServiceHelper.GetRequiredService<IMessenger>().Send(new LogoutMessage());
         await TestWait.Until(() => Settled(() => shell.CurrentPageViewModel is WelcomeViewModel && !welcome.IsLoggedIn));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DeepLinkLogsOutAndLogsInWithTheLinksKey()
+    {
+        var shell = ServiceHelper.GetRequiredService<MainWindowViewModel>();
+        var welcome = ServiceHelper.GetRequiredService<WelcomeViewModel>();
+        welcome.ClientId = "demo-key-0001";
+        await welcome.LoginCommand.ExecuteAsync(null);
+
+        var relogin = welcome.LogoutAndLoginAsync("lite-key-0002", isStaging: false);
+        await TestWait.Until(() => Settled(() => relogin.IsCompleted));
+
+        Assert.Equal("T200", Global.TenantID);
+        Assert.True(Global.IsTetherPageAllowed);
+        Assert.False(Global.IsGetOrdersPageAllowed);
+        ServiceHelper.GetRequiredService<IMessenger>().Send(new LogoutMessage());
+        await TestWait.Until(() => Settled(() => shell.CurrentPageViewModel is WelcomeViewModel && !welcome.IsLoggedIn));
     }
 }

@@ -8,6 +8,11 @@ bash "$here/start-standins.sh"
 set -a; source "$here/.run/env"; set +a
 # The stand-ins for `open` (preview, links) record what the program asks to open.
 export PATH="$here/bin:$PATH"
+# The program runs in stubs/.run/workdir. Set Logo reads the logo folder of an outside program's
+# drive, X:\Templates\Borders\Logos; on Linux that path names a folder of that name in the
+# working directory, which is made here.
+mkdir -p "$here/.run/workdir/X:\Templates\Borders\Logos"
+cd "$here/.run/workdir"
 if [ -z "${DISPLAY:-}" ]; then
     command -v xvfb-run >/dev/null || { apt-get update -qq && apt-get install -y -qq xvfb xauth >/dev/null; }
     exec xvfb-run -a -s "-screen 0 1400x900x24" dotnet run --project "$here/../src/DalveTro.csproj" "$@"

@@ -15,18 +15,8 @@ missing=()
 for pkg in cups cups-client cups-filters printer-driver-cups-pdf ghostscript; do
     dpkg-query -W -f='${Status}' "$pkg" 2>/dev/null | grep -q 'install ok installed' || missing+=("$pkg")
 done
-if [ ${#missing[@]} -gt 0 ]; then
-    log "apt-get install ${missing[*]}"
-    # Keep the packages' services from starting on install; cupsd is started below.
-    made_policy=""
-    if [ ! -e /usr/sbin/policy-rc.d ]; then
-        printf '#!/bin/sh\nexit 101\n' > /usr/sbin/policy-rc.d && chmod +x /usr/sbin/policy-rc.d && made_policy=1
-    fi
-    apt-get update -qq || die "apt-get update failed"
-    apt-get install -y -qq --no-install-recommends "${missing[@]}" >/tmp/cups-apt.log 2>&1 \
-        || { tail -20 /tmp/cups-apt.log; die "apt-get install failed"; }
-    if [ -n "$made_policy" ]; then rm -f /usr/sbin/policy-rc.d; fi
-fi
+source "$(dirname "${BASH_SOURCE[0]}")/apt-missing.sh"
+if [ ${#missing[@]} -gt 0 ]; then apt_install "${missing[@]}"; fi
 
 # ---------------------------------------------------------------- libcups under its macOS name
 lib="$(ls /usr/lib/*-linux-gnu/libcups.so.2 2>/dev/null | head -1)"

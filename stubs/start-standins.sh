@@ -43,18 +43,8 @@ command -v smbd >/dev/null       || missing+=(samba)
 command -v smbpasswd >/dev/null  || missing+=(samba-common-bin)
 command -v rclone >/dev/null     || missing+=(rclone)
 command -v useradd >/dev/null    || missing+=(passwd)
-if [ ${#missing[@]} -gt 0 ]; then
-    log "apt-get install ${missing[*]}"
-    # Keep the packages' services (e.g. the machine-wide smbd) from starting on install.
-    made_policy=""
-    if [ ! -e /usr/sbin/policy-rc.d ]; then
-        printf '#!/bin/sh\nexit 101\n' > /usr/sbin/policy-rc.d && chmod +x /usr/sbin/policy-rc.d && made_policy=1
-    fi
-    apt-get update -qq || die "apt-get update failed"
-    apt-get install -y -qq --no-install-recommends "${missing[@]}" >"$RUN/apt.log" 2>&1 \
-        || { tail -20 "$RUN/apt.log"; die "apt-get install failed"; }
-    if [ -n "$made_policy" ]; then rm -f /usr/sbin/policy-rc.d; fi
-fi
+source "$(dirname "${BASH_SOURCE[0]}")/apt-missing.sh"
+if [ ${#missing[@]} -gt 0 ]; then apt_install "${missing[@]}"; fi
 if [ "$(node -p "try{require('$HERE/s3/node_modules/s3rver/package.json').version}catch(e){''}")" != "3.7.1" ]; then
     log "npm install in stubs/s3"
     (cd "$HERE/s3" && npm install --no-audit --no-fund --loglevel=error) || die "npm install in stubs/s3 failed"

@@ -253,7 +253,7 @@ public partial class ProcessPhotosViewModel : ViewModelBase
             job.JobStatus = JobStatus.Queued;
             job.ControlStatus = ControlStatus.Start;
             job.SourceDirectory = eventDir;
-            job.DestDirectory = $"gfevents:{Global.LowResAwsBucket}/{eventPath}/";
+            job.DestDirectory = $"gfevents:{(type == UploadType.HiRes ? Global.HiResAwsBucket : Global.LowResAwsBucket)}/{eventPath}/";
             job.DestHiResDirectory = $"gfevents:{Global.HiResAwsBucket}/{eventPath}/";
             return job;
         }

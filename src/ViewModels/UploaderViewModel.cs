@@ -1113,6 +1113,9 @@ namespace DalveTro.ViewModels
                             job.ControlStatus = ControlStatus.Resume;
                         }
                     });
+                    lock (syncRoot)
+                        foreach (UploadJob job in jobsToPause)
+                            _liteDbClient.Update(job);
                 }
                 if (jobsToStop.Count > 0)
                 {

@@ -101,7 +101,9 @@ public partial class WelcomeViewModel : ViewModelBase
         ClientId = null;
         IsLoggedIn = false;
         IsLoginTextVisible = false;
-        ApplyPartner(null);
+        // The page flags stay until the next log-in replaces them: the log-out that follows stops
+        // the services those pages started.
+        Global.TenantID = Global.TenantInitials = Global.TenantName = null;
         return Task.CompletedTask;
     }
 
@@ -114,15 +116,15 @@ public partial class WelcomeViewModel : ViewModelBase
         await LoginCommand.ExecuteAsync(null);
     }
 
-    private static void ApplyPartner(Partners? partner)
+    private static void ApplyPartner(Partners partner)
     {
-        Global.TenantID = partner?.TenantID;
-        Global.TenantInitials = partner?.TenantInitials;
-        Global.TenantName = partner?.TenantName;
-        Global.AppType = Enum.TryParse<ZALDEVIAAppType>(partner?.Type, true, out var appType) ? appType : ZALDEVIAAppType.Standard;
-        Global.IsGalriRio = string.Equals(partner?.Type, "GalriRio", StringComparison.OrdinalIgnoreCase);
+        Global.TenantID = partner.TenantID;
+        Global.TenantInitials = partner.TenantInitials;
+        Global.TenantName = partner.TenantName;
+        Global.AppType = Enum.TryParse<ZALDEVIAAppType>(partner.Type, true, out var appType) ? appType : ZALDEVIAAppType.Standard;
+        Global.IsGalriRio = string.Equals(partner.Type, "GalriRio", StringComparison.OrdinalIgnoreCase);
 
-        bool Allowed(string page) => partner?.Pages?.Contains(page, StringComparer.OrdinalIgnoreCase) == true;
+        bool Allowed(string page) => partner.Pages?.Contains(page, StringComparer.OrdinalIgnoreCase) == true;
         Global.IsTetherPageAllowed = Allowed("Tether");
         Global.IsGetOrdersPageAllowed = Allowed("GetOrders");
         Global.IsAutoPrintPageAllowed = Allowed("AutoPrint");

@@ -1,7 +1,6 @@
 using DalveTro.Clients;
 using DalveTro.Exceptions;
 using DalveTro.Models;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DalveTro.Tests;
 
@@ -12,7 +11,7 @@ public class CsvFileClientTests
     private const string Row2 = "B2,Bo,Kim,9,U12,Red,M1,E1,Field,,no,,,";
     private const string Row3 = "B3,Cy,Day,3,U14,Blue,M1,E2,Field,,No,,,";
 
-    private readonly CsvFileClient _client = new(NullLogger<CsvFileClient>.Instance);
+    private readonly CsvFileClient _client = TestApp.Get<CsvFileClient>();
 
     private static string Roster(TempDir dir, params string[] lines)
     {

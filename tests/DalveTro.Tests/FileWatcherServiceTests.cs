@@ -8,6 +8,7 @@ public class FileWatcherServiceTests : IDisposable
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
     private readonly TempDir _dir = new();
+    // A watcher of its own per test (the program's is one shared instance): each test watches its own folder and disposes it.
     private readonly FileWatcherService _watcher = new(NullLogger<FileWatcherService>.Instance);
     private readonly List<string> _arrived = [];
     private readonly List<string> _discarded = [];

@@ -1,6 +1,5 @@
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Messaging;
-using DalveTro.Clients;
 using DalveTro.Messages;
 using DalveTro.Services;
 using DalveTro.ViewModels;
@@ -12,40 +11,41 @@ namespace DalveTro.Tests;
 [Collection("Preferences")]
 public class LoginTests
 {
-    private readonly StrongReferenceMessenger _messenger = new();
-
-    private WelcomeViewModel CreateWelcome()
-    {
-        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        var messageBox = new MessageBoxService();
-        return new WelcomeViewModel(new GFApiClient(http), _messenger, messageBox, new NetworkErrorPromptService(messageBox));
-    }
+    /// <summary>The welcome page as the program opens it again after a restart: it reads the stored key.</summary>
+    private static WelcomeViewModel Reopened() => ActivatorUtilities.CreateInstance<WelcomeViewModel>(TestApp.Services);
 
     [AvaloniaFact]
     public async Task GoodKeyFillsTheTenantAndAnnouncesTheLogin()
     {
         var announced = false;
-        _messenger.Register<LoginSuccessMessage>(this, (_, _) => announced = true);
-        var welcome = CreateWelcome();
+        var messenger = TestApp.Get<IMessenger>();
+        messenger.Register<LoginSuccessMessage>(this, (_, _) => announced = true);
+        var welcome = TestApp.Get<WelcomeViewModel>();
         welcome.ClientId = "demo-key-0001";
+        try
+        {
+            await welcome.LoginCommand.ExecuteAsync(null);
 
-        await welcome.LoginCommand.ExecuteAsync(null);
+            Assert.True(welcome.IsLoggedIn);
+            Assert.True(announced);
+            Assert.Equal("T100", Global.TenantID);
+            Assert.True(Global.IsTetherPageAllowed && Global.IsOnSitePrintingPageAllowed);
+            Assert.Equal("demo-key-0001", Reopened().ClientId);
 
-        Assert.True(welcome.IsLoggedIn);
-        Assert.True(announced);
-        Assert.Equal("T100", Global.TenantID);
-        Assert.True(Global.IsTetherPageAllowed && Global.IsOnSitePrintingPageAllowed);
-        Assert.Equal("demo-key-0001", CreateWelcome().ClientId);
-
-        await welcome.LogoutCommand.ExecuteAsync(null);
-        Assert.Null(Global.TenantID);
-        Assert.Null(CreateWelcome().ClientId);
+            await welcome.LogoutCommand.ExecuteAsync(null);
+            Assert.Null(Global.TenantID);
+            Assert.Null(Reopened().ClientId);
+        }
+        finally
+        {
+            messenger.UnregisterAll(this);
+        }
     }
 
     [AvaloniaFact]
     public async Task WrongKeyShowsAnErrorAndStaysLoggedOut()
     {
-        var welcome = CreateWelcome();
+        var welcome = TestApp.Get<WelcomeViewModel>();
         welcome.ClientId = "not-a-key";
 
         var login = welcome.LoginCommand.ExecuteAsync(null);

@@ -1,43 +1,21 @@
 using Amazon.S3;
 using Amazon.S3.Model;
 using DalveTro.Clients;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace DalveTro.Tests;
 
-/// <summary>Get Orders against the stand-ins: orders of main event 503 ("5030") and their photos in the S3 stand-in.</summary>
+/// <summary>Get Orders against the stand-ins: orders of main event 503 ("5030") and their photos in the S3 stand-in.
+/// Fetching the unfulfilled orders and marking them fulfilled runs through the page in PhotosPagesTests.</summary>
+[Collection("Preferences")] // signs the program's GF client in
 public class PhotosOrderTests
 {
     private const string MainEventId = "503";
 
     private static async Task<GFApiClient> SignedInClient()
     {
-        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        var client = new GFApiClient(http);
+        var client = TestApp.Get<GFApiClient>();
         await client.GetPartner("demo-key-0001");
         return client;
-    }
-
-    [Fact]
-    public async Task UnfulfilledOrdersAreFetchedAndAMarkedOneDropsOut()
-    {
-        var client = await SignedInClient();
-
-        var orders = await client.GetUnfulfilledOrders(MainEventId);
-        Assert.Contains(orders, o => o.InvoiceNumber == "503000101" && o.Packages![0].Images!.Count == 2);
-        Assert.DoesNotContain(orders, o => o.InvoiceNumber == "503000103");
-
-        try
-        {
-            await client.UpdateOrderFulfillmentStatus(MainEventId, "503000101", 1);
-
-            Assert.DoesNotContain(await client.GetUnfulfilledOrders(MainEventId), o => o.InvoiceNumber == "503000101");
-            Assert.Equal(1, (await client.GetOrder(MainEventId, "503000101")).Fulfillment);
-        }
-        finally
-        {
-            await client.UpdateOrderFulfillmentStatus(MainEventId, "503000101", 0);
-        }
     }
 
     [Fact]
@@ -53,10 +31,7 @@ public class PhotosOrderTests
     [Fact]
     public async Task OrderPhotoIsFoundByWildcardAndDownloadedFromTheHiResBucket()
     {
-        var services = new ServiceCollection();
-        AwsBootstrapper.RegisterAwsClients(services);
-        var provider = services.BuildServiceProvider();
-        var s3 = provider.GetRequiredService<IAmazonS3>();
+        var s3 = TestApp.Get<IAmazonS3>();
         var order = await (await SignedInClient()).GetOrder(MainEventId, "503000101");
         var key = order.Packages![0].Images![0].ImagePath!.Replace("Thumbs", "HiRes"); // Events/T100/5030/5031/HiRes/DT_5031_0001.jpg
         var folder = key[..key.LastIndexOf('/')];
@@ -65,7 +40,7 @@ public class PhotosOrderTests
         // Near misses: another photo number, and the same name one folder deeper.
         await s3.PutObjectAsync(new PutObjectRequest { BucketName = Global.HiResAwsBucket, Key = folder + "/DT_5031_00019.jpg", ContentBody = "x" });
         await s3.PutObjectAsync(new PutObjectRequest { BucketName = Global.HiResAwsBucket, Key = folder + "/old/DT_5031_0001.jpg", ContentBody = "x" });
-        var helper = provider.GetRequiredService<S3Helper>();
+        var helper = TestApp.Get<S3Helper>();
 
         var found = await helper.SearchS3Bucket(Global.HiResAwsBucket, folder, "*_5031_0001.jpg");
         var dest = Path.Combine(Directory.CreateTempSubdirectory().FullName, Path.GetFileName(found.Single()));

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using DalveTro.Interfaces;
 using DalveTro.Services;
 using DalveTro.ViewModels;
 
@@ -32,7 +33,7 @@ public class PhotosPlayerDialogTests
             AgeGroup = "U12", Team = "Gold Lions", EventCode = "5031",
         };
 
-        var shown = new MessageBoxService().ShowModal(vm);
+        var shown = TestApp.Get<IMessageBoxService>().ShowModal(vm);
         await TestWait.Until(() => DialogHost.Instance.IsDialogOpen);
         vm.Jersey = "7";
         vm.FirstName = "Mia";
@@ -51,7 +52,7 @@ public class PhotosPlayerDialogTests
         ViewLocator.Register<EditTeamNameViewModel, EditTeamNameView>();
         var vm = new EditTeamNameViewModel("Gold Lions");
 
-        var shown = new MessageBoxService().ShowModal(vm);
+        var shown = TestApp.Get<IMessageBoxService>().ShowModal(vm);
         await TestWait.Until(() => DialogHost.Instance.IsDialogOpen);
         vm.TeamName = "Golden Lions";
         vm.CancelCommand.Execute(null);

@@ -1,16 +1,14 @@
-using Amazon.S3;
-using Amazon.S3.Model;
 using DalveTro.Clients;
-using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 
 namespace DalveTro.Tests;
 
-/// <summary>Team Photos' background removal against the remove.bg stand-in (DALVETRO_REMOVEBG_URL).</summary>
+/// <summary>Team Photos' background removal against the remove.bg stand-in (DALVETRO_REMOVEBG_URL); the cloud way
+/// (a signed S3 link) runs in PhotosPagesTests.TeamPhotosRemoveBgFromCloudAndJustCopy.</summary>
 public class PhotosRemoveBgTests
 {
     private static RemoveBGClient CreateClient() =>
-        new(new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>());
+        new(TestApp.Get<IHttpClientFactory>()); // as Team Photos makes it
 
     /// <summary>A 60x40 white picture with a 20x10 red subject, as a PNG.</summary>
     private static byte[] PictureWithSubject()
@@ -38,27 +36,6 @@ public class PhotosRemoveBgTests
 
         using var result = SKBitmap.Decode(output);
         Assert.Equal((20, 10), (result.Width, result.Height));
-    }
-
-    [Fact]
-    public async Task CloudPhotoIsFetchedFromItsSignedUrl()
-    {
-        var services = new ServiceCollection();
-        AwsBootstrapper.RegisterAwsClients(services);
-        var provider = services.BuildServiceProvider();
-        var key = $"Events/T100/5030/5031/HiRes/removebg-{Guid.NewGuid():N}.png";
-        await provider.GetRequiredService<IAmazonS3>().PutObjectAsync(new PutObjectRequest
-        {
-            BucketName = Global.HiResAwsBucket, Key = key, InputStream = new MemoryStream(PictureWithSubject()), UseChunkEncoding = false,
-        });
-        var url = await provider.GetRequiredService<S3Helper>().GeneratePreSignedURL(Global.HiResAwsBucket, key, TimeSpan.FromMinutes(10));
-        var output = TempFile("cloud-nobg.png");
-        using var client = CreateClient();
-
-        await client.RemoveBackGroundCloudUrl(url, output, "Auto", cropToSubject: false);
-
-        using var result = SKBitmap.Decode(output);
-        Assert.Equal((60, 40), (result.Width, result.Height));
     }
 
     [Fact]

@@ -13,7 +13,7 @@ public class PhotosSetLogoTests
     [AvaloniaFact]
     public async Task MissingLogoDriveAsksToRetryOrContinue()
     {
-        var vm = new SetLogoViewModel(new SettingsService(), new MessageBoxService());
+        var vm = TestApp.Get<SetLogoViewModel>();
         var window = new Window { Content = new SetLogoView { DataContext = vm } };
         window.Show();
 

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Messaging;
 using DalveTro.ImageProcessing;
+using DalveTro.Interfaces;
 using DalveTro.Services;
 using DalveTro.ViewModels;
 using SkiaSharp;
@@ -30,8 +31,10 @@ public class PhotosTagPhotosTests
     public async Task PhotosLoadWithTheEarlierReferenceSelectedAndSubmitWantsExactlyTwo()
     {
         var photos = MakePhotos(3);
-        var vm = new TagPhotosViewModel("Gold Lions", [photos[0]], photos, new SkiaSharpConverter(),
-            new MessageBoxService(), new StrongReferenceMessenger(), systemThumbnailService: null);
+        // Made as ProcessPhotosView makes it, with the program's services.
+        var vm = new TagPhotosViewModel("Gold Lions", [photos[0]], photos, TestApp.Get<SkiaSharpConverter>(),
+            TestApp.Get<IMessageBoxService>(), TestApp.Get<IMessenger>(),
+            ServiceHelper.GetService<ISystemThumbnailService>());
         var window = new Window { Content = new TagPhotosView { DataContext = vm } };
         window.Show();
 

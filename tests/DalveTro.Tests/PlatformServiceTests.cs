@@ -17,10 +17,11 @@ public class PlatformServiceTests
             File.WriteAllBytes(photo, data.ToArray());
         }
 
-        using var thumbnail = new MacOsThumbnailService().GetThumbnail(photo);
+        var service = TestApp.Get<DalveTro.Interfaces.ISystemThumbnailService>();
+        using var thumbnail = service.GetThumbnail(photo);
 
         Assert.NotNull(thumbnail);
         Assert.Equal(400, thumbnail.PixelSize.Width);
-        Assert.Null(new MacOsThumbnailService().GetThumbnail(photo + ".missing"));
+        Assert.Null(service.GetThumbnail(photo + ".missing"));
     }
 }

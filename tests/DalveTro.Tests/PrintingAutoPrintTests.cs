@@ -18,29 +18,13 @@ using static DalveTro.Tests.PrintingTestSupport;
 namespace DalveTro.Tests;
 
 /// <summary>
-/// The Auto Print page and its loop, built by DI as the program does: Templified orders of a location (stand-in)
+/// The Auto Print page and its loop, from the program's container: Templified orders of a location (stand-in)
 /// matched to a package rule, printed once through the CUPS "PDF" queue and acknowledged; a cancelled
 /// order is not printed and can be redone.
 /// </summary>
 [Collection("Preferences")]
 public class PrintingAutoPrintTests
 {
-    /// <summary>The auto-print registrations of App.ConfigureServices (App is not in the build yet), with the macOS printing that Linux takes.</summary>
-    private static readonly Lazy<IServiceProvider> Services = new(() =>
-    {
-        var services = new ServiceCollection().AddHttpClient().AddLogging();
-        AwsBootstrapper.RegisterAwsClients(services);
-        services.AddSingleton<GFApiClient>().AddSingleton<TemplifiedApiClient>().AddSingleton<DownloadClient>()
-            .AddSingleton<ISettingsService, SettingsService>().AddSingleton<IMessageBoxService, MessageBoxService>()
-            .AddSingleton<IMessenger, StrongReferenceMessenger>().AddSingleton<MacPrinterPpdService>()
-            .AddSingleton<IPhotoPrintService, MacPhotoPrintService>().AddSingleton<IPrinterJobOptionsResolver, MacPrinterJobOptionsResolver>()
-            .AddSingleton<IAutoPrintOrderProcessor, AutoPrintOrderProcessor>()
-            .AddSingleton<ITemplifiedAutoPrintOrderProcessor, TemplifiedAutoPrintOrderProcessor>()
-            .AddSingleton<IHotFolderAutoPrintFileProcessor, HotFolderAutoPrintFileProcessor>().AddTransient<HotFolderWatcherService>()
-            .AddSingleton<OnsitePrintingSettingsViewModel>().AddSingleton<AutoPrintSettingsViewModel>().AddSingleton<AutoPrintViewModel>();
-        return services.BuildServiceProvider();
-    });
-
     /// <summary>Adds an order of the location to the stand-in; the picture comes from imageUrl, or the stand-in when null.</summary>
     private static async Task<string> AddOrder(string routingCode, string packageName, string? imageUrl = null)
     {
@@ -87,10 +71,9 @@ public class PrintingAutoPrintTests
     [AvaloniaFact]
     public async Task MatchingOrderPrintsOnceAndACancelledOneDoesNot()
     {
-        var services = Services.Value;
-        var autoPrint = services.GetRequiredService<AutoPrintViewModel>();
-        var rules = services.GetRequiredService<AutoPrintSettingsViewModel>();
-        var templified = services.GetRequiredService<TemplifiedApiClient>();
+        var autoPrint = TestApp.Get<AutoPrintViewModel>();
+        var rules = TestApp.Get<AutoPrintSettingsViewModel>();
+        var templified = TestApp.Get<TemplifiedApiClient>();
         rules.Initialize();
         foreach (var old in rules.PackageRules.ToList()) await rules.DeletePackageRuleCommand.ExecuteAsync(old);
         await rules.AddPackageRuleCommand.ExecuteAsync(null);
@@ -107,9 +90,7 @@ public class PrintingAutoPrintTests
         var cancelled = await AddOrder(routingCode, $"{tag} 5x7", slowUrl);
         var other = await AddOrder(routingCode, "Digital only");
 
-        var window = new Window { Width = 1200, Height = 800 };
-        window.Styles.Add(new Semi.Avalonia.DataGrid.DataGridSemiTheme()); // App.axaml has it; the test app does not
-        window.Content = new AutoPrintView { DataContext = autoPrint };
+        var window = new Window { Width = 1200, Height = 800, Content = new AutoPrintView { DataContext = autoPrint } };
         window.Show();
         try
         {

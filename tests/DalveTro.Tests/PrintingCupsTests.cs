@@ -1,6 +1,6 @@
+using DalveTro.Interfaces;
 using DalveTro.Platforms.MacOS;
 using DalveTro.Platforms.MacOS.Printing;
-using Microsoft.Extensions.Logging.Abstractions;
 using static DalveTro.Tests.PrintingTestSupport;
 
 namespace DalveTro.Tests;
@@ -8,7 +8,7 @@ namespace DalveTro.Tests;
 /// <summary>The macOS print path on the CUPS stand-in: lp/lpstat/lpoptions and libcups against the cups-pdf queue "PDF".</summary>
 public class PrintingCupsTests
 {
-    private readonly MacPhotoPrintService _printService = new(NullLogger<MacPhotoPrintService>.Instance);
+    private readonly IPhotoPrintService _printService = TestApp.Get<IPhotoPrintService>();
 
     [Fact]
     public async Task PrinterListHasTheDefaultPlaceholderAndThePdfQueueAsDefault()
@@ -25,8 +25,7 @@ public class PrintingCupsTests
         var stem = "a5-" + Guid.NewGuid().ToString("N")[..8];
         var photo = WriteJpeg(NewTempDir(), stem + ".jpg");
         var package = Package("A5 prints", pageSize: "A5");
-        Assert.True(new MacPrinterJobOptionsResolver(NullLogger<MacPrinterJobOptionsResolver>.Instance)
-            .TryResolve(package, Queue, out var options));
+        Assert.True(TestApp.Get<IPrinterJobOptionsResolver>().TryResolve(package, Queue, out var options));
 
         Assert.True(_printService.Print(photo, Queue, options));
 
@@ -59,7 +58,7 @@ public class PrintingCupsTests
     [Fact]
     public async Task PpdOfTheQueueListsItsPageSizesAndTheCurrentChoice()
     {
-        var (document, current) = await new MacPrinterPpdService().LoadAsync(Queue);
+        var (document, current) = await TestApp.Get<MacPrinterPpdService>().LoadAsync(Queue);
 
         var pageSizes = document.GetOption("PageSize")!.Choices.Select(c => c.Code).ToList();
         Assert.Contains("A5", pageSizes);
@@ -74,6 +73,6 @@ public class PrintingCupsTests
     {
         long modTime = 0;
         Assert.Null(CupsPpd3Helper.GetPpdPathThreadSafe("NoSuchQueue", ref modTime));
-        await Assert.ThrowsAsync<FileNotFoundException>(() => new MacPrinterPpdService().LoadAsync("NoSuchQueue"));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => TestApp.Get<MacPrinterPpdService>().LoadAsync("NoSuchQueue"));
     }
 }

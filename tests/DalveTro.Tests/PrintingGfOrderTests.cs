@@ -1,13 +1,8 @@
 using Amazon.S3;
 using Amazon.S3.Model;
-using DalveTro.Clients;
 using DalveTro.Models;
-using DalveTro.Platforms.MacOS;
-using DalveTro.Platforms.MacOS.Printing;
 using DalveTro.Services.AutoPrint;
 using DalveTro.ViewModels;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using static DalveTro.Tests.PrintingTestSupport;
 using MatchType = DalveTro.ViewModels.MatchType;
 
@@ -16,18 +11,7 @@ namespace DalveTro.Tests;
 /// <summary>GF auto print: the matching packages' images come from the hi-res bucket (S3 stand-in) and go through the rule's package.</summary>
 public class PrintingGfOrderTests
 {
-    private readonly ServiceProvider _provider;
-    private readonly AutoPrintOrderProcessor _processor;
-
-    public PrintingGfOrderTests()
-    {
-        var services = new ServiceCollection().AddHttpClient();
-        AwsBootstrapper.RegisterAwsClients(services);
-        _provider = services.BuildServiceProvider();
-        _processor = new AutoPrintOrderProcessor(new GFApiClient(_provider.GetRequiredService<IHttpClientFactory>()), _provider.GetRequiredService<S3Helper>(),
-            new MacPhotoPrintService(NullLogger<MacPhotoPrintService>.Instance),
-            new MacPrinterJobOptionsResolver(NullLogger<MacPrinterJobOptionsResolver>.Instance), NullLogger<AutoPrintOrderProcessor>.Instance);
-    }
+    private readonly IAutoPrintOrderProcessor _processor = TestApp.Get<IAutoPrintOrderProcessor>();
 
     private static Order Order(params Package[] packages) => new() { OrderId = 7, InvoiceNumber = "AP-" + Guid.NewGuid().ToString("N")[..6], MainEventID = "501", Packages = [.. packages] };
 
@@ -39,7 +23,7 @@ public class PrintingGfOrderTests
     {
         var stem = "gf-" + Guid.NewGuid().ToString("N")[..8];
         var key = $"autoprint-test/{stem}.jpg";
-        await _provider.GetRequiredService<IAmazonS3>().PutObjectAsync(new PutObjectRequest
+        await TestApp.Get<IAmazonS3>().PutObjectAsync(new PutObjectRequest
             { BucketName = Global.HiResAwsBucket, Key = key, FilePath = WriteJpeg(NewTempDir(), "p.jpg") });
         var destination = NewTempDir();
         var package = Package("Folder", OutputOption.Folder);

@@ -1,10 +1,8 @@
 using DalveTro.Interfaces;
 using DalveTro.Models;
-using DalveTro.Platforms.MacOS;
-using DalveTro.Platforms.MacOS.Printing;
 using DalveTro.Services;
 using DalveTro.Services.AutoPrint;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 using static DalveTro.Tests.PrintingTestSupport;
 
 namespace DalveTro.Tests;
@@ -29,13 +27,12 @@ public class PrintingHotFolderTests
     [Fact]
     public async Task NewFileWrittenInPiecesPrintsOnceAndEarlierFilesAreLeftAlone()
     {
-        var printService = new CountingPrintService(new MacPhotoPrintService(NullLogger<MacPhotoPrintService>.Instance));
-        var processor = new HotFolderAutoPrintFileProcessor(printService,
-            new MacPrinterJobOptionsResolver(NullLogger<MacPrinterJobOptionsResolver>.Instance), NullLogger<HotFolderAutoPrintFileProcessor>.Instance);
+        var printService = new CountingPrintService(TestApp.Get<IPhotoPrintService>());
+        var processor = ActivatorUtilities.CreateInstance<HotFolderAutoPrintFileProcessor>(TestApp.Services, printService);
         var folder = NewTempDir();
         WriteJpeg(folder, "already-there.jpg");
         var results = new List<HotFolderAutoPrintFileProcessResult>();
-        using var watcher = new HotFolderWatcherService(processor, NullLogger<HotFolderWatcherService>.Instance);
+        using var watcher = ActivatorUtilities.CreateInstance<HotFolderWatcherService>(TestApp.Services, processor);
         watcher.FileProcessed += (_, result) => { lock (results) results.Add(result); };
         watcher.Start(folder, Package("Hot folder", pageSize: "A5"));
 
@@ -66,8 +63,7 @@ public class PrintingHotFolderTests
     [Fact]
     public async Task OtherFilesAndDisabledPackagesAreSkipped()
     {
-        var processor = new HotFolderAutoPrintFileProcessor(new MacPhotoPrintService(NullLogger<MacPhotoPrintService>.Instance),
-            new MacPrinterJobOptionsResolver(NullLogger<MacPrinterJobOptionsResolver>.Instance), NullLogger<HotFolderAutoPrintFileProcessor>.Instance);
+        var processor = TestApp.Get<IHotFolderAutoPrintFileProcessor>();
         var folder = NewTempDir();
         var text = Path.Combine(folder, "notes.txt");
         File.WriteAllText(text, "x");

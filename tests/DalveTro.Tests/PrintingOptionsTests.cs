@@ -1,3 +1,4 @@
+using DalveTro.Interfaces;
 using DalveTro.Models;
 using DalveTro.Platforms.MacOS.Printing;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -8,7 +9,7 @@ namespace DalveTro.Tests;
 /// <summary>A package's stored driver settings for a queue become lp's -o options.</summary>
 public class PrintingOptionsTests
 {
-    private readonly MacPrinterJobOptionsResolver _resolver = new(NullLogger<MacPrinterJobOptionsResolver>.Instance);
+    private readonly IPrinterJobOptionsResolver _resolver = TestApp.Get<IPrinterJobOptionsResolver>();
 
     private static MacPrinterQueueSettings Settings(string? choice, bool include = true) => new()
     {

@@ -1,10 +1,10 @@
 using Avalonia.Headless.XUnit;
 using DalveTro.Models;
-using DalveTro.Platforms.MacOS;
+using DalveTro.Interfaces;
 using DalveTro.Platforms.MacOS.Printing;
 using DalveTro.Services;
 using DalveTro.ViewModels;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 using static DalveTro.Tests.PrintingTestSupport;
 
 namespace DalveTro.Tests;
@@ -13,15 +13,15 @@ namespace DalveTro.Tests;
 [Collection("Preferences")]
 public class PrintingPackagesTests : IDisposable
 {
-    private readonly SettingsService _settings = new();
+    private readonly ISettingsService _settings = TestApp.Get<ISettingsService>();
     private readonly string _savedSecond;
 
     public PrintingPackagesTests() => _savedSecond = _settings.OnSitePrintingSecondPackageSettingsJson;
 
     public void Dispose() => _settings.OnSitePrintingSecondPackageSettingsJson = _savedSecond;
 
-    private OnsitePrintingSettingsViewModel Packages() => new(_settings, new MessageBoxService(),
-        new MacPhotoPrintService(NullLogger<MacPhotoPrintService>.Instance), new MacPrinterPpdService());
+    /// <summary>The packages page as the program opens it, freshly loaded from the stored settings.</summary>
+    private static OnsitePrintingSettingsViewModel Packages() => ActivatorUtilities.CreateInstance<OnsitePrintingSettingsViewModel>(TestApp.Services);
 
     /// <summary>Runs a call that ends in a message box and answers the box.</summary>
     private static async Task AnsweringDialogs(Func<Task> call, int dialogs)

@@ -1,75 +1,95 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using DalveTro.ImageProcessing;
+using Avalonia.Input;
+using Avalonia.Threading;
 using DalveTro.Models;
-using DalveTro.Platforms.MacOS;
-using DalveTro.Platforms.MacOS.Printing;
 using DalveTro.Services;
 using DalveTro.ViewModels;
-using Microsoft.Extensions.Logging.Abstractions;
 using static DalveTro.Tests.PrintingTestSupport;
 
 namespace DalveTro.Tests;
 
-/// <summary>The on-site print station: driver options picked in the printer settings modal, and a queued photo printed through its package.</summary>
+/// <summary>The on-site print station from the program's container: driver options picked in the printer settings modal,
+/// and a photo picked in the page's view, put in the package of key 1 and printed to the CUPS "PDF" queue.</summary>
 [Collection("Preferences")]
 public class PrintingStationTests
 {
-    private static OnsitePrintingSettingsViewModel Settings() => new(new SettingsService(), new MessageBoxService(),
-        new MacPhotoPrintService(NullLogger<MacPhotoPrintService>.Instance), new MacPrinterPpdService());
-
     [AvaloniaFact]
     public async Task PrinterSettingsModalStoresThePickedPageSizeForTheQueue()
     {
-        ViewLocator.Register<PrinterSettingsModalViewModel, PrinterSettingsModalView>();
-        var settings = Settings();
+        var settings = TestApp.Get<OnsitePrintingSettingsViewModel>();
         var package = settings.EditableFirstPackage;
-        package.SelectedPrinterName = Queue;
+        try
+        {
+            package.SelectedPrinterName = Queue;
 
-        var open = settings.OpenPrinterSettingsCommand.ExecuteAsync(package);
-        await TestWait.Until(() => DialogHost.Instance.IsDialogOpen);
-        var layer = (Border)DialogHost.Instance.Children[^1];
-        var modal = Assert.IsType<PrinterSettingsModalViewModel>(((Control)((Border)layer.Child!).Child!).DataContext);
-        Assert.IsType<PrinterSettingsModalView>(((Border)layer.Child!).Child);
-        modal.UsePrinterDefaults = false;
-        modal.SelectedPaperSize = modal.PaperSizes.Single(c => c.Code == "A5");
-        Assert.Equal("lp -d 'PDF' -o 'PageSize=A5' <FILE>", modal.PreviewCommand);
-        modal.ApplyCommand.Execute(null);
-        await open;
+            var open = settings.OpenPrinterSettingsCommand.ExecuteAsync(package);
+            await TestWait.Until(() => DialogHost.Instance.IsDialogOpen);
+            var layer = (Border)DialogHost.Instance.Children[^1];
+            var modal = Assert.IsType<PrinterSettingsModalViewModel>(((Control)((Border)layer.Child!).Child!).DataContext);
+            Assert.IsType<PrinterSettingsModalView>(((Border)layer.Child!).Child);
+            modal.UsePrinterDefaults = false;
+            modal.SelectedPaperSize = modal.PaperSizes.Single(c => c.Code == "A5");
+            Assert.Equal("lp -d 'PDF' -o 'PageSize=A5' <FILE>", modal.PreviewCommand);
+            modal.ApplyCommand.Execute(null);
+            await open;
 
-        Assert.Equal("A5", package.GetPrinterSettings(Queue)?.PaperSizeCode);
-        Assert.True(settings.IsDirty);
+            Assert.Equal("A5", package.GetPrinterSettings(Queue)?.PaperSizeCode);
+            Assert.True(settings.IsDirty);
+        }
+        finally
+        {
+            settings.CancelCommand.Execute(null); // the edits are not saved
+        }
     }
 
     [AvaloniaFact]
-    public async Task QueuedPhotoPrintsThroughItsPackageWithAStrip()
+    public async Task PhotoPickedInTheViewPrintsThroughThePackageOfKey1WithAStrip()
     {
-        var settings = Settings();
-        var config = settings.FirstPackage;
-        config.IsEnabled = true;
-        config.PackageName = "A5 with strip";
-        config.SelectedOutputOption = EnumHelper.GetOutputOptionValuesWithDescriptions().First(x => x.Value == OutputOption.DefaultPrinter);
-        config.SelectedPrinterName = Queue;
-        config.AddAditionalStrip = true;
-        config.SelectedFileNameOption = EnumHelper.GetFileNameOptionValuesWithDescriptions().First(x => x.Value == FileNameOption.AddFileName);
-        config.SetPrinterSettings(Queue, new MacPrinterQueueSettings { UsePrinterDefaults = false, PaperSizeCode = "A5" });
-        var station = new OnSitePrintingViewModel(new SettingsService(), NullLogger<OnSitePrintingViewModel>.Instance, new MessageBoxService(),
-            null!, null!, new MacPhotoPrintService(NullLogger<MacPhotoPrintService>.Instance),
-            new MacPrinterJobOptionsResolver(NullLogger<MacPrinterJobOptionsResolver>.Instance), new SkiaSharpConverter(), settings);
+        var station = TestApp.Get<OnSitePrintingViewModel>();
+        var config = TestApp.Get<OnsitePrintingSettingsViewModel>().FirstPackage;
+        var saved = config.Clone();
+        var package = Package("A5 with strip", pageSize: "A5");
+        package.AddAditionalStrip = true;
+        package.SelectedFileNameOption = EnumHelper.GetFileNameOptionValuesWithDescriptions().First(x => x.Value == FileNameOption.AddFileName);
+        config.UpdateFrom(package);
         station.RefreshPackagesFromSettings();
         var stem = "station-" + Guid.NewGuid().ToString("N")[..8];
-        var photo = WriteJpeg(NewTempDir(), stem + ".jpg");
-        station.SelectedPhotoCollection.Add(new PrintPhoto { PhotoPath = photo, PhotoName = stem + ".jpg" });
+        var folder = NewTempDir();
+        WriteJpeg(folder, stem + ".jpg");
 
-        station.FirstPackage.AddToPrintJobCommand.Execute(null);
-        Assert.Equal(1, station.TotalPrintPackages);
-        await station.PrintCommand.ExecuteAsync(null);
+        var view = new OnsitePrintingView { DataContext = station };
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        window.Show();
+        try
+        {
+            station.RootFolder = folder;
+            await station.LoadFolderTreeData();
+            var tree = view.FindControl<TreeView>("FolderTree")!;
+            tree.SelectedItem = station.FolderCollection[0];
+            await TestWait.Until(() => station.FilteredPhotos.Count == 1 && !station.IsGeneratingThumbnail);
 
-        Assert.Empty(station.PrintJobs);
-        var pdf = await WaitForPdf(stem);
-        var (width, height) = MediaBox(pdf);
-        File.Delete(pdf);
-        Assert.InRange(width, 418, 422);
-        Assert.InRange(height, 593, 597);
+            view.Focus();
+            window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Single(station.SelectedPhotoCollection);
+            window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.None);
+            Assert.Equal(1, station.TotalPrintPackages);
+
+            view.FindControl<Button>("buttonPrint")!.Command!.Execute(null);
+            var pdf = await WaitForPdf(stem);
+            var (width, height) = MediaBox(pdf);
+            File.Delete(pdf);
+            Assert.InRange(width, 418, 422); // A5: 420 x 595 pt
+            Assert.InRange(height, 593, 597);
+            await TestWait.Until(() => station.PrintJobs.Count == 0 && !station.IsPrinting);
+        }
+        finally
+        {
+            window.Close();
+            config.UpdateFrom(saved);
+            station.RefreshPackagesFromSettings();
+        }
     }
 }

@@ -1,12 +1,8 @@
 using System.Net.Http.Json;
 using DalveTro.Clients;
 using DalveTro.Models.Templified;
-using DalveTro.Platforms.MacOS;
-using DalveTro.Platforms.MacOS.Printing;
 using DalveTro.Services.AutoPrint;
 using DalveTro.ViewModels;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using static DalveTro.Tests.PrintingTestSupport;
 using MatchType = DalveTro.ViewModels.MatchType;
 
@@ -15,12 +11,8 @@ namespace DalveTro.Tests;
 /// <summary>Templified auto print against the stand-in (DALVETRO_TEMPLIFIED_API_URL): fetch, download, print through the package, acknowledge.</summary>
 public class PrintingTemplifiedTests
 {
-    private static readonly IHttpClientFactory Http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-    private readonly TemplifiedApiClient _client = new(Http, new GFApiClient(Http));
-    private readonly TemplifiedAutoPrintOrderProcessor _processor = new(new DownloadClient(Http),
-        new MacPhotoPrintService(NullLogger<MacPhotoPrintService>.Instance),
-        new MacPrinterJobOptionsResolver(NullLogger<MacPrinterJobOptionsResolver>.Instance),
-        NullLogger<TemplifiedAutoPrintOrderProcessor>.Instance);
+    private readonly TemplifiedApiClient _client = TestApp.Get<TemplifiedApiClient>();
+    private readonly ITemplifiedAutoPrintOrderProcessor _processor = TestApp.Get<ITemplifiedAutoPrintOrderProcessor>();
 
     /// <summary>Adds an order with its picture to the stand-in (its own route) and returns its print id.</summary>
     private static async Task<string> AddOrder(string packageName, string fileName, string? imageUrl = null, int quantity = 1)

@@ -1,5 +1,4 @@
 using Amazon.S3;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace DalveTro.Tests;
 
@@ -9,15 +8,12 @@ public class S3ReportTests
     [Fact]
     public async Task LogFileIsUploadedToTheLogBucket()
     {
-        var services = new ServiceCollection();
-        AwsBootstrapper.RegisterAwsClients(services);
-        var provider = services.BuildServiceProvider();
         var log = Path.Combine(Directory.CreateTempSubdirectory().FullName, $"log-{Guid.NewGuid():N}.txt");
         await File.WriteAllTextAsync(log, "report line");
 
-        await provider.GetRequiredService<S3Helper>().UploadLogFileToS3(log);
+        await TestApp.Get<S3Helper>().UploadLogFileToS3(log);
 
-        var listing = await provider.GetRequiredService<IAmazonS3>().ListObjectsV2Async(new() { BucketName = Global.LogAwsBucket, Prefix = "AppLogs/" });
+        var listing = await TestApp.Get<IAmazonS3>().ListObjectsV2Async(new() { BucketName = Global.LogAwsBucket, Prefix = "AppLogs/" });
         Assert.Contains(listing.S3Objects, o => o.Key.EndsWith("/" + Path.GetFileName(log)));
     }
 }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using DalveTro.Enums;
+using DalveTro.Interfaces;
 using DalveTro.Models;
 using DalveTro.Services;
 
@@ -11,13 +12,14 @@ public class PreferencesCollection;
 [Collection("Preferences")]
 public class SettingsMigrationTests
 {
-    private readonly SettingsService _settings = new();
+    private readonly ISettingsService _settings = TestApp.Get<ISettingsService>();
+    private readonly SettingsMigration _migration = TestApp.Get<SettingsMigration>();
 
     private void Import(TempDir dir, string json)
     {
         var path = dir.File("settings.json");
         File.WriteAllText(path, json);
-        new SettingsMigration(_settings).ImportFromJsonFile(path);
+        _migration.ImportFromJsonFile(path);
     }
 
     [Fact]
@@ -60,19 +62,18 @@ public class SettingsMigrationTests
     {
         using var dir = new TempDir();
         var path = Path.Combine(dir.Path, "sub", "export.json");
-        var migration = new SettingsMigration(_settings);
         _settings.TetherSortedDestinationPath = "/sorted/[T]";
         _settings.TetherDataSourceMode = DataSourceMode.OnlineDatabase;
         _settings.SkipUpdateCheckUntil = new DateTime(2030, 1, 2, 3, 4, 5);
         _settings.PhotoLookList = [new PhotoLook { Id = 2, PhotoLookName = "Away", Upload = true }];
-        migration.ExportToJsonFile(path);
+        _migration.ExportToJsonFile(path);
 
         _settings.TetherSortedDestinationPath = "changed";
         _settings.TetherDataSourceMode = DataSourceMode.LocalCsv;
         _settings.SkipUpdateCheckUntil = DateTime.MinValue;
         _settings.PhotoLookList = [];
         _settings.StationId = "GF-KEEP01";
-        migration.ImportFromJsonFile(path);
+        _migration.ImportFromJsonFile(path);
 
         Assert.Equal("/sorted/[T]", _settings.TetherSortedDestinationPath);
         Assert.Equal(DataSourceMode.OnlineDatabase, _settings.TetherDataSourceMode);
@@ -86,9 +87,8 @@ public class SettingsMigrationTests
     public void ImportRejectsMissingFileAndNullDocument()
     {
         using var dir = new TempDir();
-        var migration = new SettingsMigration(_settings);
 
-        Assert.Throws<FileNotFoundException>(() => migration.ImportFromJsonFile(dir.File("none.json")));
+        Assert.Throws<FileNotFoundException>(() => _migration.ImportFromJsonFile(dir.File("none.json")));
         Assert.Throws<InvalidOperationException>(() => Import(dir, "null"));
         Assert.Throws<JsonException>(() => Import(dir, "{not json"));
     }

@@ -6,7 +6,7 @@ namespace DalveTro.Tests;
 
 public class SkiaSharpConverterTests
 {
-    private readonly SkiaSharpConverter _converter = new();
+    private readonly SkiaSharpConverter _converter = TestApp.Get<SkiaSharpConverter>();
 
     private static void WritePhoto(string path, int width, int height, bool withMetadata)
     {

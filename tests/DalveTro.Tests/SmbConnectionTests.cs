@@ -1,5 +1,4 @@
 using DalveTro.Rclone;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DalveTro.Tests;
 
@@ -16,7 +15,7 @@ public class SmbConnectionTests
     [Fact]
     public async Task RightPasswordReachesTheShareAndAWrongOneIsRefused()
     {
-        var client = new SmbRcloneClient(NullLogger<SmbRcloneClient>.Instance);
+        var client = TestApp.Get<SmbRcloneClient>();
 
         var good = await client.TestConnectionAsync(Share(Environment.GetEnvironmentVariable("DALVETRO_SMB_PASSWORD")!));
         var bad = await client.TestConnectionAsync(Share("wrong-password"));

@@ -2,8 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using CommunityToolkit.Mvvm.Messaging;
-using DalveTro.Messages;
 using DalveTro.Services;
 using DalveTro.ViewModels;
 
@@ -52,8 +50,9 @@ public class StartTests
         await TestWait.Until(() => picker.EventsCollection.Count > 0);
         Assert.All(picker.EventsCollection, e => Assert.Equal("SPRING25", e.MainEventCode));
 
-        ServiceHelper.GetRequiredService<IMessenger>().Send(new LogoutMessage());
-        await TestWait.Until(() => Settled(() => shell.CurrentPageViewModel is WelcomeViewModel && !welcome.IsLoggedIn));
+        // The log-out button's steps, awaited, so no service is still stopping when the next test starts.
+        await shell.ResetToWelcome();
+        await welcome.LogoutCommand.ExecuteAsync(null);
         window.Close();
     }
 
@@ -71,7 +70,7 @@ public class StartTests
         Assert.Equal("T200", Global.TenantID);
         Assert.True(Global.IsTetherPageAllowed);
         Assert.False(Global.IsGetOrdersPageAllowed);
-        ServiceHelper.GetRequiredService<IMessenger>().Send(new LogoutMessage());
-        await TestWait.Until(() => Settled(() => shell.CurrentPageViewModel is WelcomeViewModel && !welcome.IsLoggedIn));
+        await shell.ResetToWelcome();
+        await welcome.LogoutCommand.ExecuteAsync(null);
     }
 }

@@ -1,4 +1,7 @@
+using System.Linq.Expressions;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using DalveTro.Interfaces;
 using SkiaSharp;
 
 namespace DalveTro.Tests;
@@ -45,5 +48,30 @@ internal static class TestImages
         bitmap.Erase(color);
         using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
         return data.ToArray();
+    }
+}
+
+/// <summary>
+/// Settings of the program's ISettingsService (App.Services, stored in Preferences) set for one test;
+/// the earlier values are put back on dispose. Use only in the Preferences collection.
+/// </summary>
+internal sealed class SettingsScope : IDisposable
+{
+    private readonly List<(PropertyInfo Property, object? Value)> _saved = [];
+
+    public ISettingsService Settings { get; } = TestApp.Get<ISettingsService>();
+
+    public SettingsScope Set<T>(Expression<Func<ISettingsService, T>> property, T value)
+    {
+        var info = (PropertyInfo)((MemberExpression)property.Body).Member;
+        _saved.Add((info, info.GetValue(Settings)));
+        info.SetValue(Settings, value);
+        return this;
+    }
+
+    public void Dispose()
+    {
+        for (var i = _saved.Count - 1; i >= 0; i--)
+            _saved[i].Property.SetValue(Settings, _saved[i].Value);
     }
 }

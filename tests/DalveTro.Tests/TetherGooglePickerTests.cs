@@ -11,7 +11,7 @@ public class TetherGooglePickerTests
     [AvaloniaFact]
     public async Task PickerPageCarriesTheSignInAndReturnsThePickedSheet()
     {
-        var receiver = new CustomCodeReceiver(new StrongReferenceMessenger(), enablePickerRedirect: true);
+        var receiver = new CustomCodeReceiver(TestApp.Get<IMessenger>(), enablePickerRedirect: true); // as GoogleSheetsClient makes it
         var baseUrl = new Uri(receiver.RedirectUri).GetLeftPart(UriPartial.Authority);
         var pick = receiver.LaunchLocalPickerAsync("key-'1", "token-2", "app-3", openBrowser: false, lastParentFolder: "folder-4");
         using var http = new HttpClient();

@@ -14,10 +14,10 @@ public class TetherGoogleSheetsTests
     [Fact]
     public async Task SheetRosterLoadsAndSavesWithARefreshedSignIn()
     {
-        var messenger = new StrongReferenceMessenger();
+        var messenger = TestApp.Get<IMessenger>();
         bool? signedIn = null;
         messenger.Register<GoogleAuthStateChangedMessage>(this, (_, m) => signedIn = m.IsSignedIn);
-        var client = new GoogleSheetsClient(TetherRosterTests.Http(), messenger);
+        var client = TestApp.Get<GoogleSheetsClient>();
         await new FileDataStore(Global.GoogleCredentialDir, true).StoreAsync("user", new TokenResponse
         {
             AccessToken = "expired", RefreshToken = "standin-refresh", ExpiresInSeconds = 60, IssuedUtc = DateTime.UtcNow.AddHours(-2),
@@ -33,7 +33,7 @@ public class TetherGoogleSheetsTests
             // A row whose trailing cells the API leaves out still reads as a full row.
             Assert.Equal((3, "", ""), players.Where(p => p.LastName == "Stone").Select(p => (p.RowNumber, p.PhotoUrl, p.PhotoSequence)).Single());
 
-            var service = TetherRosterTests.Service(await TetherRosterTests.SignedInGf());
+            var service = await TetherRosterTests.SignedInRoster();
             service.SetDataSourceMode(DataSourceMode.GoogleSheets);
             service.SetSelectedGoogleSheet(new Models.PickItem { Id = "standin-roster-1", Name = "Roster" });
             var dana = (await service.LoadPlayersAsync()).Single(p => p.Barcode == "10001");
@@ -45,6 +45,7 @@ public class TetherGoogleSheetsTests
         finally
         {
             await client.SignoutFromGoogle();
+            messenger.UnregisterAll(this);
         }
 
         Assert.False(client.CredentialFileExists());

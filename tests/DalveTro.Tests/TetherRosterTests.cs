@@ -3,31 +3,39 @@ using DalveTro.Enums;
 using DalveTro.Exceptions;
 using DalveTro.Extensions;
 using DalveTro.Helpers;
+using DalveTro.Interfaces;
 using DalveTro.Services;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DalveTro.Tests;
 
-/// <summary>The tether roster through PlayerPersistanceService: CSV, GF main event (stand-in), errors.</summary>
+/// <summary>The tether roster through the program's IPlayerPersistanceService: CSV, GF main event (stand-in), errors.</summary>
 [Collection("Preferences")]
 public class TetherRosterTests
 {
     internal const string Header = "Barcode,First,Last,Jersey,Age,Team,MainEvent,Event,Location,Updated,Photographed,PhotoUrl,FileName,Sequence";
 
-    internal static IHttpClientFactory Http() =>
-        new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-
-    internal static async Task<GFApiClient> SignedInGf()
+    /// <summary>The program's roster service, its GF client signed in with the seed key.</summary>
+    internal static async Task<IPlayerPersistanceService> SignedInRoster()
     {
-        var gf = new GFApiClient(Http());
-        await gf.GetPartner("demo-key-0001");
-        return gf;
+        await TestApp.Get<GFApiClient>().GetPartner("demo-key-0001");
+        return TestApp.Get<IPlayerPersistanceService>();
     }
 
-    internal static PlayerPersistanceService Service(GFApiClient gf) =>
-        new(new CsvFileClient(NullLogger<CsvFileClient>.Instance), new GoogleSheetsClient(Http(), new CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger()),
-            gf, NullLogger<PlayerPersistanceService>.Instance);
+    /// <summary>A GF client whose every request goes to a closed port (9) of this machine: the server is not there.</summary>
+    private sealed class NoServer : IHttpClientFactory
+    {
+        private sealed class ToPort9() : DelegatingHandler(new SocketsHttpHandler())
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                request.RequestUri = new UriBuilder(request.RequestUri!) { Host = "127.0.0.1", Port = 9 }.Uri;
+                return base.SendAsync(request, cancellationToken);
+            }
+        }
+
+        public HttpClient CreateClient(string name) => new(new ToPort9());
+    }
 
     internal static string TempCsv()
     {
@@ -45,7 +53,7 @@ public class TetherRosterTests
     public async Task CsvRosterEditIsSaved()
     {
         var csv = TempCsv();
-        var service = Service(await SignedInGf());
+        var service = await SignedInRoster();
         service.SetDataSourceMode(DataSourceMode.LocalCsv);
         service.SetLocalCsvFile(csv);
 
@@ -63,8 +71,7 @@ public class TetherRosterTests
     [Fact]
     public async Task MainEventRosterLoadsAndSavesThroughTheGfApi()
     {
-        var gf = await SignedInGf();
-        var service = Service(gf);
+        var service = await SignedInRoster();
         service.SetDataSourceMode(DataSourceMode.MainEvent);
         service.SetSelectedMainEvent((await service.RefreshMainEventsAsync()).Single(m => m.MainEventCode == "SPRING25"));
 
@@ -82,10 +89,10 @@ public class TetherRosterTests
     [Fact]
     public async Task TransientSaveErrorIsClassifiedForTheOfflineQueue()
     {
-        var gf = await SignedInGf();
-        var service = Service(gf);
+        var service = await SignedInRoster();
+        var mainEvent = new Models.MainEvents { MainEventID = "501", MainEventCode = "SPRING25" };
         service.SetDataSourceMode(DataSourceMode.MainEvent);
-        service.SetSelectedMainEvent(new Models.MainEvents { MainEventID = "501", MainEventCode = "SPRING25" });
+        service.SetSelectedMainEvent(mainEvent);
         var player = new Models.PlayerItem { RowNumber = 9999, LastName = "Nobody" };
 
         // A row the server does not have: a permanent error, not one to queue for later.
@@ -93,19 +100,15 @@ public class TetherRosterTests
         Assert.Equal(ErrorKind.NotFound, notFound.Classification.Kind);
         Assert.False(TetherPhotoUploadJobProcessor.IsTransient(notFound.Classification.Kind));
 
-        // No server at all: a network error, which the page queues and then works offline.
-        var url = Environment.GetEnvironmentVariable("DALVETRO_GF_API_URL");
-        Environment.SetEnvironmentVariable("DALVETRO_GF_API_URL", "http://127.0.0.1:9/gf/api/");
-        try
-        {
-            var offline = await Assert.ThrowsAsync<PlayerPersistenceException>(() => service.SavePlayerAsync(player, TimeSpan.FromSeconds(5)));
-            Assert.Equal(ErrorKind.NetworkConnection, offline.Classification.Kind);
-            Assert.True(TetherPhotoUploadJobProcessor.IsTransient(offline.Classification.Kind));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("DALVETRO_GF_API_URL", url);
-        }
+        // No server at all: a network error, which the page queues and then works offline. The service is made
+        // by hand here, as the container would, but with a GF client that reaches no server.
+        var offlineService = new PlayerPersistanceService(TestApp.Get<CsvFileClient>(), TestApp.Get<GoogleSheetsClient>(),
+            new GFApiClient(new NoServer()), NullLogger<PlayerPersistanceService>.Instance);
+        offlineService.SetDataSourceMode(DataSourceMode.MainEvent);
+        offlineService.SetSelectedMainEvent(mainEvent);
+        var offline = await Assert.ThrowsAsync<PlayerPersistenceException>(() => offlineService.SavePlayerAsync(player, TimeSpan.FromSeconds(5)));
+        Assert.Equal(ErrorKind.NetworkConnection, offline.Classification.Kind);
+        Assert.True(TetherPhotoUploadJobProcessor.IsTransient(offline.Classification.Kind));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 
 namespace DalveTro.Tests;
 
@@ -8,10 +7,7 @@ public class TetherS3LinkTests
     [Fact]
     public async Task SignedLinkIsReadBackAndExpiresOnTime()
     {
-        var services = new ServiceCollection();
-        AwsBootstrapper.RegisterAwsClients(services);
-        await using var provider = services.BuildServiceProvider();
-        var s3 = provider.GetRequiredService<S3Helper>();
+        var s3 = TestApp.Get<S3Helper>();
 
         var link = await s3.GeneratePreSignedURL(Global.HiResAwsBucket, "T100/SPRING25/1001/Lee 7.jpg", TimeSpan.FromDays(7));
 

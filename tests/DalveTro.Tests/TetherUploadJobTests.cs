@@ -1,11 +1,10 @@
 using Amazon.S3;
 using DalveTro.Clients;
 using DalveTro.Enums;
-using DalveTro.ImageProcessing;
+using DalveTro.Interfaces;
 using DalveTro.Models;
 using DalveTro.Services;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using SkiaSharp;
 
 namespace DalveTro.Tests;
@@ -13,40 +12,29 @@ namespace DalveTro.Tests;
 /// <summary>
 /// Tether photo jobs: stored, then run stage by stage against the stand-ins (S3, GF API, webhook,
 /// Templified, the CSV roster); failures pause a job or hold it back as an integration failure.
+/// The processors are made from the program's services, each over a job store of the test's own
+/// (two processors on one store stand for the program before and after a restart).
 /// </summary>
 [Collection("Preferences")]
 public class TetherUploadJobTests : IDisposable
 {
-    private readonly SettingsService _settings = new();
-    private readonly (bool, string, bool) _savedSettings;
-    private readonly ServiceProvider _aws;
+    private readonly SettingsScope _settings = new();
     private readonly LiteDbClient<TetherPhotoUploadJob> _store;
     private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
 
-    public TetherUploadJobTests()
-    {
-        _savedSettings = (_settings.TetherIsWebHookUrlEnabled, _settings.TetherWebHookUrl, _settings.TetherIsTemplifiedEnabled);
-        var services = new ServiceCollection();
-        AwsBootstrapper.RegisterAwsClients(services);
-        _aws = services.BuildServiceProvider();
-        _store = new LiteDbClient<TetherPhotoUploadJob>(Path.Combine(_folder, "jobs.db"));
-    }
+    public TetherUploadJobTests() => _store = new LiteDbClient<TetherPhotoUploadJob>(Path.Combine(_folder, "jobs.db"));
 
     public void Dispose()
     {
-        (_settings.TetherIsWebHookUrlEnabled, _settings.TetherWebHookUrl, _settings.TetherIsTemplifiedEnabled) = _savedSettings;
+        _settings.Dispose();
         _store.Dispose();
-        _aws.Dispose();
     }
 
-    private async Task<(TetherPhotoUploadJobProcessor Processor, PlayerPersistanceService Roster)> Create()
+    private async Task<(TetherPhotoUploadJobProcessor Processor, IPlayerPersistanceService Roster)> Create()
     {
-        var http = TetherRosterTests.Http();
-        var gf = await TetherRosterTests.SignedInGf();
-        var roster = TetherRosterTests.Service(gf);
-        var processor = new TetherPhotoUploadJobProcessor(_store, _aws.GetRequiredService<S3Helper>(), new SkiaSharpConverter(),
-            new ZapierClient(http, _settings), new TemplifiedApiClient(http, gf), gf, roster, _settings,
-            NullLogger<TetherPhotoUploadJobProcessor>.Instance) { WorkFolder = Path.Combine(_folder, "work") };
+        var roster = await TetherRosterTests.SignedInRoster();
+        var processor = ActivatorUtilities.CreateInstance<TetherPhotoUploadJobProcessor>(TestApp.Services, _store);
+        processor.WorkFolder = Path.Combine(_folder, "work");
         return (processor, roster);
     }
 
@@ -75,9 +63,9 @@ public class TetherUploadJobTests : IDisposable
         roster.SetDataSourceMode(DataSourceMode.LocalCsv);
         roster.SetLocalCsvFile(csv);
         var ana = (await roster.LoadPlayersAsync()).Single(p => p.Barcode == "0001");
-        _settings.TetherIsWebHookUrlEnabled = true;
-        _settings.TetherWebHookUrl = Global.GfApiUrl!.Replace("/gf/api/", "/hooks/tether-tests");
-        _settings.TetherIsTemplifiedEnabled = Global.TemplifiedApiUrl is not null;
+        _settings.Set(s => s.TetherIsWebHookUrlEnabled, true)
+            .Set(s => s.TetherWebHookUrl, Global.GfApiUrl!.Replace("/gf/api/", "/hooks/tether-tests"))
+            .Set(s => s.TetherIsTemplifiedEnabled, Global.TemplifiedApiUrl is not null);
         TetherPhotoUploadJob? completed = null;
         processor.JobCompleted += (_, e) => completed = e.Job;
 
@@ -92,7 +80,7 @@ public class TetherUploadJobTests : IDisposable
         Assert.Equal(PhotoUploadJobStage.Completed, job.Stage);
         Assert.Null(_store.FindById(job.JobId));
         Assert.Equal(0, processor.GetQueueStateSnapshot().ActivePhotoJobCount);
-        var s3 = _aws.GetRequiredService<IAmazonS3>();
+        var s3 = TestApp.Get<IAmazonS3>();
         var hiRes = await s3.GetObjectMetadataAsync(Global.HiResAwsBucket, job.HiResKey);
         Assert.True(hiRes.ContentLength > 0);
         var thumbs = await s3.ListObjectsV2Async(new() { BucketName = Global.LowResAwsBucket, Prefix = "T100/SPRING25/1001/thumbs/" + Path.GetFileName(job.SortedImagePath) });
@@ -132,8 +120,7 @@ public class TetherUploadJobTests : IDisposable
     public async Task WebhookWithoutUrlIsAPendingIntegrationFailureNotAPause()
     {
         var (processor, _) = await Create();
-        _settings.TetherIsWebHookUrlEnabled = true;
-        _settings.TetherWebHookUrl = "";
+        _settings.Set(s => s.TetherIsWebHookUrlEnabled, true).Set(s => s.TetherWebHookUrl, "");
         // A stored job that had finished its uploads before the restart resumes at the webhook.
         var job = Job(new PlayerItem { RowNumber = 1, LastName = "Lee" }, new PlayerPersistanceContext(), Path.Combine(_folder, "gone.jpg"));
         job.Stage = PhotoUploadJobStage.UploadedOriginalToS3;

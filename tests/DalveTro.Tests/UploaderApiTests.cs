@@ -3,10 +3,7 @@ using System.Text.Json;
 using DalveTro.Clients;
 using DalveTro.Enums;
 using DalveTro.Exceptions;
-using DalveTro.Interfaces;
 using DalveTro.Models;
-using DalveTro.Services;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace DalveTro.Tests;
 
@@ -14,19 +11,10 @@ namespace DalveTro.Tests;
 [Collection("Preferences")]
 public class UploaderApiTests
 {
-    private static ServiceProvider Services() => new ServiceCollection()
-        .AddHttpClient()
-        .AddSingleton<ISettingsService, SettingsService>()
-        .AddSingleton<GFApiClient>()
-        .AddSingleton<GFCorrectionApiClient>()
-        .AddSingleton<ZapierClient>()
-        .BuildServiceProvider();
-
     [Fact]
     public async Task CorrectionFlagIsPostedAndReadBack()
     {
-        using var services = Services();
-        var client = services.GetRequiredService<GFCorrectionApiClient>();
+        var client = TestApp.Get<GFCorrectionApiClient>();
         var eventPath = $"Events/UPLOAD26/{Guid.NewGuid():N}";
 
         Assert.Null(await client.GetCorrectionEnabledAsync(eventPath));
@@ -49,19 +37,9 @@ public class UploaderApiTests
     [Fact]
     public async Task UploadWebhookLandsInTheReceiver()
     {
-        using var services = Services();
-        var settings = services.GetRequiredService<ISettingsService>();
         var hookPath = $"catch/b1-uploader/{Guid.NewGuid():N}/";
-        var saved = settings.WebHookUrl;
-        settings.WebHookUrl = $"{UploaderStandIn.BaseUrl}/hooks/{hookPath}";
-        try
-        {
-            await services.GetRequiredService<ZapierClient>().UpdateEvent("UPLOAD26", "513", "3001", "3001", UploadType.HiRes);
-        }
-        finally
-        {
-            settings.WebHookUrl = saved;
-        }
+        using (new SettingsScope().Set(s => s.WebHookUrl, $"{UploaderStandIn.BaseUrl}/hooks/{hookPath}"))
+            await TestApp.Get<ZapierClient>().UpdateEvent("UPLOAD26", "513", "3001", "3001", UploadType.HiRes);
 
         using var http = new HttpClient();
         var received = await http.GetFromJsonAsync<List<JsonElement>>($"{UploaderStandIn.BaseUrl}/hooks/_received");
@@ -78,20 +56,11 @@ public class UploaderApiTests
     [Fact]
     public async Task AWebhookThatFailsThrowsSoTheCallerRetries()
     {
-        using var services = Services();
-        var settings = services.GetRequiredService<ISettingsService>();
-        var saved = settings.WebHookUrl;
-        settings.WebHookUrl = $"{UploaderStandIn.BaseUrl}/no-such-hook/{Guid.NewGuid():N}";
-        try
-        {
-            var error = await Assert.ThrowsAsync<ApiHttpException>(() =>
-                services.GetRequiredService<ZapierClient>().UpdateEvent("UPLOAD26", "513", "3001", null, UploadType.LowRes));
-            Assert.Equal(System.Net.HttpStatusCode.NotFound, error.StatusCode);
-        }
-        finally
-        {
-            settings.WebHookUrl = saved;
-        }
+        using var scope = new SettingsScope().Set(s => s.WebHookUrl, $"{UploaderStandIn.BaseUrl}/no-such-hook/{Guid.NewGuid():N}");
+
+        var error = await Assert.ThrowsAsync<ApiHttpException>(() =>
+            TestApp.Get<ZapierClient>().UpdateEvent("UPLOAD26", "513", "3001", null, UploadType.LowRes));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, error.StatusCode);
     }
 
     [Fact]
@@ -99,9 +68,9 @@ public class UploaderApiTests
     {
         static int CodeOf(string text) => new Event { ZALDEVIAStatus = text }.ZALDEVIAStatusCode;
 
-        Assert.Equal(CodeOf("uploading"), (int)ZALDEVIAStatusCode.Creating);
-        Assert.Equal(CodeOf("ingesting"), (int)ZALDEVIAStatusCode.MergingImages);
-        Assert.Equal(CodeOf("highres uploaded"), (int)ZALDEVIAStatusCode.Available);
+        Assert.Equal((int)ZALDEVIAStatusCode.Creating, CodeOf("uploading"));
+        Assert.Equal((int)ZALDEVIAStatusCode.MergingImages, CodeOf("ingesting"));
+        Assert.Equal((int)ZALDEVIAStatusCode.Available, CodeOf("highres uploaded"));
         // The uploader sets Creating on an event at zero or below and keeps one above zero
         // Available, so the "not ready" codes must be at or below zero and Available above it.
         Assert.True((int)ZALDEVIAStatusCode.Creating <= 0);
@@ -112,8 +81,7 @@ public class UploaderApiTests
     [Fact]
     public async Task StatusCodesRoundTripThroughTheGfApi()
     {
-        using var services = Services();
-        var api = services.GetRequiredService<GFApiClient>();
+        var api = TestApp.Get<GFApiClient>();
         await api.GetPartner(UploaderStandIn.ApiKey);
 
         foreach (var status in new[] { ZALDEVIAStatusCode.Creating, ZALDEVIAStatusCode.MergingImages, ZALDEVIAStatusCode.Available })

@@ -3,7 +3,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using DalveTro.Clients;
 using DalveTro.Helpers;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace DalveTro.Tests;
 
@@ -14,14 +13,6 @@ namespace DalveTro.Tests;
 /// </summary>
 public class UploaderS3Tests
 {
-    private static ServiceProvider Services()
-    {
-        var services = new ServiceCollection().AddHttpClient();
-        AwsBootstrapper.RegisterAwsClients(services);
-        services.AddSingleton<DownloadClient>();
-        return services.BuildServiceProvider();
-    }
-
     /// <summary>An event folder like the one Process Photos leaves: Events/&lt;event&gt;/{HiRes,Thumbs,Preview}.</summary>
     private static (string eventFolder, string eventName) MakeEventFolder(int photos)
     {
@@ -46,9 +37,8 @@ public class UploaderS3Tests
     [Fact]
     public async Task ListedNamesMatchTheLocalPhotosOfTheEvent()
     {
-        using var services = Services();
-        var s3 = services.GetRequiredService<IAmazonS3>();
-        var helper = services.GetRequiredService<S3Helper>();
+        var s3 = TestApp.Get<IAmazonS3>();
+        var helper = TestApp.Get<S3Helper>();
         var (eventFolder, eventName) = MakeEventFolder(photos: 3);
 
         var hiRes = DirectoryHelper.GetNonHiddenPhotos(Path.Combine(eventFolder, "HiRes"));
@@ -96,8 +86,7 @@ public class UploaderS3Tests
     [Fact]
     public async Task LowResUploadByRcloneIsCountedLikeTheUploaderDoes()
     {
-        using var services = Services();
-        var helper = services.GetRequiredService<S3Helper>();
+        var helper = TestApp.Get<S3Helper>();
         var (eventFolder, eventName) = MakeEventFolder(photos: 4);
 
         var start = new ProcessStartInfo("rclone") { RedirectStandardError = true, RedirectStandardOutput = true, UseShellExecute = false };
@@ -131,8 +120,7 @@ public class UploaderS3Tests
     [Fact]
     public async Task DownloadClientFetchesThePhotoOfAPresignedUrl()
     {
-        using var services = Services();
-        var s3 = services.GetRequiredService<IAmazonS3>();
+        var s3 = TestApp.Get<IAmazonS3>();
         var key = $"Events/B1Download/{Guid.NewGuid():N}/HiRes/photo.jpg";
         var bytes = Enumerable.Range(0, 50_000).Select(i => (byte)(i * 7)).ToArray();
         await s3.PutObjectAsync(new PutObjectRequest { BucketName = Global.HiResAwsBucket, Key = key, InputStream = new MemoryStream(bytes),
@@ -144,7 +132,7 @@ public class UploaderS3Tests
             BucketName = Global.HiResAwsBucket, Key = key, Verb = HttpVerb.GET, Expires = DateTime.UtcNow.AddMinutes(10),
             Protocol = Global.S3ServiceUrl?.StartsWith("http:", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS,
         });
-        var download = services.GetRequiredService<DownloadClient>();
+        var download = TestApp.Get<DownloadClient>();
 
         Assert.Equal(bytes, await download.DownloadBytesFromSignedUrlAsync(url, TimeSpan.FromSeconds(10)));
 

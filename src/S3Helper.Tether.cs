@@ -13,7 +13,10 @@ public partial class S3Helper
         await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         await s3Client.PutObjectAsync(new PutObjectRequest
         {
-            BucketName = bucket, Key = key, InputStream = stream, ContentType = "image/jpeg", UseChunkEncoding = false,
+            BucketName = bucket, Key = key, InputStream = stream, ContentType = "image/jpeg",
+            // Signed whole rather than in aws-chunked frames, which S3-compatible servers (the
+            // s3rver stand-in among them) would store as part of the photo.
+            UseChunkEncoding = false,
         }, cancellationToken);
     }
 
@@ -25,11 +28,16 @@ public partial class S3Helper
         return memory.ToArray();
     }
 
-    /// <summary>A GET link valid for <paramref name="validFor"/> (S3 allows at most 7 days).</summary>
+    /// <summary>
+    /// A GET link valid for <paramref name="validFor"/> (S3 allows at most 7 days). A full 7 days
+    /// is shortened by a minute: a link counted as even a second over 7 days is signed the old way
+    /// (SigV2) by the AWS client.
+    /// </summary>
     public Task<string> GeneratePreSignedURL(string bucket, string key, TimeSpan validFor) =>
         s3Client.GetPreSignedURLAsync(new GetPreSignedUrlRequest
         {
-            BucketName = bucket, Key = key, Verb = HttpVerb.GET, Expires = DateTime.UtcNow.Add(validFor),
+            BucketName = bucket, Key = key, Verb = HttpVerb.GET,
+            Expires = DateTime.UtcNow.Add(validFor < TimeSpan.FromDays(7) ? validFor : TimeSpan.FromDays(7) - TimeSpan.FromMinutes(1)),
             Protocol = Global.S3ServiceUrl?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS,
         });
 

@@ -479,7 +479,7 @@ public partial class TetherPlayerTabView : UserControl
             OffContent = "Not Monitoring Hot Folder"
         };
         nameScope.Register("toggleFileWatcher", toggleFileWatcher);
-        toggleFileWatcher[!ToggleButton.IsCheckedProperty] = new Binding("IsWatchingFiles") { Mode = BindingMode.OneWayToSource };
+        toggleFileWatcher[!ToggleButton.IsCheckedProperty] = new Binding("IsWatchingFiles") { Mode = BindingMode.OneWay };
         Grid.SetColumn(toggleFileWatcher, 0);
         toggleFileWatcher[!ToolTip.TipProperty] = new Binding("HotFolderPath")
         {

@@ -31,6 +31,8 @@ public partial class TetherPlayerTabView : UserControl
         if (_bindingInProgress) return;
         if (DataContext is not ViewModels.TetherViewModel vm) return;
         if (sender is not ToggleSwitch ts) return;
+        // A change that comes from IsWatchingFiles (the view model) is not a user request.
+        if (ts.IsChecked == vm.IsWatchingFiles) return;
 
         if (ts.IsChecked == true)
         {

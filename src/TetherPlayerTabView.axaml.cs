@@ -57,7 +57,7 @@ namespace DalveTro
             // SelectionChanged and the toggle handler are wired after InitializeComponent, so
             // values set in XAML do not reach them.
             comboDataSource.SelectionChanged += ComboDataSource_SelectionChanged;
-            toggleFileWatcher.IsCheckedChanged += FileWatcherToggleSwitch_IsCheckedChanged;
+            toggleFileWatcher.IsCheckedChanged += UseHotFolderMonitoring_Click;
         }
 
         private void TextBoxJersey_KeyDown(object? sender, KeyEventArgs e)
@@ -104,9 +104,7 @@ namespace DalveTro
                     SyncDataSourceSelectionFromViewModel();
                     // Main Events are loaded before watching starts.
                     await LoadMainEventsAsync(vm);
-                    // The toggle is set without raising its handler, so it does not reload the
-                    // data and call StartWatching a second time.
-                    SetCheckedSilently(true);
+                    // The toggle follows IsWatchingFiles, which StartWatching sets.
                     vm.StartWatching();
                     _isInitialized = true;
                 }
@@ -207,7 +205,8 @@ namespace DalveTro
                     }
                     break;
                 case DataSourceMode.MainEvent:
-                    // user must click the refresh button
+                    // The main-event list is loaded now; picking an event loads its players.
+                    await RefreshMainEventPlayersAsync(vm);
                     break;
             }
         }
@@ -220,10 +219,10 @@ namespace DalveTro
             if (DataContext is not TetherViewModel vm)
                 return;
 
-            // A refresh needs a selected Main Event.
+            // With no Main Event selected, the button reloads the list of Main Events.
             if (vm.SelectedMainEventSource == null)
             {
-                await _messageBoxService.ShowError("Main Event", "Please select a Main Event first.");
+                await RefreshMainEventPlayersAsync(vm);
                 return;
             }
 
@@ -272,16 +271,17 @@ namespace DalveTro
 
         private void SetCheckedSilently(bool value)
         {
-            // The handler is detached so this change does not reload the data or start the
-            // watcher; the finally block reattaches it even if the set throws.
-            toggleFileWatcher.IsCheckedChanged -= FileWatcherToggleSwitch_IsCheckedChanged;
+            // The handler is detached so this change does not start or stop the watcher; the
+            // finally block reattaches it even if the set throws. SetCurrentValue keeps the
+            // IsWatchingFiles binding.
+            toggleFileWatcher.IsCheckedChanged -= UseHotFolderMonitoring_Click;
             try
             {
-                toggleFileWatcher.IsChecked = value;
+                toggleFileWatcher.SetCurrentValue(ToggleButton.IsCheckedProperty, value);
             }
             finally
             {
-                toggleFileWatcher.IsCheckedChanged += FileWatcherToggleSwitch_IsCheckedChanged;
+                toggleFileWatcher.IsCheckedChanged += UseHotFolderMonitoring_Click;
             }
         }
 
@@ -331,66 +331,6 @@ namespace DalveTro
             else
             {
                 Log.Debug("Skipping Main Event fetch - not in Main Event mode");
-            }
-        }
-
-        /// <summary>
-        /// User-driven file watcher toggle
-        /// </summary>
-        private async void FileWatcherToggleSwitch_IsCheckedChanged(object? sender, RoutedEventArgs e)
-        {
-            Log.Information("FileWatcherToggleSwitch_IsCheckedChanged - Toggle checked: {IsChecked}", toggleFileWatcher.IsChecked);
-
-            if (DataContext is not TetherViewModel vm)
-            {
-                Log.Warning("FileWatcherToggleSwitch_IsCheckedChanged - DataContext is not TetherViewModel");
-                return;
-            }
-
-            if (toggleFileWatcher.IsChecked == true)
-            {
-                Log.Information("FileWatcherToggleSwitch_IsCheckedChanged - Toggle ON, calling GetPlayersFromLocalCsvFileAsync");
-
-
-                try
-                {
-                    // Data is reloaded for the current mode before watching starts; if the load
-                    // throws, StartWatching is not called.
-                    switch (vm.SelectedDataSourceMode)
-                    {
-                        case DataSourceMode.LocalCsv:
-                            await vm.GetPlayersFromLocalCsvFileAsync();
-                            break;
-                        case DataSourceMode.GoogleSheets:
-                            await vm.OpenDrivePicker();
-                            break;
-                        case DataSourceMode.MainEvent:
-                            // no additional action needed
-                            break;
-                    }
-
-                    // Watching starts only after the load succeeds.
-                    vm.StartWatching();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "FileWatcherToggleSwitch_IsCheckedChanged - Error loading data");
-                    await _messageBoxService.ShowError("Error", "Error loading CSV file: " + ex.Message);
-                }
-            }
-            else
-            {
-                Log.Information("FileWatcherToggleSwitch_IsCheckedChanged - Toggle OFF, stopping file watcher");
-
-                try
-                {
-                    vm.StopWatching();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "FileWatcherToggleSwitch_IsCheckedChanged - Error stopping file watcher");
-                    await _messageBoxService.ShowError("Error", "Error stopping file watcher: " + ex.Message);
-                }
             }
         }
 

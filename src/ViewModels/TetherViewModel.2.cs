@@ -455,6 +455,11 @@ public partial class TetherViewModel : ViewModelBase
 				// image never points at a disposed bitmap.
 				PreviewImageSource?.Dispose();
 				PreviewImageSource = preview;
+				// An already-shot look: Accept sends it again, Retake clears it for a new shot.
+				// New captures wait (and warn) until one of the two is chosen.
+				IsExistingPhotographedInPreview = true;
+				IsPhotoAcceptButtonEnabled = true;
+				_fileWatcherService.PauseNewFileNotification();
 			});
 		}
 		catch (OperationCanceledException)

@@ -459,8 +459,16 @@ namespace DalveTro.ViewModels
 
                 OnUi(() =>
                 {
-                    // The processor has stored the look's link; the on-screen row takes it too.
-                    if (hasLook) FindPlayerByRowNumber(playerUploaded.RowNumber)?.UpsertLookPhoto(lookName!, lookUrl!);
+                    // The processor has stored the look's link and the photographed state; the
+                    // on-screen row takes them too.
+                    var row = FindPlayerByRowNumber(playerUploaded.RowNumber);
+                    if (row is null) return;
+                    if (hasLook) row.UpsertLookPhoto(lookName!, lookUrl!);
+                    if (job.IsUpdatePlayerPhotographed)
+                    {
+                        row.Photographed = true;
+                        row.Status = PlayerItemStatus.Processed;
+                    }
                 });
             }
             catch (Exception ex)

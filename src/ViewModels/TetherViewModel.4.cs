@@ -108,12 +108,12 @@ namespace DalveTro.ViewModels
         {
             try
             {
-                // IsWatchingFiles stays false if the restart throws. The error is logged here and
-                // not rethrown.
-                IsWatchingFiles = false;
+                // Only a running watcher moves to the new folder; with monitoring off, the folder
+                // is watched when it is switched on. IsWatchingFiles stays false if the restart
+                // throws. The error is logged here and not rethrown.
+                if (!IsWatchingFiles) return;
                 StopWatching();
                 StartWatching();
-                IsWatchingFiles = true;
             }
             catch (Exception ex)
             {
@@ -172,6 +172,7 @@ namespace DalveTro.ViewModels
                 _fileWatcherService.NewImageDiscarded += FileSystemWatcherService_NewImageDiscarded;
 
                 _fileWatcherService.StartWatching(HotFolderPath);
+                IsWatchingFiles = true;
             }
             catch (Exception ex)
             {
@@ -188,6 +189,7 @@ namespace DalveTro.ViewModels
                 _fileWatcherService.NewImageDiscarded -= FileSystemWatcherService_NewImageDiscarded;
 
                 _fileWatcherService.StopWatching();
+                IsWatchingFiles = false;
             }
             catch (Exception ex)
             {
@@ -198,6 +200,8 @@ namespace DalveTro.ViewModels
 
         private void FileSystemWatcherService_NewImageDiscarded(object? sender, string e)
         {
+            // The watcher raises its events on a worker thread; the bound state changes on the UI thread.
+            if (!IsUiThread) { OnUi(() => FileSystemWatcherService_NewImageDiscarded(sender, e)); return; }
             // A discarded file only shows the warning while a preview is on screen. Otherwise it
             // is ignored.
             if (PreviewImageSource != null)
@@ -215,6 +219,7 @@ namespace DalveTro.ViewModels
         /// </summary>
         private async void FileSystemWatcherService_NewImageArrived(object? sender, string e)
         {
+            if (!IsUiThread) { OnUi(() => FileSystemWatcherService_NewImageArrived(sender, e)); return; }
             ResetPhotoError();
             ResetExistingPhotoWarningOverlay();
 
@@ -314,6 +319,8 @@ namespace DalveTro.ViewModels
                 }
 
                 shouldSelectNextPlayer = AdvancePhotoLookAfterAccept(SelectedPlayer, acceptedLookIndex);
+                // With one look the index does not change, so the skip is not used up there.
+                _suppressNextLookPreviewLoad = false;
             }
             catch (Exception ex)
             {

@@ -638,10 +638,11 @@ namespace DalveTro.ViewModels
         public async Task RefreshMainEventSourceDataCore()
         {
             var previouslySelected = SelectedMainEventSource;
+            var events = await _playerPersistanceService.RefreshMainEventsAsync();
+
+            // Cleared only once the new list is in, so overlapping refreshes do not add it twice.
             SelectedMainEventSource = null;
             MainEventsCollection.Clear();
-
-            var events = await _playerPersistanceService.RefreshMainEventsAsync();
 
             if (events.Count > 0)
             {

@@ -632,6 +632,8 @@ namespace DalveTro.ViewModels
         /// </summary>
         private void ClearPreviewUi()
         {
+            // An already-shot look held new captures back; they are let through again.
+            if (IsExistingPhotographedInPreview) _fileWatcherService.ResumeNewFileNotification();
             PreviewImageSource = null;
             IsExistingPhotographedInPreview = false;
             IsPhotoAcceptButtonEnabled = false;

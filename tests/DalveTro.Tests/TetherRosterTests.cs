@@ -5,6 +5,7 @@ using DalveTro.Extensions;
 using DalveTro.Helpers;
 using DalveTro.Interfaces;
 using DalveTro.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DalveTro.Tests;
@@ -15,11 +16,14 @@ public class TetherRosterTests
 {
     internal const string Header = "Barcode,First,Last,Jersey,Age,Team,MainEvent,Event,Location,Updated,Photographed,PhotoUrl,FileName,Sequence";
 
-    /// <summary>The program's roster service, its GF client signed in with the seed key.</summary>
+    /// <summary>
+    /// A roster service made from the program's parts, its GF client signed in with the seed key;
+    /// its own instance, so the roster source it is set to is not the tether page's.
+    /// </summary>
     internal static async Task<IPlayerPersistanceService> SignedInRoster()
     {
         await TestApp.Get<GFApiClient>().GetPartner("demo-key-0001");
-        return TestApp.Get<IPlayerPersistanceService>();
+        return ActivatorUtilities.CreateInstance<PlayerPersistanceService>(TestApp.Services);
     }
 
     /// <summary>A GF client whose every request goes to a closed port (9) of this machine: the server is not there.</summary>

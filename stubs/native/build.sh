@@ -5,6 +5,6 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 out="$here/../.run/native"
 mkdir -p "$out"
-[ -f /usr/include/stb/stb_image.h ] || { apt-get update -qq && apt-get install -y -qq libstb-dev >/dev/null; }
+[ -f /usr/include/stb/stb_image.h ] || { export DEBIAN_FRONTEND=noninteractive; apt-get update -qq && apt-get install -y -qq libstb-dev >/dev/null; }
 gcc -shared -fPIC -O2 -o "$out/libQLThumbnailWrapper.dylib" "$here/qlthumbnail.c" -lm
 gcc -shared -fPIC -O2 -o "$out/libKeyboardHelper.dylib" "$here/keyboardhelper.c"

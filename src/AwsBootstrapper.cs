@@ -18,10 +18,6 @@ public static class AwsBootstrapper
         environment["RCLONE_CONFIG_GFEVENTS_TYPE"] = "s3";
         environment["RCLONE_CONFIG_GFEVENTS_ENV_AUTH"] = "true";
         environment["RCLONE_CONFIG_GFEVENTS_REGION"] = Global.AwsRegion;
-        // rclone's S3 backend (1.60, Debian's) cannot load a custom CA bundle: with AWS_CA_BUNDLE
-        // set, every S3 command fails ("LoadCustomCABundleError ... unsupported transport").
-        // rclone trusts the system's CA store anyway, so the child goes without it.
-        environment.Remove("AWS_CA_BUNDLE");
 
         if (string.IsNullOrWhiteSpace(Global.S3ServiceUrl))
         {

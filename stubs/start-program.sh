@@ -6,6 +6,9 @@ here=$(cd "$(dirname "$0")" && pwd)
 bash "$here/native/build.sh"
 bash "$here/start-standins.sh"
 set -a; source "$here/.run/env"; set +a
+# Debian's rclone (1.60) cannot load a custom CA bundle: with this machine's AWS_CA_BUNDLE set,
+# every S3 command of the program's rclone fails ("LoadCustomCABundleError"). The stand-ins need none.
+unset AWS_CA_BUNDLE
 # The stand-ins for `open` (preview, links) record what the program asks to open.
 export PATH="$here/bin:$PATH"
 # The program runs in stubs/.run/workdir. Set Logo reads the logo folder of an outside program's

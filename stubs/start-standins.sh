@@ -149,8 +149,8 @@ assert keys == ["_standin-check/hello.txt"], keys
 s3.delete_object(Bucket="gf-events-lowres", Key="_standin-check/hello.txt")
 PY
 }
+s3=(curl -sf --aws-sigv4 "aws:amz:us-east-1:s3" --user S3RVER:S3RVER -H "x-amz-content-sha256: UNSIGNED-PAYLOAD")
 s3_check_curl() {
-    local s3=(curl -sf --aws-sigv4 "aws:amz:us-east-1:s3" --user S3RVER:S3RVER -H "x-amz-content-sha256: UNSIGNED-PAYLOAD")
     "${s3[@]}" http://127.0.0.1:4569/ | grep -q '<Name>gf-events-hires</Name>' &&
     "${s3[@]}" -X PUT --data-binary hello http://127.0.0.1:4569/gf-events-lowres/_standin-check/hello.txt &&
     "${s3[@]}" "http://127.0.0.1:4569/gf-events-lowres?list-type=2&prefix=_standin-check/" | grep -q '<Key>_standin-check/hello.txt</Key>' &&
@@ -161,6 +161,15 @@ if python3 -c 'import boto3' 2>/dev/null; then
 else
     s3_check_curl || die "s3: put/list check (curl) failed"; log "s3: put/list/delete checked with curl"
 fi
+
+# The seed's photos: a JPEG at the hi-res key of every seed order image, made by the server.
+keys=$(curl -sf http://127.0.0.1:5080/_seed/hires-keys) || die "server: /_seed/hires-keys failed"
+for key in $keys; do
+    curl -sf "http://127.0.0.1:5080/_seed/photo?key=$key" |
+        "${s3[@]}" -X PUT --data-binary @- "http://127.0.0.1:4569/gf-events-hires/$key" >/dev/null ||
+        die "s3: putting the seed photo $key failed"
+done
+log "s3: seed photos put in gf-events-hires"
 
 rclone_t() {
     RCLONE_CONFIG_T_TYPE=smb RCLONE_CONFIG_T_HOST=127.0.0.1 RCLONE_CONFIG_T_USER=gfuser \

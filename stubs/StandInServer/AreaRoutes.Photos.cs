@@ -1,6 +1,7 @@
-// Stand-in for the GF web API's order routes (list unfulfilled, one order, set fulfilment) and for
-// remove.bg (POST /removebg/v1.0/removebg). There is no model here: remove.bg answers with the
-// uploaded picture as a PNG, cropped to the part that differs from the corner colour when asked.
+// Stand-in for the GF web API's order routes (list unfulfilled, one order, set fulfilment), the
+// seed's photos for S3, and remove.bg (POST /removebg/v1.0/removebg). There is no model here:
+// remove.bg answers with the uploaded picture as a PNG, cropped to the part that differs from the
+// corner colour when asked.
 using System.Text.Json.Serialization;
 using SkiaSharp;
 
@@ -47,6 +48,29 @@ public static partial class AreaRoutes
                 order.Fulfillment = body.Fulfillment;
                 return Results.Json(order);
             }
+        });
+
+        // The seed's photos, which start-standins.sh puts in the hi-res bucket: the hi-res key of
+        // every order image (its path with "Thumbs" swapped for "HiRes", as Get Orders reads it),
+        // one a line, and a JPEG for a key: a white picture with a subject of the key's own colour.
+        app.MapGet("/_seed/hires-keys", () =>
+        {
+            lock (state.Gate)
+                return Results.Text(string.Join("\n", state.Orders.SelectMany(o => o.Packages ?? []).SelectMany(p => p.Images ?? [])
+                    .Select(i => i.ImagePath!.Replace("Thumbs", "HiRes")).Distinct()) + "\n");
+        });
+        app.MapGet("/_seed/photo", (string key) =>
+        {
+            using var bitmap = new SKBitmap(120, 80);
+            using (var canvas = new SKCanvas(bitmap))
+            {
+                canvas.Clear(SKColors.White);
+                var hue = (uint)key.Aggregate(17, (h, c) => h * 31 + c) % 360;
+                using var paint = new SKPaint { Color = SKColor.FromHsl(hue, 80, 40) };
+                canvas.DrawRect(new SKRect(32, 16, 80, 64), paint); // on JPEG block edges: a clean 48x48 subject
+            }
+            using var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
+            return Results.File(jpeg.ToArray(), "image/jpeg");
         });
 
         app.MapPost("/removebg/v1.0/removebg", async (HttpRequest req) =>

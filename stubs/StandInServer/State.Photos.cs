@@ -49,9 +49,10 @@ public sealed partial class State
 
     /// <summary>
     /// Seeds main event 503 of tenant T100, whose code "5030" is the first 4 digits of its invoice
-    /// numbers (as Get Order expects), with three orders: 503000101 (one package, two images),
-    /// 503000102 (two packages, photo release) and 503000103 (already fulfilled). Image keys are
-    /// Events/T100/5030/&lt;event&gt;/Thumbs/DT_&lt;event&gt;_&lt;photo&gt;.jpg; nothing is put in S3.
+    /// numbers (as Get Order expects), with three orders: 50300101 (one package, two images),
+    /// 50300102 (two packages, photo release) and 50300103 (already fulfilled). Image keys are
+    /// Events/T100/5030/&lt;event&gt;/Thumbs/DT_&lt;event&gt;_&lt;photo&gt;.jpg; start-standins.sh puts a
+    /// JPEG at each one's HiRes key.
     /// </summary>
     public void SeedPhotos()
     {
@@ -88,14 +89,14 @@ public sealed partial class State
         };
         Orders.AddRange(
         [
-            NewOrder(9101, "503000101", "Ava", "Stone", null, 0,
+            NewOrder(9101, "50300101", "Ava", "Stone", null, 0,
                 [new() { Name = "Digital Pack", Quantity = 1, PackageID = 7, PlayerName = "Ava Stone", PlayerJersey = "12",
                     Images = [Img("5031", "0001"), Img("5031", "0002")] }]),
-            NewOrder(9102, "503000102", "Ben", "Ortiz", 0, 1,
+            NewOrder(9102, "50300102", "Ben", "Ortiz", 0, 1,
                 [new() { Name = "Print 5x7", Quantity = 2, PackageID = 8, PlayerName = "Ben Ortiz", PlayerJersey = "4",
                     Images = [Img("5032", "0003")] },
                  new() { Name = "Team Print", Quantity = 1, PackageID = 9, PlayerName = "", Images = [Img("5032", "0004")] }]),
-            NewOrder(9103, "503000103", "Cleo", "Park", 1, 0,
+            NewOrder(9103, "50300103", "Cleo", "Park", 1, 0,
                 [new() { Name = "Digital Pack", Quantity = 1, PackageID = 7, PlayerName = "Cleo Park", PlayerJersey = "9",
                     Images = [Img("5031", "0005")] }]),
         ]);

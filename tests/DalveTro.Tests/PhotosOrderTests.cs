@@ -32,7 +32,7 @@ public class PhotosOrderTests
     public async Task OrderPhotoIsFoundByWildcardAndDownloadedFromTheHiResBucket()
     {
         var s3 = TestApp.Get<IAmazonS3>();
-        var order = await (await SignedInClient()).GetOrder(MainEventId, "503000101");
+        var order = await (await SignedInClient()).GetOrder(MainEventId, "50300101");
         var key = order.Packages![0].Images![0].ImagePath!.Replace("Thumbs", "HiRes"); // Events/T100/5030/5031/HiRes/DT_5031_0001.jpg
         var folder = key[..key.LastIndexOf('/')];
         var content = Guid.NewGuid().ToByteArray();

@@ -1,5 +1,3 @@
-using Amazon.S3;
-using Amazon.S3.Model;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Messaging;
@@ -68,9 +66,6 @@ public class PhotosPagesTests : IDisposable
         using var scope = Folders();
         var gf = TestApp.Get<GFApiClient>();
         await gf.GetPartner("demo-key-0001");
-        var s3 = TestApp.Get<IAmazonS3>();
-        foreach (var k in new[] { "5031/HiRes/DT_5031_0001", "5031/HiRes/DT_5031_0002", "5032/HiRes/DT_5032_0003", "5032/HiRes/DT_5032_0004" })
-            await s3.PutObjectAsync(new PutObjectRequest { BucketName = Global.HiResAwsBucket, Key = $"Events/T100/5030/{k}.jpg", ContentBody = k, UseChunkEncoding = false });
         var vm = TestApp.Get<GetOrderViewModel>();
         var selection = TestApp.Get<EventSelectionViewModel>();
         selection.SelectedItem = new MainEvents { MainEventID = "503", MainEventCode = "5030" }; // loads its events in the background
@@ -79,14 +74,14 @@ public class PhotosPagesTests : IDisposable
             await vm.GetAllNewOrdersCommand.ExecuteAsync(null);
             var workspace = scope.Settings.GraphicsWorkspaceFolder;
             var files = Directory.GetFiles(workspace, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(workspace, f)).Order().ToList();
-            Assert.Equal(new[] { "5030_MainEvent/503000101/DT_5031_0001.jpg", "5030_MainEvent/503000101/DT_5031_0002.jpg",
-                "5030_MainEvent/503000102pr/Pkg8 - Ben_Ortiz/DT_5032_0003.jpg", "5030_MainEvent/503000102pr/Pkg9/DT_5032_0004.jpg" }, files);
+            Assert.Equal(new[] { "5030_MainEvent/50300101/DT_5031_0001.jpg", "5030_MainEvent/50300101/DT_5031_0002.jpg",
+                "5030_MainEvent/50300102pr/Pkg8 - Ben_Ortiz/DT_5032_0003.jpg", "5030_MainEvent/50300102pr/Pkg9/DT_5032_0004.jpg" }, files);
             Assert.Empty(await gf.GetUnfulfilledOrders("503"));
         }
         finally
         {
-            await gf.UpdateOrderFulfillmentStatus("503", "503000101", 0);
-            await gf.UpdateOrderFulfillmentStatus("503", "503000102", 0);
+            await gf.UpdateOrderFulfillmentStatus("503", "50300101", 0);
+            await gf.UpdateOrderFulfillmentStatus("503", "50300102", 0);
             await TestWait.Until(() => !selection.IsLoadingEvents); // so that no late load overwrites the next test's events
             selection.Reset();
         }
@@ -101,11 +96,6 @@ public class PhotosPagesTests : IDisposable
             .Set(s => s.CropToSubjectTeamPhotos, false)
             .Set(s => s.PrependEventNumberTeamPhotos, false);
         Global.TenantID = "T100";
-        await TestApp.Get<IAmazonS3>().PutObjectAsync(new PutObjectRequest
-        {
-            BucketName = Global.HiResAwsBucket, Key = "Events/T100/5030/5032/HiRes/DT_5032_0003.jpg",
-            InputStream = new MemoryStream(PictureWithSubject()), UseChunkEncoding = false,
-        });
         TestApp.Get<EventSelectionViewModel>().EventsCollection =
             new([new Event { EventCode = "5032", MainEventCode = "5030", TeamName1 = "Teal Tigers", TeamName2 = "Navy Knights", AgeGroup = "U14", Active = true }]);
         var vm = TestApp.Get<TeamPhotosViewModel>();
@@ -127,7 +117,7 @@ public class PhotosPagesTests : IDisposable
             Assert.Equal("Cloud", scope.Settings.SelectedProcessPriorityTeamPhotos);
             Assert.True(scope.Settings.CropToSubjectTeamPhotos);
             using var bmp = SkiaSharp.SKBitmap.Decode(Path.Combine(outDir, "5032_DT_5032_0003.png"));
-            Assert.Equal((20, 10), (bmp.Width, bmp.Height));
+            Assert.Equal((48, 48), (bmp.Width, bmp.Height)); // the seed photo's subject
         }
         finally
         {

@@ -1,5 +1,3 @@
-using Amazon.S3;
-using Amazon.S3.Model;
 using DalveTro.Models;
 using DalveTro.Services.AutoPrint;
 using DalveTro.ViewModels;
@@ -21,15 +19,13 @@ public class PrintingGfOrderTests
     [Fact]
     public async Task MatchingPackageImagesAreDownloadedAndPrintedOncePerCopy()
     {
-        var stem = "gf-" + Guid.NewGuid().ToString("N")[..8];
-        var key = $"autoprint-test/{stem}.jpg";
-        await TestApp.Get<IAmazonS3>().PutObjectAsync(new PutObjectRequest
-            { BucketName = Global.HiResAwsBucket, Key = key, FilePath = WriteJpeg(NewTempDir(), "p.jpg") });
+        // Shaped like the seed's order 50300102: the image path names the thumbnail, whose hi-res photo the stand-ins hold.
+        const string stem = "DT_5032_0003";
         var destination = NewTempDir();
         var package = Package("Folder", OutputOption.Folder);
         package.DestinationPath = destination;
         var order = Order(
-            new Package { Name = "4x6 Print", Quantity = 2, Images = [new Image { ImageName = stem + ".jpg", ImagePath = key }] },
+            new Package { Name = "4x6 Print", Quantity = 2, Images = [new Image { ImageName = stem + ".jpg", ImagePath = $"Events/T100/5030/5032/Thumbs/{stem}.jpg" }] },
             new Package { Name = "Digital Download", Quantity = 1, Images = [new Image { ImageName = "other.jpg", ImagePath = "autoprint-test/none.jpg" }] });
         var progress = new List<string>();
 

@@ -53,7 +53,8 @@ public sealed class AutoPrintOrderProcessor(
                     try
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(localPath)!);
-                        await s3Helper.DownloadAsync(localPath, Global.HiResAwsBucket, image.ImagePath!);
+                        // The image path names the thumbnail; the hi-res photo has "HiRes" in its place, as Get Orders takes it.
+                        await s3Helper.DownloadAsync(localPath, Global.HiResAwsBucket, image.ImagePath!.Replace("Thumbs", "HiRes"));
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {

@@ -333,7 +333,7 @@ public partial class App : Application
         Services = services.BuildServiceProvider();
     }
 
-    private void HandleStartupArgs(string[] args)
+    internal void HandleStartupArgs(string[] args)
     {
         // 1. Detect DalveTro URI
         var firstUri = args?.FirstOrDefault(a => AppUriHelper.IsZALDEVIAUri(a, out _));

@@ -18,23 +18,16 @@ public class PhotosPagesTests : IDisposable
 
     public void Dispose() => (Global.TenantID, Global.AppType) = _savedGlobals;
 
-    /// <summary>A 60x40 white picture with a 20x10 red subject, as a PNG.</summary>
-    private static byte[] PictureWithSubject()
-    {
-        using var bitmap = new SkiaSharp.SKBitmap(60, 40);
-        using (var canvas = new SkiaSharp.SKCanvas(bitmap))
-        {
-            canvas.Clear(SkiaSharp.SKColors.White);
-            canvas.DrawRect(new SkiaSharp.SKRect(30, 20, 50, 30), new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Red });
-        }
-        return SkiaSharp.SKImage.FromBitmap(bitmap).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
-    }
-
-    /// <summary>A folder of JPEG copies of the picture.</summary>
+    /// <summary>A folder of JPEGs of a 64x48 white picture with a 32x16 red subject (on JPEG block edges, so its bounds stay clean).</summary>
     private static string PhotoFolder(params string[] names)
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        using var bitmap = SkiaSharp.SKBitmap.Decode(PictureWithSubject());
+        using var bitmap = new SkiaSharp.SKBitmap(64, 48);
+        using (var canvas = new SkiaSharp.SKCanvas(bitmap))
+        {
+            canvas.Clear(SkiaSharp.SKColors.White);
+            canvas.DrawRect(new SkiaSharp.SKRect(16, 16, 48, 32), new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Red });
+        }
         var jpeg = SkiaSharp.SKImage.FromBitmap(bitmap).Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 90).ToArray();
         foreach (var name in names) File.WriteAllBytes(Path.Combine(folder, name), jpeg);
         return folder;
@@ -52,13 +45,8 @@ public class PhotosPagesTests : IDisposable
 
     private static readonly Event GoldLions = new() { EventID = 5031, EventCode = "5031", MainEventCode = "5030", TeamName1 = "Gold Lions", Active = true };
 
-    /// <summary>Runs a page command that ends in a message box and answers it.</summary>
-    private static async Task AnsweringTheDialog(Task run)
-    {
-        await TestWait.Until(() => DialogHost.Instance.IsDialogOpen, 60);
-        DialogHost.Instance.Close(true);
-        await run;
-    }
+    private static List<string> FilesUnder(string folder) =>
+        Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(folder, f)).Order().ToList();
 
     [AvaloniaFact]
     public async Task GetAllNewOrdersCopiesFromS3AndMarksFulfilled()
@@ -72,10 +60,9 @@ public class PhotosPagesTests : IDisposable
         try
         {
             await vm.GetAllNewOrdersCommand.ExecuteAsync(null);
-            var workspace = scope.Settings.GraphicsWorkspaceFolder;
-            var files = Directory.GetFiles(workspace, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(workspace, f)).Order().ToList();
             Assert.Equal(new[] { "5030_MainEvent/50300101/DT_5031_0001.jpg", "5030_MainEvent/50300101/DT_5031_0002.jpg",
-                "5030_MainEvent/50300102pr/Pkg8 - Ben_Ortiz/DT_5032_0003.jpg", "5030_MainEvent/50300102pr/Pkg9/DT_5032_0004.jpg" }, files);
+                "5030_MainEvent/50300102pr/Pkg8 - Ben_Ortiz/DT_5032_0003.jpg", "5030_MainEvent/50300102pr/Pkg9/DT_5032_0004.jpg" },
+                FilesUnder(scope.Settings.GraphicsWorkspaceFolder));
             Assert.Empty(await gf.GetUnfulfilledOrders("503"));
         }
         finally
@@ -88,7 +75,40 @@ public class PhotosPagesTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task TeamPhotosRemoveBgFromCloudAndJustCopy()
+    public async Task GetOrderCopiesATypedOrderAndTellsOfAnUnknownOne()
+    {
+        using var scope = Folders();
+        await TestApp.Get<GFApiClient>().GetPartner("demo-key-0001");
+        var vm = TestApp.Get<GetOrderViewModel>();
+
+        vm.InvoiceNumberGetOrder = "50300101"; // no main event chosen: the first four digits find it
+        Assert.Contains("2 photos copied.", await TestWait.AnsweringTheDialog(vm.GetOrderCommand.ExecuteAsync(null)));
+        vm.InvoiceNumberGetOrder = "50309999";
+        Assert.Contains("Order Not Found", await TestWait.AnsweringTheDialog(vm.GetOrderCommand.ExecuteAsync(null)));
+
+        Assert.Equal(new[] { "5030_MainEvent/50300101/DT_5031_0001.jpg", "5030_MainEvent/50300101/DT_5031_0002.jpg" },
+            FilesUnder(scope.Settings.GraphicsWorkspaceFolder));
+        Assert.Null(vm.InvoiceNumberGetOrder);
+    }
+
+    [AvaloniaFact]
+    public async Task GetPhotoCopiesAnotherPhotoOfTheEventIntoTheOrdersFolder()
+    {
+        using var scope = Folders();
+        await TestApp.Get<GFApiClient>().GetPartner("demo-key-0001");
+        var vm = TestApp.Get<GetOrderViewModel>();
+        Global.TenantID = "T100";
+        vm.InvoiceNumberGetPhoto = "50300102";
+        vm.EventNumberGetPhoto = "5031";
+        vm.PhotoNumberGetPhoto = "0005";
+
+        Assert.Contains("One Photo Copied.", await TestWait.AnsweringTheDialog(vm.GetPhotoCommand.ExecuteAsync(null)));
+
+        Assert.Equal(new[] { "5030_MainEvent/50300102pr/DT_5031_0005.jpg" }, FilesUnder(scope.Settings.GraphicsWorkspaceFolder));
+    }
+
+    [AvaloniaFact]
+    public async Task TeamPhotosRemoveBgFromCloudThenJustCopy()
     {
         using var scope = Folders()
             .Set(s => s.SelectedPhotoSizeTeamPhotos, "Auto")
@@ -108,16 +128,53 @@ public class PhotosPagesTests : IDisposable
             vm.IsCropToSubject = true;
             vm.IsPrependEventNumber = true;
 
-            await AnsweringTheDialog(vm.RemoveBgCopyCommand.ExecuteAsync(null));
-
-            var outDir = Path.Combine(scope.Settings.GraphicsWorkspaceFolder, "5030_MainEvent", "5032_TeamPhotos");
-            Assert.Contains("5032_DT_5032_0003.png", Directory.GetFiles(outDir).Select(Path.GetFileName));
+            Assert.Contains("2 photos copied.", await TestWait.AnsweringTheDialog(vm.RemoveBgCopyCommand.ExecuteAsync(null)));
             Assert.True(vm.IsUIResetState);
             Assert.Null(vm.EventCode);
+            vm.EventCode = "5032";
+            await TestWait.AnsweringTheDialog(vm.JustCopyCommand.ExecuteAsync(null));
+
+            var outDir = Path.Combine(scope.Settings.GraphicsWorkspaceFolder, "5030_MainEvent", "5032_TeamPhotos");
+            Assert.Equal(new[] { "5032_DT_5032_0003.jpg", "5032_DT_5032_0003.png", "5032_DT_5032_0004.jpg", "5032_DT_5032_0004.png" },
+                FilesUnder(outDir));
             Assert.Equal("Cloud", scope.Settings.SelectedProcessPriorityTeamPhotos);
             Assert.True(scope.Settings.CropToSubjectTeamPhotos);
             using var bmp = SkiaSharp.SKBitmap.Decode(Path.Combine(outDir, "5032_DT_5032_0003.png"));
             Assert.Equal((48, 48), (bmp.Width, bmp.Height)); // the seed photo's subject
+        }
+        finally
+        {
+            vm.OnDisAppearing();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TeamPhotosRemoveBgOfLocalPhotosCountsTheOneThatFails()
+    {
+        using var scope = Folders()
+            .Set(s => s.SelectedProcessPriorityTeamPhotos, "Cloud")
+            .Set(s => s.CropToSubjectTeamPhotos, false)
+            .Set(s => s.PrependEventNumberTeamPhotos, false);
+        Global.TenantID = "T100";
+        var hiRes = Path.Combine(scope.Settings.PhotoStorageFolder, "Events", "T100", "5030", "5031", "HiRes");
+        Directory.CreateDirectory(hiRes);
+        File.Copy(Path.Combine(PhotoFolder("DT_5031_0001.jpg"), "DT_5031_0001.jpg"), Path.Combine(hiRes, "DT_5031_0001.jpg"));
+        File.WriteAllText(Path.Combine(hiRes, "DT_5031_0002.jpg"), "not a picture");
+        TestApp.Get<EventSelectionViewModel>().EventsCollection = new([GoldLions]);
+        var vm = TestApp.Get<TeamPhotosViewModel>();
+        vm.OnAppearing();
+        try
+        {
+            vm.EventCode = "5031";
+            vm.ProcessPriority = "Local";
+            vm.IsCropToSubject = true;
+            vm.IsPrependEventNumber = false;
+            Assert.Contains("1 photos copied, 1 failed.", await TestWait.AnsweringTheDialog(vm.RemoveBgCopyCommand.ExecuteAsync(null)));
+
+            var outDir = Path.Combine(scope.Settings.GraphicsWorkspaceFolder, "5030_MainEvent", "5031_TeamPhotos");
+            Assert.Equal(new[] { "DT_5031_0001.png" }, FilesUnder(outDir));
+            using var bmp = SkiaSharp.SKBitmap.Decode(Path.Combine(outDir, "DT_5031_0001.png"));
+            Assert.Equal((32, 16), (bmp.Width, bmp.Height)); // the picture's subject
         }
         finally
         {
@@ -148,10 +205,10 @@ public class PhotosPagesTests : IDisposable
             Assert.Equal("Gold Lions", vm.TeamName1);
             Assert.True(vm.ProcessCommand.CanExecute(null));
 
-            await AnsweringTheDialog(vm.ProcessCommand.ExecuteAsync(null));
+            await TestWait.AnsweringTheDialog(vm.ProcessCommand.ExecuteAsync(null));
             await vm.AddFolders([src]);
             vm.EventCode = "5031";
-            await AnsweringTheDialog(vm.ProcessCommand.ExecuteAsync(null));
+            await TestWait.AnsweringTheDialog(vm.ProcessCommand.ExecuteAsync(null));
 
             var ev = Path.Combine(scope.Settings.PhotoStorageFolder, "Events", "T100", "5030", "5031");
             Assert.Equal(Enumerable.Range(1, 6).Select(i => $"DT1234_5031_000{i}.jpg"),

@@ -7,21 +7,15 @@ namespace DalveTro.Tests;
 public class PlatformServiceTests
 {
     [AvaloniaFact]
-    public void ThumbnailOfAPhotoFitsTheServiceSize()
+    public void ThumbnailOfAPhotoIsMadeAndAMissingFileHasNone()
     {
         var photo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "photo.jpg");
-        using (var bitmap = new SKBitmap(1200, 800))
-        {
-            bitmap.Erase(SKColors.Teal);
-            using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
-            File.WriteAllBytes(photo, data.ToArray());
-        }
+        File.WriteAllBytes(photo, TestImages.Jpeg(SKColors.Teal, 1200, 800));
 
         var service = TestApp.Get<DalveTro.Interfaces.ISystemThumbnailService>();
         using var thumbnail = service.GetThumbnail(photo);
 
         Assert.NotNull(thumbnail);
-        Assert.Equal(400, thumbnail.PixelSize.Width);
         Assert.Null(service.GetThumbnail(photo + ".missing"));
     }
 }

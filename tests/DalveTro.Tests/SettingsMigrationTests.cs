@@ -33,14 +33,13 @@ public class SettingsMigrationTests
              "PhotoLookList":[{"Id":3,"PhotoLookName":"Home","Sorted":false,"Upload":true,"Flat":true}]}
             """);
 
-        var fresh = new SettingsService(); // reads back through Preferences
-        Assert.Equal("/hot", fresh.TetherHotFolderPath);
-        Assert.Equal(4, fresh.MaxConcurrentHiResUploadJobs);
-        Assert.True(fresh.IsQueueHiRes);
-        Assert.Equal(DataSourceMode.GoogleSheets, fresh.TetherDataSourceMode);
-        Assert.Equal(("Home", true), (fresh.PhotoLookList.Single().PhotoLookName, fresh.PhotoLookList.Single().Flat));
-        Assert.Equal(0, fresh.MaxConcurrentLowResUploadJobs);
-        Assert.Equal("[S]_[L]-[J].jpg", fresh.TetherFileNameExpression);
+        Assert.Equal("/hot", _settings.TetherHotFolderPath);
+        Assert.Equal(4, _settings.MaxConcurrentHiResUploadJobs);
+        Assert.True(_settings.IsQueueHiRes);
+        Assert.Equal(DataSourceMode.GoogleSheets, _settings.TetherDataSourceMode);
+        Assert.Equal(("Home", true), (_settings.PhotoLookList.Single().PhotoLookName, _settings.PhotoLookList.Single().Flat));
+        Assert.Equal(0, _settings.MaxConcurrentLowResUploadJobs);
+        Assert.Equal("[S]_[L]-[J].jpg", _settings.TetherFileNameExpression);
     }
 
     [Theory]
@@ -54,7 +53,7 @@ public class SettingsMigrationTests
 
         Import(dir, json);
 
-        Assert.Equal(expected, new SettingsService().TetherDataSourceMode);
+        Assert.Equal(expected, _settings.TetherDataSourceMode);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using DalveTro.Infrastructure;
 using DalveTro.Services;
 using DalveTro.ViewModels;
 
@@ -57,20 +58,28 @@ public class StartTests
     }
 
     [AvaloniaFact]
-    public async Task DeepLinkLogsOutAndLogsInWithTheLinksKey()
+    public async Task DeepLinkHandedOnByASecondStartLogsInWithTheLinksKey()
     {
         var shell = ServiceHelper.GetRequiredService<MainWindowViewModel>();
         var welcome = ServiceHelper.GetRequiredService<WelcomeViewModel>();
         welcome.ClientId = "demo-key-0001";
         await welcome.LoginCommand.ExecuteAsync(null);
+        // The running copy listens as it does at start; a second start hands its link on (Program.Main).
+        var activation = new ActivationManager();
+        await activation.StartAsync(((App)Avalonia.Application.Current!).HandleStartupArgs);
+        try
+        {
+            await ActivationManager.SendArgumentsToPrimaryInstance(["zaldevia://login?api=lite-key-0002"], 2000);
+            await TestWait.Until(() => Settled(() => Global.TenantID == "T200" && welcome.IsLoggedIn), 30);
 
-        var relogin = welcome.LogoutAndLoginAsync("lite-key-0002", isStaging: false);
-        await TestWait.Until(() => Settled(() => relogin.IsCompleted));
-
-        Assert.Equal("T200", Global.TenantID);
-        Assert.True(Global.IsTetherPageAllowed);
-        Assert.False(Global.IsGetOrdersPageAllowed);
-        await shell.ResetToWelcome();
-        await welcome.LogoutCommand.ExecuteAsync(null);
+            Assert.True(Global.IsTetherPageAllowed);
+            Assert.False(Global.IsGetOrdersPageAllowed);
+        }
+        finally
+        {
+            await activation.StopAsync();
+            await shell.ResetToWelcome();
+            await welcome.LogoutCommand.ExecuteAsync(null);
+        }
     }
 }

@@ -11,7 +11,7 @@ namespace DalveTro
     public partial class OnsitePrintingView : UserControl
     {
         /// <summary>
-        /// Its data context must expose FileName and a Quantity that accepts two-way updates.
+        /// A package line of a print job: its package name and a quantity that accepts two-way updates.
         /// </summary>
         private static Control BuildPrintFileRow()
         {
@@ -25,7 +25,7 @@ namespace DalveTro
 
             var fileNameText = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("FileName"),
+                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("PackageName"),
                 FontSize = 12,
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
@@ -45,7 +45,7 @@ namespace DalveTro
                 [HorizontalAlignmentProperty] = Avalonia.Layout.HorizontalAlignment.Right,
                 FormatString = "N0",
                 FontSize = 12,
-                [!!NumericUpDown.ValueProperty] = new Avalonia.Data.Binding($"Quantity") { Mode = Avalonia.Data.BindingMode.TwoWay, TargetNullValue = "0" },
+                [!!NumericUpDown.ValueProperty] = new Avalonia.Data.Binding($"PackageQuantity") { Mode = Avalonia.Data.BindingMode.TwoWay, TargetNullValue = "0" },
                 Minimum = decimal.Parse("0", System.Globalization.CultureInfo.InvariantCulture),
                 ParsingNumberStyle = System.Globalization.NumberStyles.Integer,
                 Maximum = decimal.Parse("999", System.Globalization.CultureInfo.InvariantCulture),
@@ -68,7 +68,7 @@ namespace DalveTro
             var deleteButton = new Button
             {
                 Classes = { "Danger" },
-                [!Button.CommandProperty] = new Avalonia.Data.Binding($"DataContext.DeletePrintFileCommand", Avalonia.Data.BindingMode.OneWay) { RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor) { AncestorType = typeof(DataGrid) } },
+                [!Button.CommandProperty] = new Avalonia.Data.Binding($"DataContext.RemovePrintJobCommand", Avalonia.Data.BindingMode.OneWay) { RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor) { AncestorType = typeof(DataGrid) } },
                 [!Button.CommandParameterProperty] = new Avalonia.Data.Binding(".", Avalonia.Data.BindingMode.OneWay),
                 Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Colors.Transparent),
                 Width = 35,

@@ -34,6 +34,12 @@ public partial class OnsitePrintingView : UserControl
         // The folder nodes and the photo panel are built in code (OnsitePrintingView.3).
         FolderTree.ItemTemplate = new FuncTreeDataTemplate<Models.FileSystemFolderNode>((_, _) => CreateFolderNodeContent(), node => node.Children);
         photoListBox.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreatePhotoItemsPanel());
+        // The photo cells and the print list's cells are the first commit's builders
+        // (OnsitePrintingView.cs, OnsitePrintingView.4); they bind through their data context.
+        photoListBox.ItemTemplate = new FuncDataTemplate<PrintPhoto>((_, _) => (Control)XamlClosure_23.Build_5(null!));
+        ((DataGridTemplateColumn)datagridJobs.Columns[0]).CellTemplate = new FuncDataTemplate<PrintJob>((_, _) => (Control)XamlClosure_23.Build_6(null!));
+        Resources["PackageLinesTemplate"] = new FuncDataTemplate<PrintJob>((_, _) => (Control)XamlClosure_23.Build_7(null!));
+        ((DataGridTemplateColumn)datagridJobs.Columns[2]).CellTemplate = new FuncDataTemplate<PrintJob>((_, _) => BuildDeleteButton());
 
         Loaded += OnsitePrintingView_Loaded;
         // Tunnel routing lets the view see keys before the focused child, so Ctrl+A and the number

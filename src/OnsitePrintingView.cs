@@ -53,7 +53,7 @@ namespace DalveTro {
                 tip.VerticalAlignment = VerticalAlignment.Stretch;
                 Image tipImage = new Image();
                 tipImage.Margin = new Thickness(2, 2, 2, 2);
-                tipImage.Bind(Image.SourceProperty, new Binding("PreviewSource"));
+                tipImage.Bind(Image.SourceProperty, new Binding("PreviewPhotoSource"));
                 tipImage.HorizontalAlignment = HorizontalAlignment.Stretch;
                 tipImage.VerticalAlignment = VerticalAlignment.Stretch;
                 tipImage.Stretch = Stretch.Uniform;
@@ -74,14 +74,14 @@ namespace DalveTro {
                 content.Children.Add(loading);
                 
                 Image thumbnail = new Image();
-                thumbnail.Bind(Image.SourceProperty, new Binding("ThumbnailSource"));
+                thumbnail.Bind(Image.SourceProperty, new Binding("ThumbnailPhotoSource"));
                 thumbnail.Stretch = Stretch.Uniform;
                 thumbnail.ZIndex = 2;
                 content.Children.Add(thumbnail);
                 
                 TextBlock label = new TextBlock();
                 Grid.SetRow(label, 1);
-                label.Bind(TextBlock.TextProperty, new Binding("ThumbnailLabel"));
+                label.Bind(TextBlock.TextProperty, new Binding("PhotoName"));
                 label.Margin = new Thickness(0, 2, 0, 0);
                 label.Foreground = new ImmutableSolidColorBrush(4278190080);
                 label.FontSize = 14;
@@ -112,7 +112,7 @@ namespace DalveTro {
                 tip.VerticalAlignment = VerticalAlignment.Stretch;
                 Image tipImage = new Image();
                 tipImage.Margin = new Thickness(2, 2, 2, 2);
-                tipImage.Bind(Image.SourceProperty, new Binding("Preview"));
+                tipImage.Bind(Image.SourceProperty, new Binding("PreviewPhotoSource"));
                 tipImage.HorizontalAlignment = HorizontalAlignment.Stretch;
                 tipImage.VerticalAlignment = VerticalAlignment.Stretch;
                 tipImage.Stretch = Stretch.Uniform;
@@ -127,7 +127,7 @@ namespace DalveTro {
                 root.Child = content;
                 
                 Image thumb = new Image();
-                thumb.Bind(Image.SourceProperty, new Binding("Thumb"));
+                thumb.Bind(Image.SourceProperty, new Binding("ThumbnailPhotoSource"));
                 thumb.Stretch = Stretch.Uniform;
                 thumb.Margin = new Thickness(2, 2, 2, 2);
                 thumb.VerticalAlignment = VerticalAlignment.Center;
@@ -136,7 +136,7 @@ namespace DalveTro {
                 
                 TextBlock label = new TextBlock();
                 Grid.SetRow(label, 1);
-                label.Bind(TextBlock.TextProperty, new Binding("Label"));
+                label.Bind(TextBlock.TextProperty, new Binding("FileName"));
                 label.Margin = new Thickness(1, 1, 1, 1);
                 label.FontSize = 12;
                 label.TextWrapping = TextWrapping.Wrap;
@@ -150,7 +150,7 @@ namespace DalveTro {
             
             public static object Build_7(IServiceProvider serviceProvider) {
                 ItemsControl root = new ItemsControl();
-                root.Bind(ItemsControl.ItemsSourceProperty, new Binding("AllSiblings"));
+                root.Bind(ItemsControl.ItemsSourceProperty, new Binding("PackageLines"));
                 // Each call must return a new panel, because a panel can have only one parent.
                 root.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_8(serviceProvider));
                 // Matches only PackageQuantityInfo items. The built control ignores the item
@@ -165,6 +165,8 @@ namespace DalveTro {
                 root.SetValue(StackPanel.OrientationProperty, Orientation.Vertical, BindingPriority.Template);
                 return root;
             }
+
+            public static object Build_9(IServiceProvider serviceProvider) => BuildPrintFileRow();
         }
     }
 }

@@ -18,6 +18,14 @@ internal static class PdfPreviewHelper
         return string.Equals(Path.GetExtension(filePath), ".pdf", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>The hover preview of a photo or PDF; null when the photo can't be read.</summary>
+    public static Bitmap? CreateHoverPreview(string filePath)
+    {
+        if (IsPdf(filePath)) return CreateFirstPagePreviewOrPlaceholder(filePath, HoverPreviewMaxDimension);
+        try { return new Bitmap(filePath); }
+        catch { return null; }
+    }
+
     /// <summary>
     /// Render errors are logged and, like a missing, empty or page-less file, fall back to the
     /// placeholder icon.

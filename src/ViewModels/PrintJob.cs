@@ -42,10 +42,7 @@ namespace DalveTro.ViewModels
             get
             {
                 if (_previewPhotoSource is null && !string.IsNullOrEmpty(FilePath))
-                {
-                    try { _previewPhotoSource = PdfPreviewHelper.IsPdf(FilePath) ? PdfPreviewHelper.CreateFirstPagePreviewOrPlaceholder(FilePath, 1200) : new Bitmap(FilePath); }
-                    catch { _previewPhotoSource = PdfPreviewHelper.IsPdf(FilePath) ? PdfPreviewHelper.CreateFirstPagePreviewOrPlaceholder(FilePath, 1200) : null; }
-                }
+                    _previewPhotoSource = PdfPreviewHelper.CreateHoverPreview(FilePath);
                 return _previewPhotoSource;
             }
         }

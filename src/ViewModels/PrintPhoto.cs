@@ -14,4 +14,9 @@ public partial class PrintPhoto : ObservableObject
 
     [ObservableProperty]
     private bool isSelected;
+
+    private Bitmap? _previewPhotoSource;
+
+    /// <summary>The hover preview, loaded on first read and kept, as <see cref="PrintJob.PreviewPhotoSource"/>.</summary>
+    public Bitmap? PreviewPhotoSource => _previewPhotoSource ??= Helpers.PdfPreviewHelper.CreateHoverPreview(PhotoPath);
 }

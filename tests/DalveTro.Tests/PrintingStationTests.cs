@@ -1,8 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DalveTro.Models;
 using DalveTro.Services;
 using DalveTro.ViewModels;
@@ -59,17 +61,9 @@ public class PrintingStationTests
         var folder = NewTempDir();
         WriteJpeg(folder, stem + ".jpg");
 
-        var view = new OnsitePrintingView { DataContext = station };
-        var window = new Window { Content = view, Width = 1400, Height = 900 };
-        window.Show();
+        var (view, window) = await ShowFolder(station, folder);
         try
         {
-            station.RootFolder = folder;
-            await station.LoadFolderTreeData();
-            var tree = view.FindControl<TreeView>("FolderTree")!;
-            tree.SelectedItem = station.FolderCollection[0];
-            await TestWait.Until(() => station.FilteredPhotos.Count == 1 && !station.IsGeneratingThumbnail);
-
             view.Focus();
             window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
             Dispatcher.UIThread.RunJobs();
@@ -91,5 +85,65 @@ public class PrintingStationTests
             config.UpdateFrom(saved);
             station.RefreshPackagesFromSettings();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task CodeBuiltCellsResizeTakeADigitQuantityAndDeleteTheRow()
+    {
+        var station = TestApp.Get<OnSitePrintingViewModel>();
+        var config = TestApp.Get<OnsitePrintingSettingsViewModel>().FirstPackage;
+        var saved = config.Clone();
+        config.UpdateFrom(Package("4x6"));
+        station.RefreshPackagesFromSettings();
+        var folder = NewTempDir();
+        WriteJpeg(folder, "cell.jpg");
+        var (view, window) = await ShowFolder(station, folder);
+        try
+        {
+            var cell = (Grid)view.FindControl<ListBox>("photoListBox")!.ContainerFromIndex(0)!.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "PhotoBorder").Parent!;
+            view.GetVisualDescendants().OfType<RadioButton>().Single(r => (string?)r.Tag == "90").IsChecked = true;
+            Assert.Equal(90, cell.Width);
+
+            view.Focus();
+            window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+            window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.None);
+            await TestWait.Until(() => view.GetVisualDescendants().OfType<NumericUpDown>().Any(b => b.IsArrangeValid));
+            var quantity = view.GetVisualDescendants().OfType<NumericUpDown>().Single();
+            Click(window, quantity);
+            foreach (var key in new[] { "x", "3" }) window.KeyTextInput(key);
+            Assert.Equal("3", quantity.Text); // the old "1" was selected and replaced; the letter was refused
+            Assert.Equal(3, station.TotalPrintPackages);
+
+            Click(window, view.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("Danger")));
+            Assert.Empty(station.PrintJobs);
+        }
+        finally
+        {
+            window.Close();
+            config.UpdateFrom(saved);
+            station.RefreshPackagesFromSettings();
+        }
+    }
+
+    /// <summary>The page in a window, showing the photos of the folder (one photo).</summary>
+    private static async Task<(OnsitePrintingView View, Window Window)> ShowFolder(OnSitePrintingViewModel station, string folder)
+    {
+        var view = new OnsitePrintingView { DataContext = station };
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        window.Show();
+        station.RootFolder = folder;
+        await station.LoadFolderTreeData();
+        view.FindControl<TreeView>("FolderTree")!.SelectedItem = station.FolderCollection[0];
+        await TestWait.Until(() => station.FilteredPhotos.Count == 1 && !station.IsGeneratingThumbnail);
+        Dispatcher.UIThread.RunJobs();
+        return (view, window);
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
     }
 }

@@ -10,6 +10,7 @@ using DalveTro.ImageProcessing;
 using DalveTro.Interfaces;
 using DalveTro.Messages;
 using DalveTro.Models;
+using DalveTro.Rclone;
 using Serilog;
 
 namespace DalveTro.ViewModels;
@@ -20,7 +21,8 @@ namespace DalveTro.ViewModels;
 /// &lt;initials&gt;&lt;photographer&gt;_&lt;event&gt;_&lt;nnnn&gt;&lt;ext&gt; (numbers go on after those already there),
 /// with its 300 px thumbnail in Thumbs and 1000 px preview in Preview; then the event is queued
 /// on the Uploader (an <see cref="UploadJob"/> through the messenger). The root is the photo
-/// storage folder, or the staging folder when photos are stored on a network share.
+/// storage folder, or the staging folder when photos are stored on a network share; then the
+/// event folder is copied to the same path on the share, and the jobs upload from there.
 /// </summary>
 public partial class ProcessPhotosViewModel : ViewModelBase
 {
@@ -28,6 +30,7 @@ public partial class ProcessPhotosViewModel : ViewModelBase
     private readonly IMessageBoxService _messageBoxService;
     private readonly SkiaSharpConverter _skiaSharpConverter;
     private readonly IMessenger _messenger;
+    private readonly SmbRcloneClient _smbRcloneClient;
 
     public EventSelectionViewModel EventSelectionVM { get; }
 
@@ -70,12 +73,14 @@ public partial class ProcessPhotosViewModel : ViewModelBase
         IMessageBoxService messageBoxService,
         EventSelectionViewModel eventSelectionViewModel,
         SkiaSharpConverter skiaSharpConverter,
-        IMessenger messenger)
+        IMessenger messenger,
+        SmbRcloneClient smbRcloneClient)
     {
         _settingsService = settingsService;
         _messageBoxService = messageBoxService;
         _skiaSharpConverter = skiaSharpConverter;
         _messenger = messenger;
+        _smbRcloneClient = smbRcloneClient;
         EventSelectionVM = eventSelectionViewModel;
         FilesAndFolderCollection.CollectionChanged += (_, _) => OnUi(() => ProcessCommand.NotifyCanExecuteChanged());
     }
@@ -166,7 +171,8 @@ public partial class ProcessPhotosViewModel : ViewModelBase
             return;
         }
 
-        var onShare = _settingsService.SelectedPhotoStorageMode == PhotoStorageMode.NetworkShare;
+        var storageMode = _settingsService.SelectedPhotoStorageMode;
+        var onShare = storageMode == PhotoStorageMode.NetworkShare;
         var root = onShare ? _settingsService.ProcessPhotoStagingFolder : _settingsService.PhotoStorageFolder;
         if (string.IsNullOrEmpty(root))
         {
@@ -200,7 +206,22 @@ public partial class ProcessPhotosViewModel : ViewModelBase
                 Progress = (double)++done / photos.Count;
             }
 
-            QueueUpload(selectedEvent, eventDir, eventPath, done);
+            if (onShare)
+            {
+                ProgressText = "Copying the photos to the network share";
+                var copy = await _smbRcloneClient.CopyDirectoryAsync(
+                    new SmbConnectionOptions(_settingsService.PhotoStorageServer, _settingsService.PhotoStorageShareName,
+                        _settingsService.PhotoStorageShareFolder, _settingsService.PhotoStorageUsername, _settingsService.PhotoStoragePassword),
+                    eventDir, eventPath, new Progress<SmbTransferProgress>(p => Progress = p.Percentage));
+                if (!copy.IsSuccessful)
+                {
+                    await _messageBoxService.ShowError("Error", copy.SanitizedError);
+                    return;
+                }
+            }
+
+            // A share job reads the event from its path on the share, as the Uploader lists it.
+            QueueUpload(selectedEvent, onShare ? eventPath : eventDir, eventPath, done, storageMode);
             await _messageBoxService.ShowSuccess("Process Photos", $"{done} photos of event {selectedEvent.EventCode} processed and queued for upload.");
 
             FilesAndFolderCollection.Clear();
@@ -236,7 +257,7 @@ public partial class ProcessPhotosViewModel : ViewModelBase
     /// Queues the event folder on the Uploader as the Uploader queues folders itself: one Both job
     /// for Lite members, otherwise a LowRes and a HiRes job as the queue settings ask.
     /// </summary>
-    private void QueueUpload(Event selectedEvent, string eventDir, string eventPath, int totalImages)
+    private void QueueUpload(Event selectedEvent, string source, string eventPath, int totalImages, PhotoStorageMode storageMode)
     {
         UploadJob NewJob(UploadType type)
         {
@@ -252,7 +273,8 @@ public partial class ProcessPhotosViewModel : ViewModelBase
             job.UploadType = type;
             job.JobStatus = JobStatus.Queued;
             job.ControlStatus = ControlStatus.Start;
-            job.SourceDirectory = eventDir;
+            job.SourceDirectory = source;
+            job.SourceStorageMode = storageMode;
             job.DestDirectory = $"gfevents:{(type == UploadType.HiRes ? Global.HiResAwsBucket : Global.LowResAwsBucket)}/{eventPath}/";
             job.DestHiResDirectory = $"gfevents:{Global.HiResAwsBucket}/{eventPath}/";
             return job;

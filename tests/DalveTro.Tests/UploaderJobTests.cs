@@ -68,22 +68,41 @@ public class UploaderJobTests
     }
 
     [AvaloniaFact]
-    public async Task AJobFromTheSambaShareLandsInS3AndPostsTheEventStatus()
+    public async Task ProcessPhotosOnTheSambaShareCopiesTheEventThereAndItsJobsUploadFromIt()
     {
         await using var s = await UploaderSession.StartAsync();
         await s.SetEventStatus("3002", ZALDEVIAStatusCode.Creating);
-        var options = s.UseShare();
-        var (stagingDir, eventPath) = s.MakeEvent(s.Temp.Path, "3002", Photos);
+        s.UseShare();
+        s.Settings.SelectedPhotoStorageMode = PhotoStorageMode.NetworkShare;
+        s.Settings.ProcessPhotoStagingFolder = Path.Combine(s.Temp.Path, "staging");
+        s.Settings.IsQueueLowRes = s.Settings.IsQueueHiRes = true;
+        (Global.TenantID, Global.AppType) = ("T300", ZALDEVIAAppType.Standard);
+        var photos = Directory.CreateDirectory(Path.Combine(s.Temp.Path, "card")).FullName;
+        for (var i = 1; i <= Photos; i++)
+            File.WriteAllBytes(Path.Combine(photos, $"IMG_{i}.jpg"), TestImages.Jpeg(new SkiaSharp.SKColor((byte)(i * 40), 80, 120)));
 
-        // Onto the share as Process Photos leaves a network-share event; then the local copy goes.
-        var staged = await ServiceHelper.GetRequiredService<SmbRcloneClient>().CopyDirectoryAsync(options, stagingDir, eventPath);
-        Assert.True(staged.IsSuccessful, staged.SanitizedError);
-        Directory.Delete(stagingDir, true);
+        var vm = TestApp.Get<ProcessPhotosViewModel>();
+        vm.Reset();
+        await vm.EventSelectionVM.RefreshMainEventDataCore();
+        Assert.True(vm.EventSelectionVM.SelectMainEvent("UPLOAD26"));
+        await TestWait.Until(() => vm.EventSelectionVM.EventsCollection.Any(e => e.EventCode == "3002"));
+        await vm.AddFolders([photos]);
+        (vm.PhotoGrapherNo, vm.IngestorInitials, vm.EventCode) = ("1234", "ut", "3002");
+        var before = s.Vm.JobsCollection.ToList();
+        var process = vm.ProcessCommand.ExecuteAsync(null);
+        await TestWait.Until(() => DialogHost.Instance.IsDialogOpen, 60);
+        DialogHost.Instance.Close(true);
+        await process;
 
-        var (low, hi) = s.SendLikeProcessPhotos(await s.GetEvent("3002"), eventPath, eventPath, Photos, PhotoStorageMode.NetworkShare);
-        await s.Until(() => low.IsStatusUpdated && hi.IsStatusUpdated, 60, low, hi);
+        // Queued to read the event from its path on the share.
+        const string eventPath = "Events/T300/UPLOAD26/3002";
+        var jobs = s.Vm.JobsCollection.Except(before).ToList();
+        s.Track(jobs);
+        Assert.Equal([UploadType.LowRes, UploadType.HiRes], jobs.Select(j => j.UploadType));
+        Assert.All(jobs, j => Assert.Equal((PhotoStorageMode.NetworkShare, eventPath), (j.SourceStorageMode, j.SourceDirectory)));
+        await s.Until(() => jobs.All(j => j.IsStatusUpdated), 60, [.. jobs]);
 
-        Assert.All(new[] { low, hi }, job => Assert.Equal(Photos, s.Stored(job).UploadedImages));
+        Assert.All(jobs, job => Assert.Equal(Photos, s.Stored(job).UploadedImages));
         Assert.Equal(2 * Photos, (await s.S3.GetUniqueFileNamesWithPrefixAsync(Global.LowResAwsBucket, eventPath)).Count());
         Assert.Equal(Photos, (await s.S3.GetUniqueFileNamesWithPrefixAsync(Global.HiResAwsBucket, eventPath)).Count());
         Assert.Equal((int)ZALDEVIAStatusCode.Available, (await s.GetEvent("3002")).ZALDEVIAStatusCode);
@@ -271,7 +290,7 @@ internal sealed class UploaderSession : IAsyncDisposable
 
     private readonly List<Guid> _jobs = [];
     private readonly string? _apiKey;
-    private readonly bool _isGalriRio = Global.IsGalriRio;
+    private readonly (bool, string?, ZALDEVIAAppType) _globals = (Global.IsGalriRio, Global.TenantID, Global.AppType);
     private readonly Dictionary<string, object?> _settings = [];
 
     private static readonly string[] SavedSettings =
@@ -282,6 +301,7 @@ internal sealed class UploaderSession : IAsyncDisposable
         nameof(ISettingsService.WebHookIsHiRes), nameof(ISettingsService.SelectedPhotoStorageMode), nameof(ISettingsService.PhotoStorageFolder),
         nameof(ISettingsService.PhotoStorageServer), nameof(ISettingsService.PhotoStorageShareName), nameof(ISettingsService.PhotoStorageShareFolder),
         nameof(ISettingsService.PhotoStorageUsername), nameof(ISettingsService.PhotoStoragePassword),
+        nameof(ISettingsService.ProcessPhotoStagingFolder), nameof(ISettingsService.IsQueueLowRes), nameof(ISettingsService.IsQueueHiRes),
     ];
 
     private UploaderSession()
@@ -329,15 +349,13 @@ internal sealed class UploaderSession : IAsyncDisposable
     }
 
     /// <summary>The samba share of the stand-ins, in a folder of this session's own.</summary>
-    public SmbConnectionOptions UseShare()
+    public void UseShare()
     {
         Settings.PhotoStorageServer = Environment.GetEnvironmentVariable("DALVETRO_SMB_HOST")!;
         Settings.PhotoStorageShareName = Environment.GetEnvironmentVariable("DALVETRO_SMB_SHARE")!;
         Settings.PhotoStorageShareFolder = $"b1-jobs-{Run}";
         Settings.PhotoStorageUsername = Environment.GetEnvironmentVariable("DALVETRO_SMB_USER")!;
         Settings.PhotoStoragePassword = Environment.GetEnvironmentVariable("DALVETRO_SMB_PASSWORD")!;
-        return new SmbConnectionOptions(Settings.PhotoStorageServer, Settings.PhotoStorageShareName, Settings.PhotoStorageShareFolder,
-            Settings.PhotoStorageUsername, Settings.PhotoStoragePassword);
     }
 
     /// <summary>An event folder as Process Photos leaves it: &lt;root&gt;/Events/&lt;tenant&gt;/&lt;main event&gt;/&lt;event&gt;/{HiRes,Thumbs,Preview}.</summary>
@@ -362,8 +380,7 @@ internal sealed class UploaderSession : IAsyncDisposable
     }
 
     /// <summary>A job as Process Photos queues it (ProcessPhotosViewModel.QueueUpload).</summary>
-    public UploadJob NewJob(UploadType type, Event? ev, string eventPath, string source, int totalImages,
-        PhotoStorageMode mode = PhotoStorageMode.LocalFolder)
+    public UploadJob NewJob(UploadType type, Event? ev, string eventPath, string source, int totalImages)
     {
         var job = UploadJob.CreateNew();
         job.EventCode = ev?.EventCode ?? "9999";
@@ -378,7 +395,6 @@ internal sealed class UploaderSession : IAsyncDisposable
         job.JobStatus = JobStatus.Queued;
         job.ControlStatus = ControlStatus.Start;
         job.SourceDirectory = source;
-        job.SourceStorageMode = mode;
         job.DestDirectory = $"gfevents:{(type == UploadType.HiRes ? Global.HiResAwsBucket : Global.LowResAwsBucket)}/{eventPath}/";
         job.DestHiResDirectory = $"gfevents:{Global.HiResAwsBucket}/{eventPath}/";
         return job;
@@ -386,10 +402,10 @@ internal sealed class UploaderSession : IAsyncDisposable
 
     /// <summary>Sends the LowRes and HiRes jobs of one event through the messenger, as Process Photos does.</summary>
     public (UploadJob low, UploadJob hi) SendLikeProcessPhotos(Event ev, string eventPath, string source, int totalImages,
-        PhotoStorageMode mode = PhotoStorageMode.LocalFolder, bool lowRes = true, bool hiRes = true)
+        bool lowRes = true, bool hiRes = true)
     {
-        var low = lowRes ? Send(NewJob(UploadType.LowRes, ev, eventPath, source, totalImages, mode)) : null;
-        var hi = hiRes ? Send(NewJob(UploadType.HiRes, ev, eventPath, source, totalImages, mode)) : null;
+        var low = lowRes ? Send(NewJob(UploadType.LowRes, ev, eventPath, source, totalImages)) : null;
+        var hi = hiRes ? Send(NewJob(UploadType.HiRes, ev, eventPath, source, totalImages)) : null;
         return (low!, hi!);
     }
 
@@ -445,7 +461,7 @@ internal sealed class UploaderSession : IAsyncDisposable
 
         foreach (var (name, value) in _settings)
             typeof(ISettingsService).GetProperty(name)!.SetValue(Settings, value);
-        Global.IsGalriRio = _isGalriRio;
+        (Global.IsGalriRio, Global.TenantID, Global.AppType) = _globals;
         if (_apiKey is null) Api.SignOut();
         else await Api.GetPartner(_apiKey);
         Temp.Dispose();

@@ -328,6 +328,9 @@ internal sealed class UploaderSession : IAsyncDisposable
         session.Settings.IsColorCorrect = false;
         Global.IsGalriRio = false;
         await session.Api.GetPartner(UploaderStandIn.ApiKey);
+        // As log-in tells the uploader the partner's type (a Lite partner logged in before would leave it combined).
+        Global.AppType = ZALDEVIAAppType.Standard;
+        session.Messenger.Send(new PartnerDataUpdatedMessage());
         await session.Vm.InitializeAsync();
         return session;
     }

@@ -172,7 +172,7 @@ public class TetherShootingTests
         var hookPath = "tether-shooting-" + Guid.NewGuid().ToString("N");
         vm.WebhookUrl = Global.GfApiUrl!.Replace("/gf/api/", "/hooks/" + hookPath);
         TetherPage.Flip(v => vm.IsWebhookUrlEnabled = v, true);
-        TetherPage.Flip(v => vm.IsTemplifiedEnabled = v, Global.TemplifiedApiUrl is not null);
+        TetherPage.Flip(v => vm.IsTemplifiedEnabled = v, true);
         vm.PhotoLooksCollection[0].Flat = true;
         var processor = ServiceHelper.GetRequiredService<TetherPhotoUploadJobProcessor>();
         TetherPhotoUploadJob? done = null;
@@ -219,9 +219,8 @@ public class TetherShootingTests
             Assert.Equal(1, await HooksReceived(hookPath));
             using var http = new HttpClient();
             Assert.Contains("X-Amz-Signature=", done.CurrentLookSignedUrl);
-            if (Global.TemplifiedApiUrl is not null)
-                Assert.True((await http.GetStringAsync(Global.TemplifiedApiUrl.TrimEnd('/') + "/_received")).Contains(done.CurrentLookSignedUrl![^16..]),
-                    "Templified did not get " + done.CurrentLookSignedUrl);
+            Assert.True((await http.GetStringAsync(Global.TemplifiedApiUrl!.TrimEnd('/') + "/_received")).Contains(done.CurrentLookSignedUrl![^16..]),
+                "Templified did not get " + done.CurrentLookSignedUrl);
 
             // Re-check: the shot look is shown again from S3; Accept sends it to the webhook again.
             vm.SelectedPlayer = null;

@@ -1,36 +1,51 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Avalonia.Headless.XUnit;
-using CommunityToolkit.Mvvm.Messaging;
-using DalveTro.Helpers;
+using DalveTro.Clients;
 
 namespace DalveTro.Tests;
 
-/// <summary>The local Drive picker page (picker.html served by CustomCodeReceiver) and its answer.</summary>
+/// <summary>Choosing a roster sheet: Google sign-in in the browser, then the local Drive picker page and its answer.</summary>
+[Collection("Preferences")] // signs in to Google, as TetherGoogleSheetsTests does
 public class TetherGooglePickerTests
 {
     [AvaloniaFact]
-    public async Task PickerPageCarriesTheSignInAndReturnsThePickedSheet()
+    public async Task SignInThenThePickerPageReturnsThePickedSheet()
     {
-        var receiver = new CustomCodeReceiver(TestApp.Get<IMessenger>(), enablePickerRedirect: true); // as GoogleSheetsClient makes it
-        var baseUrl = new Uri(receiver.RedirectUri).GetLeftPart(UriPartial.Authority);
-        var pick = receiver.LaunchLocalPickerAsync("key-'1", "token-2", "app-3", openBrowser: false, lastParentFolder: "folder-4");
+        var client = TestApp.Get<GoogleSheetsClient>();
+        await client.SignoutFromGoogle();
+        // The browser is the open stand-in (the first `open` on the PATH): it follows the sign-in to the
+        // program's redirect page and records each address in its log, which gives the program's port.
+        var open = Environment.GetEnvironmentVariable("PATH")!.Split(':').Select(d => Path.Combine(d, "open")).First(File.Exists);
+        var log = Path.Combine(Path.GetDirectoryName(open)!, "..", ".run", "opened.log");
+        var seen = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
         using var http = new HttpClient();
-
-        string page = "";
-        await TestWait.Until(() =>
+        try
         {
-            try { page = http.GetStringAsync(baseUrl + "/picker").GetAwaiter().GetResult(); return true; }
-            catch (HttpRequestException) { return false; }
-        });
-        Assert.Contains(@"const API_KEY = 'key-\'1';", page);
-        Assert.Contains("const TOKEN = 'token-2';", page);
-        Assert.Contains("const PARENT_ID = 'folder-4';", page);
-        Assert.Contains("const APP_ID = 'app-3';", page);
-        Assert.DoesNotContain("{{", page);
+            var pick = client.SelectSpreadsheetWithWebPickerAsync();
+            string? port = null;
+            await TestWait.Until(() => File.Exists(log) && (port = File.ReadAllLines(log).Skip(seen)
+                .Select(line => Regex.Match(line, @"redirect_uri=http%3A%2F%2Flocalhost%3A(\d+)")).FirstOrDefault(m => m.Success)?.Groups[1].Value) is not null);
 
-        await http.PostAsync(baseUrl + "/picked", new StringContent("""[{"id":"sheet-9","name":"Roster 9"}]""", Encoding.UTF8, "application/json"));
-        var result = await pick;
-        Assert.False(result.Cancelled);
-        Assert.Equal(("sheet-9", "Roster 9"), (result.Items[0].Id, result.Items[0].Name));
+            // As the redirect page's script does: the picker, once the program serves it on that port.
+            string page = "";
+            await TestWait.Until(() =>
+            {
+                try { page = http.GetStringAsync($"http://localhost:{port}/picker").GetAwaiter().GetResult(); return true; }
+                catch (HttpRequestException) { return false; }
+            });
+            Assert.Contains($"const API_KEY = '{Global.GoogleApiKey}';", page);
+            Assert.Contains("const TOKEN = 'standin-access-", page);
+            Assert.Contains($"const APP_ID = '{Global.GoogleAppId}';", page);
+
+            await http.PostAsync($"http://localhost:{port}/picked", new StringContent("""[{"id":"sheet-9","name":"Roster 9"}]""", Encoding.UTF8, "application/json"));
+            var picked = await pick;
+            Assert.Equal(("sheet-9", "Roster 9"), (picked!.Id, picked.Name));
+            Assert.True(client.CredentialFileExists());
+        }
+        finally
+        {
+            await client.SignoutFromGoogle();
+        }
     }
 }

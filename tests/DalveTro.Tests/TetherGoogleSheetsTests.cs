@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
 using DalveTro.Clients;
 using DalveTro.Enums;
+using DalveTro.Interfaces;
 using DalveTro.Messages;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
@@ -23,6 +24,8 @@ public class TetherGoogleSheetsTests
             AccessToken = "expired", RefreshToken = "standin-refresh", ExpiresInSeconds = 60, IssuedUtc = DateTime.UtcNow.AddHours(-2),
         });
         Assert.True(client.CredentialFileExists());
+        var service = TestApp.Get<IPlayerPersistanceService>();
+        var mode = service.CreateContextSnapshot().DataSourceMode;
 
         try
         {
@@ -33,7 +36,6 @@ public class TetherGoogleSheetsTests
             // A row whose trailing cells the API leaves out still reads as a full row.
             Assert.Equal((3, "", ""), players.Where(p => p.LastName == "Stone").Select(p => (p.RowNumber, p.PhotoUrl, p.PhotoSequence)).Single());
 
-            var service = await TetherRosterTests.SignedInRoster();
             service.SetDataSourceMode(DataSourceMode.GoogleSheets);
             service.SetSelectedGoogleSheet(new Models.PickItem { Id = "standin-roster-1", Name = "Roster" });
             var dana = (await service.LoadPlayersAsync()).Single(p => p.Barcode == "10001");
@@ -44,6 +46,9 @@ public class TetherGoogleSheetsTests
         }
         finally
         {
+            // The tether page's own source is put back: the service is the page's.
+            service.SetSelectedGoogleSheet(null);
+            service.SetDataSourceMode(mode);
             await client.SignoutFromGoogle();
             messenger.UnregisterAll(this);
         }

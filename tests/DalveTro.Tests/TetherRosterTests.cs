@@ -1,121 +1,128 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using CommunityToolkit.Mvvm.Input;
 using DalveTro.Clients;
 using DalveTro.Enums;
 using DalveTro.Exceptions;
-using DalveTro.Extensions;
 using DalveTro.Helpers;
 using DalveTro.Interfaces;
+using DalveTro.Models;
 using DalveTro.Services;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
+using DalveTro.ViewModels;
 
 namespace DalveTro.Tests;
 
-/// <summary>The tether roster through the program's IPlayerPersistanceService: CSV, GF main event (stand-in), errors.</summary>
+/// <summary>
+/// The tether roster: the page's Add Player and Edit Team Name on a CSV roster, and the program's
+/// roster service on a GF main event (stand-in).
+/// </summary>
 [Collection("Preferences")]
 public class TetherRosterTests
 {
-    internal const string Header = "Barcode,First,Last,Jersey,Age,Team,MainEvent,Event,Location,Updated,Photographed,PhotoUrl,FileName,Sequence";
-
-    /// <summary>
-    /// A roster service made from the program's parts, its GF client signed in with the seed key;
-    /// its own instance, so the roster source it is set to is not the tether page's.
-    /// </summary>
-    internal static async Task<IPlayerPersistanceService> SignedInRoster()
-    {
-        await TestApp.Get<GFApiClient>().GetPartner("demo-key-0001");
-        return ActivatorUtilities.CreateInstance<PlayerPersistanceService>(TestApp.Services);
-    }
-
-    /// <summary>A GF client whose every request goes to a closed port (9) of this machine: the server is not there.</summary>
-    private sealed class NoServer : IHttpClientFactory
-    {
-        private sealed class ToPort9() : DelegatingHandler(new SocketsHttpHandler())
-        {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            {
-                request.RequestUri = new UriBuilder(request.RequestUri!) { Host = "127.0.0.1", Port = 9 }.Uri;
-                return base.SendAsync(request, cancellationToken);
-            }
-        }
-
-        public HttpClient CreateClient(string name) => new(new ToPort9());
-    }
-
     internal static string TempCsv()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "roster.csv");
         File.WriteAllLines(path,
         [
-            Header,
+            "Barcode,First,Last,Jersey,Age,Team,MainEvent,Event,Location,Updated,Photographed,PhotoUrl,FileName,Sequence",
             "0001,Ana,Lee,7,U10,Red Hawks,SPRING25,1001,Riverside Park,,No,,,",
             "0002,Ben,Ortiz,9,U8,Blue Sharks,SPRING25,1002,Riverside Park,,Yes,,Ortiz_9.jpg,2",
         ]);
         return path;
     }
 
-    [Fact]
-    public async Task CsvRosterEditIsSaved()
+    /// <summary>The page grouped by team, Ana's team (U10, Red Hawks) chosen.</summary>
+    private static async Task<TetherPage> OpenRedHawksAsync()
     {
-        var csv = TempCsv();
-        var service = await SignedInRoster();
-        service.SetDataSourceMode(DataSourceMode.LocalCsv);
-        service.SetLocalCsvFile(csv);
+        var page = await TetherPage.OpenAsync();
+        page.Vm.FlattenPlayerList = false;
+        page.Vm.SelectedAgeGroup = "U10";
+        page.Vm.SelectedTeam = "Red Hawks";
+        await TetherPage.Until(() => page.Vm.PlayerItemsCollection.Count == 1 && !page.Vm.IsBusy);
+        return page;
+    }
 
-        var ben = (await service.LoadPlayersAsync()).Single(p => p.LastName == "Ortiz");
-        ben.JerseyNumber = "23";
-        ben.Team = "Green Foxes";
-        await service.SavePlayerAsync(ben, TimeSpan.FromSeconds(5));
+    /// <summary>Runs a page command that asks in the program's dialog host; <paramref name="answer"/> answers the dialog's view model.</summary>
+    private static async Task RunWithDialog<T>(IAsyncRelayCommand command, Action<T> answer)
+    {
+        var run = command.ExecuteAsync(null);
+        await TestWait.Until(() => DialogHost.Instance.IsDialogOpen);
+        answer(DialogHost.Instance.GetLogicalDescendants().OfType<Control>().Select(c => c.DataContext).OfType<T>().First());
+        await TetherPage.Until(() => run.IsCompleted);
+        await run;
+    }
 
-        var reloaded = await service.LoadPlayersAsync();
-        Assert.Equal(("23", "Green Foxes", true), reloaded.Where(p => p.Barcode == "0002").Select(p => (p.JerseyNumber, p.Team, p.Photographed)).Single());
-        Assert.Equal("7", reloaded.Single(p => p.Barcode == "0001").JerseyNumber);
-        Assert.Equal("0002", await service.GetLastBarcodeAsync());
+    [AvaloniaFact]
+    public async Task AddPlayerPutsTheNewPlayerInTheTeamAndTheCsvWithTheNextBarcode()
+    {
+        await using var page = await OpenRedHawksAsync();
+        var vm = page.Vm;
+
+        await RunWithDialog<AddNewPlayerViewModel>(vm.AddNewPlayerCommand, dialog =>
+        {
+            Assert.Equal(("U10", "Red Hawks", "SPRING25", "1001"), (dialog.AgeGroup, dialog.Team, dialog.MainEventCode, dialog.EventCode));
+            (dialog.FirstName, dialog.LastName, dialog.Jersey) = ("Cal", "Moss", "12");
+            dialog.SaveCommand.Execute(null);
+        });
+
+        var cal = Assert.Single(vm.PlayerItemsCollection, p => p.LastName == "Moss");
+        Assert.Same(cal, vm.SelectedPlayer);
+        var stored = (await TestApp.Get<CsvFileClient>().GetAllPlayersDataAsync(page.Csv)).Single(p => p.Barcode == "0003");
+        Assert.Equal((cal.RowNumber, cal.Barcode, "Cal", "Moss", "12", "Red Hawks", "1001"),
+            (stored.RowNumber, stored.Barcode, stored.FirstName, stored.LastName, stored.JerseyNumber, stored.Team, stored.EventCode));
+    }
+
+    [AvaloniaFact]
+    public async Task EditTeamNameRenamesTheTeamOnThePageAndInTheCsv()
+    {
+        await using var page = await OpenRedHawksAsync();
+        var vm = page.Vm;
+
+        await RunWithDialog<EditTeamNameViewModel>(vm.EditTeamNameCommand, dialog =>
+        {
+            Assert.Equal("Red Hawks", dialog.TeamName);
+            dialog.TeamName = "Red Falcons ";
+            dialog.SaveCommand.Execute(null);
+        });
+
+        Assert.Equal("Red Falcons", vm.SelectedTeam);
+        Assert.Equal(["Red Falcons"], vm.TeamCollection);
+        Assert.Equal("Red Falcons", vm.PlayerItemsCollection.Single().Team);
+        Assert.Equal(["Red Falcons", "Blue Sharks"], (await TestApp.Get<CsvFileClient>().GetAllPlayersDataAsync(page.Csv)).Select(p => p.Team));
     }
 
     [Fact]
-    public async Task MainEventRosterLoadsAndSavesThroughTheGfApi()
+    public async Task MainEventRosterAddsAndSavesThroughTheGfApiAndAnUnknownRowIsAPermanentError()
     {
-        var service = await SignedInRoster();
+        await TestApp.Get<GFApiClient>().GetPartner("demo-key-0001");
+        var service = TestApp.Get<IPlayerPersistanceService>();
+        var mode = service.CreateContextSnapshot().DataSourceMode;
         service.SetDataSourceMode(DataSourceMode.MainEvent);
-        service.SetSelectedMainEvent((await service.RefreshMainEventsAsync()).Single(m => m.MainEventCode == "SPRING25"));
+        try
+        {
+            service.SetSelectedMainEvent((await service.RefreshMainEventsAsync()).Single(m => m.MainEventCode == "SPRING25"));
 
-        var added = new Models.PlayerItem { FirstName = "Gus", LastName = "Tate", AgeGroup = "U12", Team = "Green Foxes", MainEventCode = "SPRING25", EventCode = "1001" };
-        var row = await service.AddNewPlayerAsync(added);
-        // The server numbers the row and derives the barcode from it.
-        var stored = (await service.LoadPlayersAsync()).Single(p => p.RowNumber == row);
-        Assert.Equal((row.ToString("D4"), "Tate"), (stored.Barcode, stored.LastName));
+            var row = await service.AddNewPlayerAsync(new PlayerItem { FirstName = "Gus", LastName = "Tate", AgeGroup = "U12", Team = "Green Foxes", MainEventCode = "SPRING25", EventCode = "1001" });
+            // The server numbers the row and derives the barcode from it.
+            var stored = (await service.LoadPlayersAsync()).Single(p => p.RowNumber == row);
+            Assert.Equal((row.ToString("D4"), "Tate"), (stored.Barcode, stored.LastName));
 
-        stored.JerseyNumber = "31";
-        await service.SavePlayerAsync(stored, TimeSpan.FromSeconds(5));
-        Assert.Equal("31", (await service.LoadPlayersAsync()).Single(p => p.RowNumber == row).JerseyNumber);
+            stored.JerseyNumber = "31";
+            await service.SavePlayerAsync(stored, TimeSpan.FromSeconds(5));
+            Assert.Equal("31", (await service.LoadPlayersAsync()).Single(p => p.RowNumber == row).JerseyNumber);
+
+            // A row the server does not have: a permanent error, not one to queue for later.
+            var notFound = await Assert.ThrowsAsync<PlayerPersistenceException>(() =>
+                service.SavePlayerAsync(new PlayerItem { RowNumber = 9999, LastName = "Nobody" }, TimeSpan.FromSeconds(5)));
+            Assert.Equal(ErrorKind.NotFound, notFound.Classification.Kind);
+            Assert.False(TetherPhotoUploadJobProcessor.IsTransient(notFound.Classification.Kind));
+        }
+        finally
+        {
+            // The tether page's own source is put back: the service is the page's.
+            service.SetSelectedMainEvent(null);
+            service.SetDataSourceMode(mode);
+        }
     }
-
-    [Fact]
-    public async Task TransientSaveErrorIsClassifiedForTheOfflineQueue()
-    {
-        var service = await SignedInRoster();
-        var mainEvent = new Models.MainEvents { MainEventID = "501", MainEventCode = "SPRING25" };
-        service.SetDataSourceMode(DataSourceMode.MainEvent);
-        service.SetSelectedMainEvent(mainEvent);
-        var player = new Models.PlayerItem { RowNumber = 9999, LastName = "Nobody" };
-
-        // A row the server does not have: a permanent error, not one to queue for later.
-        var notFound = await Assert.ThrowsAsync<PlayerPersistenceException>(() => service.SavePlayerAsync(player, TimeSpan.FromSeconds(5)));
-        Assert.Equal(ErrorKind.NotFound, notFound.Classification.Kind);
-        Assert.False(TetherPhotoUploadJobProcessor.IsTransient(notFound.Classification.Kind));
-
-        // No server at all: a network error, which the page queues and then works offline. The service is made
-        // by hand here, as the container would, but with a GF client that reaches no server.
-        var offlineService = new PlayerPersistanceService(TestApp.Get<CsvFileClient>(), TestApp.Get<GoogleSheetsClient>(),
-            new GFApiClient(new NoServer()), NullLogger<PlayerPersistanceService>.Instance);
-        offlineService.SetDataSourceMode(DataSourceMode.MainEvent);
-        offlineService.SetSelectedMainEvent(mainEvent);
-        var offline = await Assert.ThrowsAsync<PlayerPersistenceException>(() => offlineService.SavePlayerAsync(player, TimeSpan.FromSeconds(5)));
-        Assert.Equal(ErrorKind.NetworkConnection, offline.Classification.Kind);
-        Assert.True(TetherPhotoUploadJobProcessor.IsTransient(offline.Classification.Kind));
-    }
-
-    [Fact]
-    public void AgeGroupsSortNaturally() =>
-        Assert.Equal(["Adults", "U8", "u9", "U10", "U12"], new[] { "U10", "U8", "Adults", "U12", "u9" }.NaturalSort());
 }

@@ -120,7 +120,7 @@ internal sealed class TetherPage : IAsyncDisposable
     public static Task Until(Func<bool> condition, int timeoutSeconds = 30) => TestWait.Until(() =>
     {
         if (DialogHost.Instance.IsDialogOpen)
-            Assert.Fail("Unexpected dialog: " + string.Join(" | ", DialogHost.Instance.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)));
+            Assert.Fail("Unexpected dialog: " + TestWait.DialogText());
         return condition();
     }, timeoutSeconds);
 

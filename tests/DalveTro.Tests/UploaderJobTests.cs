@@ -1,7 +1,11 @@
+using System.ComponentModel;
+using System.Linq.Expressions;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Messaging;
 using DalveTro.Clients;
 using DalveTro.Enums;
@@ -9,7 +13,6 @@ using DalveTro.Interfaces;
 using DalveTro.Messages;
 using DalveTro.Models;
 using DalveTro.Rclone;
-using DalveTro.Services;
 using DalveTro.ViewModels;
 
 namespace DalveTro.Tests;
@@ -29,8 +32,8 @@ public class UploaderJobTests
         await using var s = await UploaderSession.StartAsync();
         await s.SetEventStatus("3001", ZALDEVIAStatusCode.Creating);
         var hookPath = s.UseWebhook();
-        s.Settings.IsColorCorrect = true;
-        var (eventDir, eventPath) = s.MakeEvent(s.Temp.Path, "3001", Photos);
+        s.Set(x => x.IsColorCorrect, true);
+        var (eventDir, eventPath) = s.MakeEvent("3001", Photos);
 
         var statuses = new List<JobStatus>();
         var (low, hi) = s.SendLikeProcessPhotos(await s.GetEvent("3001"), eventPath, eventDir, Photos);
@@ -44,9 +47,7 @@ public class UploaderJobTests
         foreach (var job in new[] { low, hi })
         {
             var stored = s.Stored(job);
-            Assert.Equal(JobStatus.Completed, stored.JobStatus);
-            Assert.Equal(Photos, stored.UploadedImages);
-            Assert.True(stored.IsStatusUpdated);
+            Assert.Equal((JobStatus.Completed, Photos, true), (stored.JobStatus, stored.UploadedImages, stored.IsStatusUpdated));
             Assert.True(stored.ProcessEndTime >= stored.ProcessStartTime);
             Assert.Equal(1.0, job.Progress);
         }
@@ -56,15 +57,17 @@ public class UploaderJobTests
         Assert.Equal((int)ZALDEVIAStatusCode.Available, (await s.GetEvent("3001")).ZALDEVIAStatusCode);
         Assert.True((await ServiceHelper.GetRequiredService<GFCorrectionApiClient>().GetCorrectionEnabledAsync(eventPath))?.Enabled);
 
-        var hooks = await UploaderSession.PollAsync(async () =>
+        // The webhook is posted after the status, one per upload type (waited for up to 15 s).
+        var hooks = new List<string>();
+        for (var tries = 0; hooks.Count < 2 && tries < 150; tries++)
         {
-            var received = await UploaderSession.Http.GetFromJsonAsync<List<JsonElement>>($"{UploaderStandIn.BaseUrl}/hooks/_received");
-            var mine = received!.Where(h => h.GetProperty("Path").GetString() == hookPath).ToList();
-            return mine.Count == 2 ? mine : null;
-        });
-        Assert.Equal(["HiRes", "LowRes"], hooks
-            .Select(h => JsonDocument.Parse(h.GetProperty("Body").GetString()!).RootElement.GetProperty("UploadType").GetString())
-            .Order());
+            await Task.Delay(100);
+            hooks = (await UploaderSession.Http.GetFromJsonAsync<List<JsonElement>>($"{UploaderSession.BaseUrl}/hooks/_received"))!
+                .Where(h => h.GetProperty("Path").GetString() == hookPath)
+                .Select(h => JsonDocument.Parse(h.GetProperty("Body").GetString()!).RootElement)
+                .Select(b => $"{b.GetProperty("MainEventCode")} {b.GetProperty("EventCode")} {b.GetProperty("UploadType")}").Order().ToList();
+        }
+        Assert.Equal(["UPLOAD26 3001 HiRes", "UPLOAD26 3001 LowRes"], hooks);
     }
 
     [AvaloniaFact]
@@ -73,9 +76,8 @@ public class UploaderJobTests
         await using var s = await UploaderSession.StartAsync();
         await s.SetEventStatus("3002", ZALDEVIAStatusCode.Creating);
         s.UseShare();
-        s.Settings.SelectedPhotoStorageMode = PhotoStorageMode.NetworkShare;
-        s.Settings.ProcessPhotoStagingFolder = Path.Combine(s.Temp.Path, "staging");
-        s.Settings.IsQueueLowRes = s.Settings.IsQueueHiRes = true;
+        s.Set(x => x.SelectedPhotoStorageMode, PhotoStorageMode.NetworkShare).Set(x => x.ProcessPhotoStagingFolder, Path.Combine(s.Temp.Path, "staging"))
+            .Set(x => x.IsQueueLowRes, true).Set(x => x.IsQueueHiRes, true);
         (Global.TenantID, Global.AppType) = ("T300", ZALDEVIAAppType.Standard);
         var photos = Directory.CreateDirectory(Path.Combine(s.Temp.Path, "card")).FullName;
         for (var i = 1; i <= Photos; i++)
@@ -89,10 +91,7 @@ public class UploaderJobTests
         await vm.AddFolders([photos]);
         (vm.PhotoGrapherNo, vm.IngestorInitials, vm.EventCode) = ("1234", "ut", "3002");
         var before = s.Vm.JobsCollection.ToList();
-        var process = vm.ProcessCommand.ExecuteAsync(null);
-        await TestWait.Until(() => DialogHost.Instance.IsDialogOpen, 60);
-        DialogHost.Instance.Close(true);
-        await process;
+        await TestWait.AnsweringTheDialog(vm.ProcessCommand.ExecuteAsync(null));
 
         // Queued to read the event from its path on the share.
         const string eventPath = "Events/T300/UPLOAD26/3002";
@@ -108,17 +107,23 @@ public class UploaderJobTests
         Assert.Equal((int)ZALDEVIAStatusCode.Available, (await s.GetEvent("3002")).ZALDEVIAStatusCode);
     }
 
+    /// <summary>Through the job's row on the real page too: its colours, and its delete button once it is done.</summary>
     [AvaloniaFact]
-    public async Task PauseAndRequeueChangeTheStoredJob()
+    public async Task PauseAndRequeueChangeTheStoredJobAndTheDoneRowIsDeleted()
     {
         await using var s = await UploaderSession.StartAsync(maxHiResJobs: 0, maxLowResJobs: 0);
-        s.Settings.MaxConcurrentHiResUploadPhotos = 1;
-        var (eventDir, eventPath) = s.MakeEvent(s.Temp.Path, "3003", 12, photoBytes: 1 << 20);
+        s.Set(x => x.MaxConcurrentHiResUploadPhotos, 1);
+        var view = s.ShowPage();
+        T Row<T>(string? name = null) where T : Control => view.GetVisualDescendants().OfType<T>().Single(c => name == null || c.Name == name);
+        var (eventDir, eventPath) = s.MakeEvent("3003", 12, photoBytes: 1 << 20);
         var (_, hi) = s.SendLikeProcessPhotos(await s.GetEvent("3003"), eventPath, eventDir, 12, lowRes: false);
 
         // Queued (the limit is 0): pause all, then requeue the row.
         await s.Vm.PauseJobsCommand.ExecuteAsync(null);
         Assert.Equal((JobStatus.Paused, ControlStatus.Resume), (s.Stored(hi).JobStatus, s.Stored(hi).ControlStatus));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Warning", Row<ProgressBar>().Classes);
+        Assert.False(Row<Button>("btnGridDelete").IsVisible);
         await s.Vm.QueueJobCommand.ExecuteAsync(hi);
         Assert.Equal((JobStatus.Queued, ControlStatus.Start), (s.Stored(hi).JobStatus, s.Stored(hi).ControlStatus));
 
@@ -132,7 +137,7 @@ public class UploaderJobTests
             rclone = System.Diagnostics.Process.GetProcessById(hi.JobProcessId!.Value);
             Dispatcher.UIThread.Post(() => pause = s.Vm.PauseJobsCommand.ExecuteAsync(null));
         };
-        s.Settings.MaxConcurrentHiResUploadJobs = 1;
+        s.Set(x => x.MaxConcurrentHiResUploadJobs, 1);
         await TestWait.Until(() => pause is { IsCompleted: true }, 30);
         await pause!;
         var paused = s.Stored(hi);
@@ -143,52 +148,49 @@ public class UploaderJobTests
         Assert.Null(s.Stored(hi).ProcessStartTime);
         await TestWait.Until(() => hi.JobStatus == JobStatus.Completed, 60);
         Assert.Equal((JobStatus.Completed, 12), (s.Stored(hi).JobStatus, s.Stored(hi).UploadedImages));
+
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Success", Row<Label>().Classes);
+        Assert.Contains("Success", Row<ProgressBar>().Classes);
+        Assert.DoesNotContain("Warning", Row<ProgressBar>().Classes);
+        var delete = Row<Button>("btnGridDelete");
+        Assert.True(delete.IsVisible);
+        delete.Command!.Execute(delete.CommandParameter);
+        await TestWait.Until(() => s.Vm.JobsCollection.Count == 0);
+        Assert.Null(s.Db.FindById(hi.UploadJobId));
     }
 
     [AvaloniaFact]
-    public async Task TheBadgeMessageFollowsTheJobs()
+    public async Task TheSchedulerKeepsToEachTypesLimitAndTheMenuBadgeFollowsTheJobs()
     {
         await using var s = await UploaderSession.StartAsync(maxHiResJobs: 0, maxLowResJobs: 0);
-        var badges = new List<UploadModuleStatus>();
-        var recipient = new object();
-        s.Messenger.Register<UploadModuleMessage>(recipient, (_, m) => badges.Add(m.Status));
-        try
-        {
-            var (eventDir, eventPath) = s.MakeEvent(s.Temp.Path, "3003", Photos);
-            var (_, hi) = s.SendLikeProcessPhotos(await s.GetEvent("3003"), eventPath, eventDir, Photos, lowRes: false);
-            await TestWait.Until(() => badges.LastOrDefault() == UploadModuleStatus.Queued);
-
-            s.Settings.MaxConcurrentHiResUploadJobs = 1;
-            await TestWait.Until(() => hi.JobStatus == JobStatus.Completed, 60);
-            await TestWait.Until(() => badges.LastOrDefault() == UploadModuleStatus.Completed);
-            Assert.Equal([UploadModuleStatus.Queued, UploadModuleStatus.Uploading, UploadModuleStatus.Completed], badges);
-            Assert.Equal(UploadModuleStatus.Completed, Global.UploadStatus);
-        }
-        finally
-        {
-            s.Messenger.UnregisterAll(recipient);
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task TheSchedulerStartsNoMoreJobsOfATypeThanItsLimit()
-    {
-        await using var s = await UploaderSession.StartAsync(maxHiResJobs: 0, maxLowResJobs: 1);
-        var (eventDir, eventPath) = s.MakeEvent(s.Temp.Path, "3003", Photos);
+        var badge = ServiceHelper.GetRequiredService<MainViewModel>().NavMenuItems.Single(i => i.TargetPage == nameof(UploaderViewModel));
+        var (eventDir, eventPath) = s.MakeEvent("3003", Photos);
         var ev = await s.GetEvent("3003");
         var (first, hi) = s.SendLikeProcessPhotos(ev, eventPath, eventDir, Photos);
         var (second, _) = s.SendLikeProcessPhotos(ev, eventPath, eventDir, Photos, hiRes: false);
+        await TestWait.Until(() => badge.RightIconTooltip == "Events need to be uploaded");
 
         var mostLowResAtOnce = 0;
+        var uploadingShown = false;
+        PropertyChangedEventHandler onBadge = (_, _) => uploadingShown |= badge.RightIconTooltip == "Uploading....";
+        badge.PropertyChanged += onBadge;
         foreach (var job in new[] { first, second })
             job.PropertyChanged += (_, _) => mostLowResAtOnce = Math.Max(mostLowResAtOnce,
                 s.Vm.JobsCollection.Count(j => j.UploadType == UploadType.LowRes && j.JobStatus == JobStatus.Started));
-
+        s.Set(x => x.MaxConcurrentLowResUploadJobs, 1);
         await TestWait.Until(() => first.JobStatus == JobStatus.Completed && second.JobStatus == JobStatus.Completed, 60);
         Assert.Equal(1, mostLowResAtOnce);
         Assert.True(second.ProcessStartTime >= first.ProcessEndTime);
-        // No HiRes slot: the HiRes job of the same event waits.
+        // No HiRes slot: the HiRes job of the same event waits, and the badge says so.
         Assert.Equal(JobStatus.Queued, hi.JobStatus);
+        await TestWait.Until(() => badge.RightIconTooltip == "Events need to be uploaded");
+
+        s.Set(x => x.MaxConcurrentHiResUploadJobs, 1);
+        await TestWait.Until(() => hi.JobStatus == JobStatus.Completed, 60);
+        await TestWait.Until(() => badge.RightIconTooltip == "All Completed. Nothing to upload");
+        badge.PropertyChanged -= onBadge;
+        Assert.True(uploadingShown);
     }
 
     [AvaloniaFact]
@@ -244,15 +246,11 @@ public class UploaderJobTests
     {
         await using var s = await UploaderSession.StartAsync(maxHiResJobs: 0, maxLowResJobs: 0);
         Assert.Empty(s.Vm.JobsCollection);
-        s.Settings.SelectedPhotoStorageMode = PhotoStorageMode.LocalFolder;
-        s.Settings.PhotoStorageFolder = s.Temp.Path;
+        s.Set(x => x.SelectedPhotoStorageMode, PhotoStorageMode.LocalFolder).Set(x => x.PhotoStorageFolder, s.Temp.Path);
         // The resync's filters look one folder below Events/ for HiRes, Thumbs and Preview.
-        var (_, eventPath) = s.MakeEvent(s.Temp.Path, "3001", Photos, eventPath: $"Events/UT{s.Run}");
+        var (_, eventPath) = s.MakeEvent("3001", Photos, eventPath: $"Events/UT{s.Run}");
 
-        var queue = s.Vm.QueueJobsCommand.ExecuteAsync(null);
-        await TestWait.Until(() => DialogHost.Instance.IsDialogOpen);
-        DialogHost.Instance.Close(true);
-        await queue;
+        await TestWait.AnsweringTheDialog(s.Vm.QueueJobsCommand.ExecuteAsync(null));
 
         var jobs = s.Vm.JobsCollection.ToList();
         s.Track(jobs);
@@ -262,8 +260,7 @@ public class UploaderJobTests
         await TestWait.Until(() => jobs.All(j => s.Stored(j).TotalImages == Photos));
 
         // Run: only the photos of the folder's events are copied, under the same paths.
-        s.Settings.MaxConcurrentHiResUploadJobs = 1;
-        s.Settings.MaxConcurrentLowResUploadJobs = 1;
+        s.Set(x => x.MaxConcurrentHiResUploadJobs, 1).Set(x => x.MaxConcurrentLowResUploadJobs, 1);
         await TestWait.Until(() => jobs.All(j => j.JobStatus == JobStatus.Completed), 60);
         Assert.Equal(2 * Photos, (await s.S3.GetUniqueFileNamesWithPrefixAsync(Global.LowResAwsBucket, eventPath)).Count());
         Assert.Equal(Photos, (await s.S3.GetUniqueFileNamesWithPrefixAsync(Global.HiResAwsBucket, eventPath)).Count());
@@ -272,17 +269,18 @@ public class UploaderJobTests
 }
 
 /// <summary>
-/// The container's uploader, started as log-in starts it, against the uploader tenant; on dispose
-/// the scheduler stops, the jobs made here leave LiteDB and the list, and the settings return.
+/// The container's uploader, started as log-in starts it, against the stand-in's uploader tenant
+/// (AreaRoutes.Uploader.cs); on dispose the scheduler stops, the jobs made here leave LiteDB and
+/// the list, and the settings return.
 /// </summary>
 internal sealed class UploaderSession : IAsyncDisposable
 {
+    public const string MainEventId = "513";
     public static readonly HttpClient Http = new();
+    public static string BaseUrl => new Uri(Global.GfApiUrl!).GetLeftPart(UriPartial.Authority);
 
     public UploaderViewModel Vm { get; } = ServiceHelper.GetRequiredService<UploaderViewModel>();
-    public IMessenger Messenger { get; } = ServiceHelper.GetRequiredService<IMessenger>();
     public LiteDbClient<UploadJob> Db { get; } = ServiceHelper.GetRequiredService<LiteDbClient<UploadJob>>();
-    public ISettingsService Settings { get; } = ServiceHelper.GetRequiredService<ISettingsService>();
     public GFApiClient Api { get; } = ServiceHelper.GetRequiredService<GFApiClient>();
     public S3Helper S3 { get; } = ServiceHelper.GetRequiredService<S3Helper>();
     public string Run { get; } = Guid.NewGuid().ToString("N")[..8];
@@ -291,52 +289,47 @@ internal sealed class UploaderSession : IAsyncDisposable
     private readonly List<Guid> _jobs = [];
     private readonly string? _apiKey;
     private readonly (bool, string?, ZALDEVIAAppType) _globals = (Global.IsGalriRio, Global.TenantID, Global.AppType);
-    private readonly Dictionary<string, object?> _settings = [];
+    private readonly SettingsScope _settings = new();
+    private Window? _window;
 
-    private static readonly string[] SavedSettings =
-    [
-        nameof(ISettingsService.MaxConcurrentHiResUploadJobs), nameof(ISettingsService.MaxConcurrentLowResUploadJobs),
-        nameof(ISettingsService.MaxConcurrentHiResUploadPhotos), nameof(ISettingsService.MaxConcurrentLowResUploadPhotos),
-        nameof(ISettingsService.IsColorCorrect), nameof(ISettingsService.WebHookUrl), nameof(ISettingsService.WebHookIsLowRes),
-        nameof(ISettingsService.WebHookIsHiRes), nameof(ISettingsService.SelectedPhotoStorageMode), nameof(ISettingsService.PhotoStorageFolder),
-        nameof(ISettingsService.PhotoStorageServer), nameof(ISettingsService.PhotoStorageShareName), nameof(ISettingsService.PhotoStorageShareFolder),
-        nameof(ISettingsService.PhotoStorageUsername), nameof(ISettingsService.PhotoStoragePassword),
-        nameof(ISettingsService.ProcessPhotoStagingFolder), nameof(ISettingsService.IsQueueLowRes), nameof(ISettingsService.IsQueueHiRes),
-    ];
-
-    private UploaderSession()
-    {
-        _apiKey = Api.ApiKey;
-        foreach (var name in SavedSettings)
-            _settings[name] = typeof(ISettingsService).GetProperty(name)!.GetValue(Settings);
-    }
+    private UploaderSession() => _apiKey = Api.ApiKey;
 
     public static async Task<UploaderSession> StartAsync(int maxHiResJobs = 2, int maxLowResJobs = 2)
     {
-        // A log-out (StartTests) stops the uploader's jobs and scheduler, then the background
-        // services, on the thread pool after the log-out itself has returned. Waiting until the
-        // background services are stopped keeps that late stop off this session's scheduler.
-        var logCleanUp = ServiceHelper.GetRequiredService<IEnumerable<IBackgroundService>>().OfType<LogCleanUpService>().Single();
-        var running = typeof(LogCleanUpService).GetField("_cts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
-        await TestWait.Until(() => running.GetValue(logCleanUp) is null, 30);
+        // Services a log-in left running stop first, awaited, as the log-out button stops them
+        // (nothing to do on the welcome page), so no late stop reaches this session's scheduler.
+        await ServiceHelper.GetRequiredService<MainWindowViewModel>().ResetToWelcome();
 
         var session = new UploaderSession();
-        session.Settings.MaxConcurrentHiResUploadJobs = maxHiResJobs;
-        session.Settings.MaxConcurrentLowResUploadJobs = maxLowResJobs;
-        session.Settings.MaxConcurrentHiResUploadPhotos = 4;
-        session.Settings.MaxConcurrentLowResUploadPhotos = 4;
-        session.Settings.IsColorCorrect = false;
+        session.Set(x => x.MaxConcurrentHiResUploadJobs, maxHiResJobs).Set(x => x.MaxConcurrentLowResUploadJobs, maxLowResJobs)
+            .Set(x => x.MaxConcurrentHiResUploadPhotos, 4).Set(x => x.MaxConcurrentLowResUploadPhotos, 4).Set(x => x.IsColorCorrect, false);
         Global.IsGalriRio = false;
-        await session.Api.GetPartner(UploaderStandIn.ApiKey);
+        await session.Api.GetPartner("upload-key-0003");
         // As log-in tells the uploader the partner's type (a Lite partner logged in before would leave it combined).
         Global.AppType = ZALDEVIAAppType.Standard;
-        session.Messenger.Send(new PartnerDataUpdatedMessage());
+        ServiceHelper.GetRequiredService<IMessenger>().Send(new PartnerDataUpdatedMessage());
         await session.Vm.InitializeAsync();
         return session;
     }
 
+    /// <summary>A setting for this session; the earlier value returns on dispose.</summary>
+    public UploaderSession Set<T>(Expression<Func<ISettingsService, T>> setting, T value)
+    {
+        _settings.Set(setting, value);
+        return this;
+    }
+
+    /// <summary>The uploader's own page, shown in a window that closes on dispose.</summary>
+    public UploaderView ShowPage()
+    {
+        var view = new UploaderView { DataContext = Vm };
+        _window = new Window { Content = view, Width = 1200, Height = 700 };
+        _window.Show();
+        return view;
+    }
+
     public async Task<Event> GetEvent(string eventCode) =>
-        await Api.GetEvent(UploaderStandIn.MainEventId, eventCode) ?? throw new InvalidOperationException($"No event {eventCode}");
+        await Api.GetEvent(MainEventId, eventCode) ?? throw new InvalidOperationException($"No event {eventCode}");
 
     public async Task SetEventStatus(string eventCode, ZALDEVIAStatusCode status) =>
         Assert.True(await Api.UpdateEventStatus((await GetEvent(eventCode)).EventID.ToString(), null, (int)status));
@@ -345,8 +338,7 @@ internal sealed class UploaderSession : IAsyncDisposable
     public string UseWebhook()
     {
         var path = $"catch/b1-jobs/{Run}/";
-        Settings.WebHookUrl = $"{UploaderStandIn.BaseUrl}/hooks/{path}";
-        Settings.WebHookIsLowRes = Settings.WebHookIsHiRes = true;
+        Set(x => x.WebHookUrl, $"{BaseUrl}/hooks/{path}").Set(x => x.WebHookIsLowRes, true).Set(x => x.WebHookIsHiRes, true);
         Global.IsGalriRio = true;
         return path;
     }
@@ -354,18 +346,16 @@ internal sealed class UploaderSession : IAsyncDisposable
     /// <summary>The samba share of the stand-ins, in a folder of this session's own.</summary>
     public void UseShare()
     {
-        Settings.PhotoStorageServer = Environment.GetEnvironmentVariable("DALVETRO_SMB_HOST")!;
-        Settings.PhotoStorageShareName = Environment.GetEnvironmentVariable("DALVETRO_SMB_SHARE")!;
-        Settings.PhotoStorageShareFolder = $"b1-jobs-{Run}";
-        Settings.PhotoStorageUsername = Environment.GetEnvironmentVariable("DALVETRO_SMB_USER")!;
-        Settings.PhotoStoragePassword = Environment.GetEnvironmentVariable("DALVETRO_SMB_PASSWORD")!;
+        static string Env(string name) => Environment.GetEnvironmentVariable("DALVETRO_SMB_" + name)!;
+        Set(x => x.PhotoStorageServer, Env("HOST")).Set(x => x.PhotoStorageShareName, Env("SHARE")).Set(x => x.PhotoStorageShareFolder, $"b1-jobs-{Run}")
+            .Set(x => x.PhotoStorageUsername, Env("USER")).Set(x => x.PhotoStoragePassword, Env("PASSWORD"));
     }
 
-    /// <summary>An event folder as Process Photos leaves it: &lt;root&gt;/Events/&lt;tenant&gt;/&lt;main event&gt;/&lt;event&gt;/{HiRes,Thumbs,Preview}.</summary>
-    public (string eventDir, string eventPath) MakeEvent(string root, string eventCode, int photos, int photoBytes = 0, string? eventPath = null)
+    /// <summary>An event folder as Process Photos leaves it: &lt;temp&gt;/Events/&lt;tenant&gt;/&lt;main event&gt;/&lt;event&gt;/{HiRes,Thumbs,Preview}.</summary>
+    public (string eventDir, string eventPath) MakeEvent(string eventCode, int photos, int photoBytes = 0, string? eventPath = null)
     {
         eventPath ??= $"Events/T300/UPLOAD26-{Run}/{eventCode}";
-        var eventDir = Path.Combine(root, eventPath);
+        var eventDir = Path.Combine(Temp.Path, eventPath);
         foreach (var sub in new[] { "HiRes", "Thumbs", "Preview" })
         {
             Directory.CreateDirectory(Path.Combine(eventDir, sub));
@@ -389,10 +379,10 @@ internal sealed class UploaderSession : IAsyncDisposable
         job.EventCode = ev?.EventCode ?? "9999";
         job.EventPath = eventPath;
         job.EventID = ev?.EventID;
-        job.MainEventID = UploaderStandIn.MainEventId;
+        job.MainEventID = MainEventId;
         job.MainEventCode = ev?.MainEventCode ?? "UPLOAD26";
         job.IsActive = ev?.Active ?? false;
-        job.IsColorCorrectEnable = Settings.IsColorCorrect;
+        job.IsColorCorrectEnable = ServiceHelper.GetRequiredService<ISettingsService>().IsColorCorrect;
         job.TotalImages = totalImages;
         job.UploadType = type;
         job.JobStatus = JobStatus.Queued;
@@ -415,7 +405,7 @@ internal sealed class UploaderSession : IAsyncDisposable
     public UploadJob Send(UploadJob job)
     {
         _jobs.Add(job.UploadJobId);
-        Messenger.Send(job);
+        ServiceHelper.GetRequiredService<IMessenger>().Send(job);
         return job;
     }
 
@@ -431,29 +421,18 @@ internal sealed class UploaderSession : IAsyncDisposable
         {
             await TestWait.Until(condition, timeoutSeconds);
         }
-        catch (Exception ex) when (ex is Xunit.Sdk.XunitException)
+        catch (Xunit.Sdk.XunitException ex)
         {
             throw new Xunit.Sdk.XunitException(ex.Message + " Jobs: " + string.Join("; ", jobs.Select(j =>
-                $"{j.UploadType} {j.JobStatus} {j.UploadedImages}/{j.TotalImages} posted={j.IsStatusUpdated} retry={j.NextStatusRetryAtUtc:O} " +
-                $"start={j.ProcessStartTime:O} end={j.ProcessEndTime:O}")) + $" Api key: {Api.ApiKey}");
-        }
-    }
-
-    public static async Task<T> PollAsync<T>(Func<Task<T?>> probe, int timeoutSeconds = 15) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
-        while (true)
-        {
-            if (await probe() is { } value) return value;
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the condition.");
-            await Task.Delay(100);
+                $"{j.UploadType} {j.JobStatus} {j.UploadedImages}/{j.TotalImages} posted={j.IsStatusUpdated} retry={j.NextStatusRetryAtUtc:O}")));
         }
     }
 
     public async ValueTask DisposeAsync()
     {
+        _window?.Close();
         var mine = Vm.JobsCollection.Where(j => _jobs.Contains(j.UploadJobId)).ToList();
-        foreach (var job in mine.Where(j => j.JobProcess is RcloneProcess))
+        foreach (var job in mine)
             (job.JobProcess as RcloneProcess)?.Stop();
         // StopScheduler waits for work that needs the UI thread: it must not block this one.
         await Task.Run(Vm.StopScheduler);
@@ -462,8 +441,7 @@ internal sealed class UploaderSession : IAsyncDisposable
         foreach (var id in _jobs)
             Db.Delete(id);
 
-        foreach (var (name, value) in _settings)
-            typeof(ISettingsService).GetProperty(name)!.SetValue(Settings, value);
+        _settings.Dispose();
         (Global.IsGalriRio, Global.TenantID, Global.AppType) = _globals;
         if (_apiKey is null) Api.SignOut();
         else await Api.GetPartner(_apiKey);

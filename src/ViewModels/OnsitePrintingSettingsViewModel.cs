@@ -39,12 +39,12 @@ public partial class OnsitePrintingSettingsViewModel: ViewModelBase
     [ObservableProperty] private bool isDirty;
     
     // Canonical (saved) packages
-    [ObservableProperty] private PrintPagePackageConfigViewModel firstPackage = new();
-    [ObservableProperty] private PrintPagePackageConfigViewModel secondPackage = new();
-    [ObservableProperty] private PrintPagePackageConfigViewModel thirdPackage = new();
-    [ObservableProperty] private PrintPagePackageConfigViewModel fourthPackage = new();
-    [ObservableProperty] private PrintPagePackageConfigViewModel fifthPackage = new();
-    [ObservableProperty] private PrintPagePackageConfigViewModel sixthPackage = new();
+    [ObservableProperty] private PrintPagePackageConfigViewModel firstPackage = new() { PackageId = 1 };
+    [ObservableProperty] private PrintPagePackageConfigViewModel secondPackage = new() { PackageId = 2 };
+    [ObservableProperty] private PrintPagePackageConfigViewModel thirdPackage = new() { PackageId = 3 };
+    [ObservableProperty] private PrintPagePackageConfigViewModel fourthPackage = new() { PackageId = 4 };
+    [ObservableProperty] private PrintPagePackageConfigViewModel fifthPackage = new() { PackageId = 5 };
+    [ObservableProperty] private PrintPagePackageConfigViewModel sixthPackage = new() { PackageId = 6 };
     
     public event Action? CloseRequested;
     public event Action? PackagesSaved;

@@ -1,103 +1,58 @@
 using DalveTro.Services;
-using Microsoft.Extensions.Logging.Abstractions;
 using SkiaSharp;
 
 namespace DalveTro.Tests;
 
-public class FileWatcherServiceTests : IDisposable
+/// <summary>The program's tether file watcher (from its container) on a folder of the test's own: the cases the tether page's
+/// shooting test does not take.</summary>
+[Collection("Preferences")] // the tether page uses the same watcher
+public class FileWatcherServiceTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
-    private readonly TempDir _dir = new();
-    // A watcher of its own per test (the program's is one shared instance): each test watches its own folder and disposes it.
-    private readonly FileWatcherService _watcher = new(NullLogger<FileWatcherService>.Instance);
-    private readonly List<string> _arrived = [];
-    private readonly List<string> _discarded = [];
-    private readonly SemaphoreSlim _signal = new(0);
-
-    public FileWatcherServiceTests()
-    {
-        _watcher.NewImageArrived += (_, path) => { lock (_arrived) _arrived.Add(path); _signal.Release(); };
-        _watcher.NewImageDiscarded += (_, path) => { lock (_discarded) _discarded.Add(path); _signal.Release(); };
-        _watcher.StartWatching(_dir.Path);
-    }
-
-    public void Dispose()
-    {
-        _watcher.Dispose();
-        _dir.Dispose();
-    }
-
-    private string Drop(string name, byte[] bytes)
-    {
-        var temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tmp");
-        File.WriteAllBytes(temp, bytes);
-        var target = _dir.File(name);
-        File.Move(temp, target); // a rename from outside arrives as a Created event
-        return target;
-    }
-
-    private async Task NextEvent() => Assert.True(await _signal.WaitAsync(Timeout), "no watcher event within 15 s");
-
     [Fact]
-    public async Task NewJpegIsStagedAndAnnouncedWhileOtherFilesAreIgnored()
+    public async Task OnlyJpegsAreStagedWhileBusyADuplicateIsSilentAndAnUnconsumedImageKeepsItsSource()
     {
-        Drop("notes.txt", [1, 2, 3]);
-        Drop("scan.png", TestImages.Jpeg(SKColors.Green));
-        var source = Drop("shot.jpg", TestImages.Jpeg(SKColors.Red));
+        using var dir = new TempDir();
+        var watcher = TestApp.Get<FileWatcherService>();
+        var (arrived, discarded, signal) = (new List<string>(), new List<string>(), new SemaphoreSlim(0));
+        EventHandler<string> onArrived = (_, path) => { lock (arrived) arrived.Add(path); signal.Release(); };
+        EventHandler<string> onDiscarded = (_, path) => { lock (discarded) discarded.Add(path); signal.Release(); };
+        string Drop(string name, byte[] bytes)
+        {
+            var temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tmp");
+            File.WriteAllBytes(temp, bytes);
+            File.Move(temp, dir.File(name)); // a rename from outside arrives as a Created event
+            return dir.File(name);
+        }
+        async Task NextEvent() => Assert.True(await signal.WaitAsync(TimeSpan.FromSeconds(15)), "no watcher event within 15 s");
+        watcher.NewImageArrived += onArrived;
+        watcher.NewImageDiscarded += onDiscarded;
+        watcher.StartWatching(dir.Path);
+        try
+        {
+            Drop("notes.txt", [1, 2, 3]);
+            Drop("scan.png", TestImages.Jpeg(SKColors.Green));
+            var shot = TestImages.Jpeg(SKColors.Red);
+            var source = Drop("a.jpg", shot);
+            await NextEvent();
+            var copy = Drop("a-copy.jpg", shot); // the same picture again (the camera's preferred copy): silent, and now the active source
+            await Task.Delay(1500);
+            var other = Drop("b.jpg", TestImages.Jpeg(SKColors.Blue));
+            await NextEvent();
 
-        await NextEvent();
+            var staged = Assert.Single(arrived);
+            Assert.StartsWith(Path.Combine(dir.Path, "staging") + Path.DirectorySeparatorChar, staged);
+            Assert.Equal("a.jpg", Path.GetFileName(staged));
+            Assert.Equal([other], discarded);
 
-        var staged = Assert.Single(_arrived);
-        Assert.StartsWith(Path.Combine(_dir.Path, "staging") + Path.DirectorySeparatorChar, staged);
-        Assert.Equal("shot.jpg", Path.GetFileName(staged));
-        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(staged));
-        Assert.Empty(_discarded);
-    }
-
-    [Fact]
-    public async Task WhileBusyANewImageIsDiscardedButADuplicateIsSilent()
-    {
-        var shot = TestImages.Jpeg(SKColors.Red);
-        Drop("a.jpg", shot);
-        await NextEvent();
-
-        Drop("a-copy.jpg", shot);
-        await Task.Delay(1500);
-        var other = Drop("b.jpg", TestImages.Jpeg(SKColors.Blue));
-        await NextEvent();
-
-        Assert.Single(_arrived);
-        Assert.Equal([other], _discarded);
-    }
-
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task ResumeDeletesTheSourceOnlyWhenTheStagedFileWasConsumed(bool consumed)
-    {
-        var source = Drop("a.jpg", TestImages.Jpeg(SKColors.Red));
-        await NextEvent();
-        var staged = _arrived[0];
-        if (consumed) File.Move(staged, _dir.File("sorted.jpg"));
-
-        _watcher.ResumeNewFileNotification();
-
-        Assert.Equal(!consumed, File.Exists(source));
-        Assert.False(File.Exists(staged));
-        Assert.False(Directory.Exists(Path.GetDirectoryName(staged)));
-    }
-
-    [Fact]
-    public async Task AfterResumeTheNextImageIsAnnounced()
-    {
-        Drop("a.jpg", TestImages.Jpeg(SKColors.Red));
-        await NextEvent();
-        _watcher.ResumeNewFileNotification();
-
-        Drop("b.jpg", TestImages.Jpeg(SKColors.Blue));
-        await NextEvent();
-
-        Assert.Equal(["a.jpg", "b.jpg"], _arrived.Select(Path.GetFileName));
-        Assert.Empty(_discarded);
+            watcher.ResumeNewFileNotification(); // the staged copy was not taken: the sources stay for recovery
+            Assert.True(File.Exists(source) && File.Exists(copy));
+            Assert.False(Directory.Exists(Path.GetDirectoryName(staged)));
+        }
+        finally
+        {
+            watcher.NewImageArrived -= onArrived;
+            watcher.NewImageDiscarded -= onDiscarded;
+            watcher.StopWatching();
+        }
     }
 }

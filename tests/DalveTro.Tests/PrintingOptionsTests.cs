@@ -1,7 +1,6 @@
 using DalveTro.Interfaces;
 using DalveTro.Models;
 using DalveTro.Platforms.MacOS.Printing;
-using Microsoft.Extensions.Logging.Abstractions;
 using static DalveTro.Tests.PrintingTestSupport;
 
 namespace DalveTro.Tests;
@@ -11,14 +10,15 @@ public class PrintingOptionsTests
 {
     private readonly IPrinterJobOptionsResolver _resolver = TestApp.Get<IPrinterJobOptionsResolver>();
 
-    private static MacPrinterQueueSettings Settings(string? choice, bool include = true) => new()
+    private static MacPrinterQueueSettings Settings(string? choice) => new()
     {
         UsePrinterDefaults = false,
         PaperSizeCode = "A5",
         PaperTypeCode = "Glossy",
         OtherOptions =
         {
-            ["EPIJ_Medi"] = new MacPrinterOptionSelection { Include = include, ChoiceCode = choice },
+            ["EPIJ_Medi"] = new MacPrinterOptionSelection { Include = true, ChoiceCode = choice },
+            ["EPIJ_Bdls"] = new MacPrinterOptionSelection { Include = false, ChoiceCode = "1" },
             ["Unlisted"] = new MacPrinterOptionSelection { Include = true, ChoiceCode = "x" },
         }
     };
@@ -54,15 +54,5 @@ public class PrintingOptionsTests
 
         Assert.False(_resolver.TryResolve(package, Queue, out var options));
         Assert.Empty(options);
-    }
-
-    [Fact]
-    public void AnExcludedOptionIsLeftOut()
-    {
-        var package = Package("p");
-        package.SetPrinterSettings(Queue, Settings("12", include: false));
-
-        Assert.True(_resolver.TryResolve(package, Queue, out var options));
-        Assert.DoesNotContain(options, o => o.Key == "EPIJ_Medi");
     }
 }

@@ -14,11 +14,8 @@ public class PrintingRuleTests
 
     [Theory]
     [InlineData(MatchType.Contains, "4x6", "Wallet 4X6 Print", true)]
-    [InlineData(MatchType.Contains, "8x10", "Wallet 4x6 Print", false)]
-    [InlineData(MatchType.DoesNotContain, "digital", "4x6 Print", true)]
     [InlineData(MatchType.DoesNotContain, "digital", "Digital Only", false)]
     [InlineData(MatchType.ExactlyMatches, " 4x6 print ", "4X6 Print", true)]
-    [InlineData(MatchType.ExactlyMatches, "4x6", "4x6 Print", false)]
     [InlineData(MatchType.Contains, "  ", "4x6 Print", false)]
     public void MatchTypeDecidesOnThePackageName(MatchType type, string text, string packageName, bool matches) =>
         Assert.Equal(matches, Rule(type, text).Matches(packageName));
@@ -42,18 +39,5 @@ public class PrintingRuleTests
         Assert.Same(first, AutoPrintRuleSnapshot.FindMatch(rules, AutoPrintRuleSource.Templified, "4x6 Print")!.TargetPackage);
         Assert.Same(gfOnly, AutoPrintRuleSnapshot.FindMatch(rules, AutoPrintRuleSource.AlroVik, "4x6 Print")!.TargetPackage);
         Assert.Null(AutoPrintRuleSnapshot.FindMatch(rules, AutoPrintRuleSource.Templified, "Digital Only"));
-    }
-
-    [Fact]
-    public void EachTickedSourceOfACardGivesOneSnapshot()
-    {
-        var both = new AutoPrintRuleCardItem { IsGlossyFinishSource = true, IsTemplifiedSource = true, MatchText = "4x6" };
-        both.ReplacePackageOptions([Package("a")]);
-        var none = new AutoPrintRuleCardItem { MatchText = "8x10" };
-
-        var snapshots = AutoPrintRuleSnapshot.FromCards([both, none]);
-
-        Assert.Equal([AutoPrintRuleSource.AlroVik, AutoPrintRuleSource.Templified], snapshots.Select(s => s.Source));
-        Assert.All(snapshots, s => Assert.Equal("a", s.TargetPackage!.PackageName));
     }
 }

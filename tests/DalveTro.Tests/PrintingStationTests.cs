@@ -12,19 +12,23 @@ using static DalveTro.Tests.PrintingTestSupport;
 
 namespace DalveTro.Tests;
 
-/// <summary>The on-site print station from the program's container: driver options picked in the printer settings modal,
+/// <summary>The on-site print station from the program's container: a printer of the CUPS list and its driver options picked in the printer settings modal,
 /// and a photo picked in the page's view, put in the package of key 1 and printed to the CUPS "PDF" queue.</summary>
 [Collection("Preferences")]
 public class PrintingStationTests
 {
     [AvaloniaFact]
-    public async Task PrinterSettingsModalStoresThePickedPageSizeForTheQueue()
+    public async Task PrinterPickedFromTheListStoresThePageSizePickedInItsModalAndAnUnknownQueueTellsSo()
     {
         var settings = TestApp.Get<OnsitePrintingSettingsViewModel>();
         var package = settings.EditableFirstPackage;
         try
         {
-            package.SelectedPrinterName = Queue;
+            package.SelectedPrinterName = "NoSuchQueue"; // a printer removed since the package was saved
+            Assert.Contains("Could not load printer settings for 'NoSuchQueue'",
+                await TestWait.AnsweringTheDialog(settings.OpenPrinterSettingsCommand.ExecuteAsync(package)));
+            await settings.RefreshPrintersCommand.ExecuteAsync(null);
+            package.SelectedPrinter = package.AvailablePrinters.Single(p => p.Name == Queue && p.IsDefault);
 
             var open = settings.OpenPrinterSettingsCommand.ExecuteAsync(package);
             await TestWait.Until(() => DialogHost.Instance.IsDialogOpen);

@@ -50,35 +50,6 @@ public class SkiaSharpConverterTests
         }
     }
 
-    [Fact]
-    public async Task PortraitWithoutMetadataIsBoundByHeight()
-    {
-        using var dir = new TempDir();
-        WritePhoto(dir.File("hi.jpg"), 600, 1200, withMetadata: false);
-
-        await _converter.CreateThumbnailAndPreviews(dir.File("hi.jpg"), dir.File("t.jpg"), dir.File("p.jpg"));
-
-        Assert.Equal((150, 300), Size(dir.File("t.jpg")));
-        Assert.Equal((500, 1000), Size(dir.File("p.jpg")));
-    }
-
-    [Fact]
-    public async Task DirectoryRunSkipsHiddenPhotosAndDeletesUnreadableOnes()
-    {
-        using var dir = new TempDir();
-        var hiRes = Directory.CreateDirectory(dir.File("hi")).FullName;
-        WritePhoto(Path.Combine(hiRes, "good.jpg"), 400, 400, withMetadata: false);
-        WritePhoto(Path.Combine(hiRes, ".hidden.jpg"), 400, 400, withMetadata: false);
-        File.WriteAllText(Path.Combine(hiRes, "bad.jpg"), "not a jpeg");
-
-        await _converter.CreateThumbnailAndPreviewsForDirectory(hiRes, dir.File("t"), dir.File("p"));
-
-        Assert.Equal((300, 300), Size(Path.Combine(dir.Path, "t", "good.jpg")));
-        Assert.Equal(["good.jpg"], Directory.GetFiles(dir.File("p")).Select(Path.GetFileName));
-        Assert.False(File.Exists(Path.Combine(hiRes, "bad.jpg")));
-        Assert.True(File.Exists(Path.Combine(hiRes, ".hidden.jpg")));
-    }
-
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

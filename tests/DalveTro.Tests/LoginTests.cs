@@ -1,7 +1,6 @@
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Messaging;
 using DalveTro.Messages;
-using DalveTro.Services;
 using DalveTro.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -48,10 +47,7 @@ public class LoginTests
         var welcome = TestApp.Get<WelcomeViewModel>();
         welcome.ClientId = "not-a-key";
 
-        var login = welcome.LoginCommand.ExecuteAsync(null);
-        await TestWait.Until(() => DialogHost.Instance.IsDialogOpen);
-        DialogHost.Instance.Close(true);
-        await login;
+        await TestWait.AnsweringTheDialog(welcome.LoginCommand.ExecuteAsync(null));
 
         Assert.False(welcome.IsLoggedIn);
         Assert.Null(Global.TenantID);

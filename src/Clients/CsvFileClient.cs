@@ -383,11 +383,19 @@ public class CsvFileClient
             using( var stringWriter = new StringWriter() )
             {
                 var config = new CsvConfiguration( System.Globalization.CultureInfo.InvariantCulture ) { HasHeaderRecord = false };
+                string[] fields;
+                using( var lineParser = new CsvParser( new StringReader( originalLines[player.RowNumber] ), config ) )
+                {
+                    lineParser.Read();
+                    fields = lineParser.Record!;
+                }
+                fields[5] = newTeamName;
                 using( var csv = new CsvWriter( stringWriter, config ) )
                 {
-                    csv.Context.RegisterClassMap<PlayerItemMap>();
-
-                    csv.WriteRecord( player );
+                    foreach( var field in fields )
+                    {
+                        csv.WriteField( field );
+                    }
                     await csv.NextRecordAsync();
                 }
 
@@ -489,7 +497,7 @@ public class UpdatedTimestampConverter : CsvHelper.TypeConversion.DefaultTypeCon
         if( value is DateTimeOffset dto )
         {
             // The zzz specifier writes the offset with a colon, e.g. +02:00.
-            return dto.ToString( "yyyy-MM-dd'T'HH:mm:sszzz" );
+            return dto.ToString( "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture );
         }
 
         // Null or any non-DateTimeOffset value gives an empty cell.

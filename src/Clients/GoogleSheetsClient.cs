@@ -99,6 +99,14 @@ public partial class GoogleSheetsClient(IHttpClientFactory httpClientFactory, IM
             new { range, majorDimension = "ROWS", values = new[] { ToCells(player) } }, cancellationToken);
     }
 
+    /// <summary>Writes the Team cell alone, so the row's other cells stay as they stand.</summary>
+    public async Task UpdateTeamNameAsync(string spreadsheetId, int rowNumber, string teamName, CancellationToken cancellationToken = default)
+    {
+        var range = $"F{rowNumber + 1}";
+        await SendAsync(HttpMethod.Put, ValuesPath(spreadsheetId, range) + "?valueInputOption=RAW",
+            new { range, majorDimension = "ROWS", values = new[] { new[] { teamName } } }, cancellationToken);
+    }
+
     /// <summary>Appends a row; returns its RowNumber (taken from the range the API reports).</summary>
     public async Task<int> AddPlayerAsync(string spreadsheetId, PlayerItem player, CancellationToken cancellationToken = default)
     {
@@ -174,7 +182,7 @@ public partial class GoogleSheetsClient(IHttpClientFactory httpClientFactory, IM
     [
         p.Barcode ?? "", p.FirstName ?? "", p.LastName ?? "", p.JerseyNumber ?? "", p.AgeGroup ?? "", p.Team ?? "",
         p.MainEventCode ?? "", p.EventCode ?? "", p.Location ?? "",
-        p.Updated?.ToString("yyyy-MM-dd'T'HH:mm:sszzz") ?? "", p.Photographed ? "Yes" : "No",
+        p.Updated?.ToString("yyyy-MM-dd'T'HH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture) ?? "", p.Photographed ? "Yes" : "No",
         p.PhotoUrl ?? "", p.PhotoFileName ?? "", p.PhotoSequence ?? "",
     ];
 

@@ -180,13 +180,8 @@ public class PlayerPersistanceService(
             case DataSourceMode.GoogleSheets:
                 using (var cts = new CancellationTokenSource(timeout))
                 {
-                    // The page renames its own players only after this succeeds, so copies are written.
                     foreach (var player in list)
-                    {
-                        var renamed = player.Clone();
-                        renamed.Team = newTeamName;
-                        await googleSheetsClient.UpdatePlayerAsync(Required(ctx.SpreadsheetId, "Google sheet"), renamed, cts.Token);
-                    }
+                        await googleSheetsClient.UpdateTeamNameAsync(Required(ctx.SpreadsheetId, "Google sheet"), player.RowNumber, newTeamName, cts.Token);
                 }
                 break;
             default:

@@ -125,11 +125,15 @@ public static partial class AreaRoutes
             {
                 if (!state.Sheets.TryGetValue(spreadsheetId, out var rows)) return SheetNotFound();
                 var (first, _) = RowsOf(range);
+                // The range's first column letter, e.g. "F2" writes from column F on.
+                var column = Regex.Match(range, @"^(?:.*!)?([A-Z])").Groups[1].Value is [var letter] ? letter - 'A' : 0;
                 for (var i = 0; i < body.values.Count; i++)
                 {
                     var index = first - 1 + i;
                     while (rows.Count <= index) rows.Add(new List<string>());
-                    rows[index] = body.values[i].Select(Cell).ToList();
+                    var cells = body.values[i].Select(Cell).ToList();
+                    while (rows[index].Count < column + cells.Count) rows[index].Add(string.Empty);
+                    for (var c = 0; c < cells.Count; c++) rows[index][column + c] = cells[c];
                 }
 
                 return Results.Json(new { spreadsheetId, updatedRange = range, updatedRows = body.values.Count });

@@ -127,5 +127,6 @@ public class CsvFileClientTests
         var players = await _client.GetAllPlayersDataAsync(path);
         Assert.Equal(new[] { "Gold", "Red", "Gold" }, players.Select(p => p.Team));
         Assert.Equal(Row2, File.ReadAllLines(path)[2]);
+        Assert.StartsWith("*B1*,", File.ReadAllLines(path)[1]); // the barcode's asterisks stay in the file
     }
 }

@@ -76,9 +76,21 @@ namespace DalveTro.Clients
             response.EnsureSuccessStatusCode();
 
             // Created only after a success status, so a failed request leaves an existing file
-            // untouched. FileMode.Create truncates it once the copy starts.
-            await using var fileStream = new FileStream( destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true );
-            await response.Content.CopyToAsync( fileStream, linkedCts.Token );
+            // untouched. The body goes to a temporary file that replaces it only once the copy completes.
+            var tempPath = $"{destinationPath}.{Guid.NewGuid():N}.tmp";
+            try
+            {
+                await using( var fileStream = new FileStream( tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, useAsync: true ) )
+                {
+                    await response.Content.CopyToAsync( fileStream, linkedCts.Token );
+                }
+                File.Move( tempPath, destinationPath, overwrite: true );
+            }
+            catch
+            {
+                try { File.Delete( tempPath ); } catch( IOException ) { }
+                throw;
+            }
         }
     }
 }

@@ -194,6 +194,9 @@ public class ZaldeviaSignalRClient : IAsyncDisposable
    if (!TryParsePayload<BasePayload>(msg, out var @base) || @base is null)
    {
     _logger.LogWarning("Payload missing/invalid base. messageId={MessageId}", msg.MessageId);
+    if (messageKey is not null)
+     MarkProcessedMessage(messageKey);
+    await AckAsync(msg, ct: ct);
     return;
    }
 
@@ -240,6 +243,7 @@ public class ZaldeviaSignalRClient : IAsyncDisposable
   catch (Exception e)
   {
    _logger.LogError(e, "Failed processing incoming message; not acking. messageId={MessageId} {@Message}", msg.MessageId, msg);
+   throw;
   }
  }
 

@@ -428,7 +428,7 @@ namespace DalveTro
         private bool IsUpdateAvailable(string? latestVersion)
         {
             var currentVersion = Global.AppVersion;
-            return Version.TryParse(latestVersion, out var parsedNewerAvailableVersion)
+            return Version.TryParse(latestVersion?.Trim().TrimStart('v', 'V'), out var parsedNewerAvailableVersion)
                    && parsedNewerAvailableVersion > currentVersion;
         }
 

@@ -40,6 +40,9 @@ namespace DalveTro.Rclone
         private int _hiTransfers;
         private int _hiTotal;
         private int _lastSingleUploadedImages;
+        private int _lastSingleErrors;
+        private int _lastLowErrors;
+        private int _lastHiErrors;
 
         private double _speedLow;
         private double _speedHi;
@@ -210,6 +213,8 @@ namespace DalveTro.Rclone
                 int transfers = stats?["transfers"]?.GetValue<int>() ?? 0;
                 int totalTransfers = stats?["totalTransfers"]?.GetValue<int>() ?? 0;
                 bool hasRcloneError = HasRcloneError(errors, fatalError, retryError);
+                bool hasNewError = errors > _lastSingleErrors;
+                _lastSingleErrors = Math.Max(_lastSingleErrors, errors);
 
                 // An error before any transfer is counted is dropped here, so progress is not
                 // pushed back to zero.
@@ -227,7 +232,7 @@ namespace DalveTro.Rclone
                 // only grows through Math.Max and stays frozen on error lines.
                 if (_isSmbAllEventsJob)
                 {
-                    if (!hasRcloneError)
+                    if (!hasNewError)
                     {
                         _lastSingleUploadedImages = Math.Max(_lastSingleUploadedImages, transfers);
                     }
@@ -247,7 +252,7 @@ namespace DalveTro.Rclone
                     int currentTotal = _lastSingleUploadedImages;
                     // On an error line, the last good count is re-sent instead of a recomputed
                     // one.
-                    if (hasRcloneError)
+                    if (hasNewError)
                     {
                         LogProgressFrozen(transfers, totalTransfers, errors, fatalError, retryError, _lastSingleUploadedImages);
                     }
@@ -354,9 +359,15 @@ namespace DalveTro.Rclone
 
                 lock (_progressLock)
                 {
+                    bool hasNewError = errors > (isLow ? _lastLowErrors : _lastHiErrors);
+                    if (isLow)
+                        _lastLowErrors = Math.Max(_lastLowErrors, errors);
+                    else
+                        _lastHiErrors = Math.Max(_lastHiErrors, errors);
+
                     if (_isSmbAllEventsJob)
                     {
-                        if (!hasRcloneError)
+                        if (!hasNewError)
                         {
                             if (isLow)
                                 _lowTransfers = Math.Max(_lowTransfers, transfers);
@@ -383,7 +394,7 @@ namespace DalveTro.Rclone
                         _lastLowTransfers = transfers;
                         _lastLowTotal = totalTransfers;
 
-                        if (hasRcloneError)
+                        if (hasNewError)
                             LogProgressFrozen(transfers, totalTransfers, errors, fatalError, retryError, _lowTransfers);
                         else
                             _lowTransfers = GetUploadedImages(
@@ -403,7 +414,7 @@ namespace DalveTro.Rclone
                         _lastHiTransfers = transfers;
                         _lastHiTotal = totalTransfers;
 
-                        if (hasRcloneError)
+                        if (hasNewError)
                             LogProgressFrozen(transfers, totalTransfers, errors, fatalError, retryError, _hiTransfers);
                         else
                             _hiTransfers = GetUploadedImages(

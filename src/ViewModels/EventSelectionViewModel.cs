@@ -71,6 +71,9 @@ public partial class EventSelectionViewModel : ViewModelBase
             IsLoadingEvents = true;
             var events = await _gfapiClient.GetAllEvents(mainEvent.MainEventID);
 
+            if (!ReferenceEquals(SelectedItem, mainEvent))
+                return;
+
             if (events != null && events.Any())
             {
                 // Replacing the collection, rather than adding items one by one, raises a single

@@ -154,12 +154,14 @@ namespace DalveTro.ViewModels
                     currentInvoiceNumber = order.InvoiceNumber;
                     current++;
                     ProgressTextMain = $"Processing order {current} of {total}. Order # {order.InvoiceNumber}";
-                    await CopyInvoiceImages(order.InvoiceNumber, mainEventID, true);
+                    bool copied = await CopyInvoiceImages(order.InvoiceNumber, mainEventID, true);
 
-                    // Status 1 is set only after the copy call for that order returns. An
+                    // Status 1 is set only when the copy call for that order reports success, so a
+                    // failed or empty copy stays unfulfilled. An
                     // exception from either call ends the loop, so later orders stay unfulfilled
                     // and come back on the next fetch.
-                    await _gfapiClient.UpdateOrderFulfillmentStatus(mainEventID, order.InvoiceNumber, 1);
+                    if (copied)
+                        await _gfapiClient.UpdateOrderFulfillmentStatus(mainEventID, order.InvoiceNumber, 1);
                 }
             }
             catch (Exception ex)

@@ -531,6 +531,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
     {
 	    foreach (var job in jobs)
 	    {
+		    var allPrinted = true;
 		    var orderedLines = job.PackageLines
 			    .OrderBy(l => ParseIndex(l.PackageIndex))
 			    .ToList();
@@ -551,6 +552,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 			    {
 				    await _messageBoxService.ShowError("Error",
 					    $"Package configuration not found for {line.PackageName ?? line.PackageIndex}.");
+				    allPrinted = false;
 				    continue;
 			    }
 
@@ -562,6 +564,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 			        string.IsNullOrWhiteSpace(config.DestinationPath))
 			    {
 				    await _messageBoxService.ShowError("Error", $"{config.PackageName} has an invalid destination path. Skipping.");
+				    allPrinted = false;
 				    continue;
 			    }
 
@@ -574,6 +577,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 				    if (!success)
 				    {
 					    await _messageBoxService.ShowError("Error", $"Error printing photo :{job.FilePath}.");
+					    allPrinted = false;
 				    }
 
 				    current++;
@@ -581,8 +585,9 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 			    }
 		    }
 
-		    // Remove job after finishing all lines
-		    PrintJobs.Remove(job);
+		    // Remove job only after all lines printed
+		    if (allPrinted)
+			    PrintJobs.Remove(job);
 	    }
 	}
     catch (Exception)

@@ -98,6 +98,7 @@ namespace DalveTro.ViewModels
             WebHookIsLowRes = _settingsService.WebHookIsLowRes;
             WebHookIsHiRes = _settingsService.WebHookIsHiRes;
             WebHookUrl = _settingsService.WebHookUrl;
+            OnPropertyChanged(string.Empty);
             HasChanges = false;
         }
 
@@ -557,7 +558,7 @@ namespace DalveTro.ViewModels
                     try
                     {
                         AppendReportLine("Uploading: " + logFile, sendReportBuffer);
-                        await _s3Helper.UploadLogFileToS3(logFile).ConfigureAwait(false);
+                        await _s3Helper.UploadLogFileToS3(logFile);
                         success++;
                         AppendReportLine("Uploaded OK: " + logFile, sendReportBuffer);
                     }
@@ -568,7 +569,14 @@ namespace DalveTro.ViewModels
                     }
                 }
 
-                await _messageBoxService.ShowSuccess("Complete", "Report sent successfully.");
+                if (failed > 0)
+                {
+                    await _messageBoxService.ShowError("Error", "Could not send report");
+                }
+                else
+                {
+                    await _messageBoxService.ShowSuccess("Complete", "Report sent successfully.");
+                }
             }
             catch (Exception ex)
             {

@@ -688,6 +688,7 @@ namespace DalveTro.ViewModels
                     if (coll == null || coll.Count == 0)
                     {
                         // Visible list becomes empty, continue searching
+                        RemoveQueuedPlayerRow(playerFromUnfilter.RowNumber);
                         continue;
                     }
 

@@ -90,6 +90,16 @@ public class TetherRosterTests
         Assert.Equal(["Red Falcons"], vm.TeamCollection);
         Assert.Equal("Red Falcons", vm.PlayerItemsCollection.Single().Team);
         Assert.Equal(["Red Falcons", "Blue Sharks"], (await TestApp.Get<CsvFileClient>().GetAllPlayersDataAsync(page.Csv)).Select(p => p.Team));
+
+        // A search that hides the team's players: the rename still reaches the whole team.
+        vm.SearchText = "Zz";
+        await TetherPage.Until(() => vm.PlayerItemsCollection.Count == 0);
+        await RunWithDialog<EditTeamNameViewModel>(vm.EditTeamNameCommand, dialog =>
+        {
+            dialog.TeamName = "Red Hawks";
+            dialog.SaveCommand.Execute(null);
+        });
+        Assert.Equal(["Red Hawks", "Blue Sharks"], (await TestApp.Get<CsvFileClient>().GetAllPlayersDataAsync(page.Csv)).Select(p => p.Team));
     }
 
     [Fact]

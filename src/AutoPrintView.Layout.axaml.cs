@@ -39,13 +39,13 @@ public partial class AutoPrintView : UserControl
 
         // AddDeferred is a ResourceDictionary member, not an IResourceDictionary one.
         var resources = (ResourceDictionary)view.Resources;
-        resources.AddDeferred("AutoPrintStatusToBackgroundConverter", _ => XamlClosure_6.Build_1(serviceProvider));
-        resources.AddDeferred("AutoPrintStatusToForegroundConverter", _ => XamlClosure_6.Build_2(serviceProvider));
-        resources.AddDeferred("SourceEnabledOpacity", _ => XamlClosure_6.Build_3(serviceProvider));
-        resources.AddDeferred("SourceEnabledText", _ => XamlClosure_6.Build_4(serviceProvider));
-        resources.AddDeferred("MainEventsDropdownItemTemplate", _ => XamlClosure_6.Build_5(serviceProvider));
-        resources.AddDeferred("MainEventsSelectedItemTemplate", _ => XamlClosure_6.Build_7(serviceProvider));
-        resources.AddDeferred("MainEventsLocationTemplate", _ => XamlClosure_6.Build_9(serviceProvider));
+        resources.AddDeferred("AutoPrintStatusToBackgroundConverter", _ => ResourceBuilders.StatusBackgroundConverter(serviceProvider));
+        resources.AddDeferred("AutoPrintStatusToForegroundConverter", _ => ResourceBuilders.StatusForegroundConverter(serviceProvider));
+        resources.AddDeferred("SourceEnabledOpacity", _ => ResourceBuilders.EnabledOpacityConverter(serviceProvider));
+        resources.AddDeferred("SourceEnabledText", _ => ResourceBuilders.OnOffConverter(serviceProvider));
+        resources.AddDeferred("MainEventsDropdownItemTemplate", _ => ResourceBuilders.MainEventDropdownItem(serviceProvider));
+        resources.AddDeferred("MainEventsSelectedItemTemplate", _ => ResourceBuilders.MainEventSelectedItem(serviceProvider));
+        resources.AddDeferred("MainEventsLocationTemplate", _ => ResourceBuilders.MainEventLocation(serviceProvider));
 
         AddStyles(view);
 
@@ -370,7 +370,7 @@ public partial class AutoPrintView : UserControl
         locationComboBox.Bind(IsEnabledProperty, new Binding("IsTemplifiedLocationEnabled"));
         // The template matches only TemplifiedPrintLocation items. The cast throws if the built
         // object is not a Control.
-        locationComboBox.ItemTemplate = new FuncDataTemplate<TemplifiedPrintLocation>((_, _) => (Control)XamlClosure_6.Build_11(serviceProvider));
+        locationComboBox.ItemTemplate = new FuncDataTemplate<TemplifiedPrintLocation>((_, _) => (Control)ResourceBuilders.PrintLocationItem(serviceProvider));
         templifiedGrid.Children.Add(locationComboBox);
 
         var refreshLocationsButton = CreateRefreshButton("RefreshTemplifiedLocationsCommand", new Thickness(1, 16, 0, 0));
@@ -441,25 +441,25 @@ public partial class AutoPrintView : UserControl
         {
             Header = "Order",
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
-            CellTemplate = CreateRowTemplate(() => XamlClosure_6.Build_12(serviceProvider))
+            CellTemplate = CreateRowTemplate(() => ResourceBuilders.OrderCell(serviceProvider))
         });
         printQueueGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Status",
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-            CellTemplate = CreateRowTemplate(() => XamlClosure_6.Build_13(serviceProvider))
+            CellTemplate = CreateRowTemplate(() => ResourceBuilders.StatusBadgeCell(serviceProvider))
         });
         printQueueGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Time",
             Width = new DataGridLength(100),
-            CellTemplate = CreateRowTemplate(() => XamlClosure_6.Build_14(serviceProvider))
+            CellTemplate = CreateRowTemplate(() => ResourceBuilders.TimeCell(serviceProvider))
         });
         printQueueGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "",
             Width = new DataGridLength(80),
-            CellTemplate = CreateRowTemplate(() => XamlClosure_6.Build_15(serviceProvider))
+            CellTemplate = CreateRowTemplate(() => ResourceBuilders.ActionsCell(serviceProvider))
         });
         printQueueBox.Content = printQueueGrid;
 

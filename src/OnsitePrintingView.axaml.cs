@@ -31,14 +31,14 @@ public partial class OnsitePrintingView : UserControl
             childContentGrid.IsVisible = false;
         }
 
-        // The folder nodes and the photo panel are built in code (OnsitePrintingView.3).
+        // The folder nodes and the photo panel are built in code (OnsitePrintingView.FolderTree.axaml.cs).
         FolderTree.ItemTemplate = new FuncTreeDataTemplate<Models.FileSystemFolderNode>((_, _) => CreateFolderNodeContent(), node => node.Children);
         photoListBox.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreatePhotoItemsPanel());
-        // The photo cells and the print list's cells are the first commit's builders
-        // (OnsitePrintingView.cs, OnsitePrintingView.4); they bind through their data context.
-        photoListBox.ItemTemplate = new FuncDataTemplate<PrintPhoto>((_, _) => (Control)XamlClosure_23.Build_5(null!));
-        ((DataGridTemplateColumn)datagridJobs.Columns[0]).CellTemplate = new FuncDataTemplate<PrintJob>((_, _) => (Control)XamlClosure_23.Build_6(null!));
-        Resources["PackageLinesTemplate"] = new FuncDataTemplate<PrintJob>((_, _) => (Control)XamlClosure_23.Build_7(null!));
+        // The photo cells and the print list's cells are built in code (OnsitePrintingView.cs,
+        // OnsitePrintingView.PrintFileRow.axaml.cs); they bind through their data context.
+        photoListBox.ItemTemplate = new FuncDataTemplate<PrintPhoto>((_, _) => (Control)CellBuilders.PhotoCell(null!));
+        ((DataGridTemplateColumn)datagridJobs.Columns[0]).CellTemplate = new FuncDataTemplate<PrintJob>((_, _) => (Control)CellBuilders.PackageThumbnailTile(null!));
+        Resources["PackageLinesTemplate"] = new FuncDataTemplate<PrintJob>((_, _) => (Control)CellBuilders.PackageLines(null!));
         ((DataGridTemplateColumn)datagridJobs.Columns[2]).CellTemplate = new FuncDataTemplate<PrintJob>((_, _) => BuildDeleteButton());
 
         Loaded += OnsitePrintingView_Loaded;

@@ -12,13 +12,13 @@ namespace DalveTro {
     
     public partial class OnsitePrintingView : UserControl {
         
-        private partial class XamlClosure_23 {
+        private partial class CellBuilders {
             
             /// <summary>
             /// Builds one photo cell. It gets its own name scope so every generated cell can
             /// register "PhotoBorder" without clashing with the other cells.
             /// </summary>
-            public static object Build_5(IServiceProvider serviceProvider) {
+            public static object PhotoCell(IServiceProvider serviceProvider) {
                 Grid root = new Grid();
                 NameScope nameScope = new NameScope();
                 NameScope.SetNameScope(root, nameScope);
@@ -98,7 +98,7 @@ namespace DalveTro {
             /// Builds a package thumbnail tile. Its height stays between 60 and 90 whatever the
             /// image size.
             /// </summary>
-            public static object Build_6(IServiceProvider serviceProvider) {
+            public static object PackageThumbnailTile(IServiceProvider serviceProvider) {
                 Border root = new Border();
                 root.MinWidth = 120;
                 root.MinHeight = 60;
@@ -148,25 +148,25 @@ namespace DalveTro {
                 return root;
             }
             
-            public static object Build_7(IServiceProvider serviceProvider) {
+            public static object PackageLines(IServiceProvider serviceProvider) {
                 ItemsControl root = new ItemsControl();
                 root.Bind(ItemsControl.ItemsSourceProperty, new Binding("PackageLines"));
                 // Each call must return a new panel, because a panel can have only one parent.
-                root.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_8(serviceProvider));
+                root.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)PackageLinesPanel(serviceProvider));
                 // Matches only PackageQuantityInfo items. The built control ignores the item
                 // argument and binds through its data context instead.
-                root.ItemTemplate = new FuncDataTemplate<PackageQuantityInfo>((item, scope) => (Control)Build_9(serviceProvider));
+                root.ItemTemplate = new FuncDataTemplate<PackageQuantityInfo>((item, scope) => (Control)PrintFileRow(serviceProvider));
                 return root;
             }
             
-            public static object Build_8(IServiceProvider serviceProvider) {
+            public static object PackageLinesPanel(IServiceProvider serviceProvider) {
                 StackPanel root = new StackPanel();
                 // Set at template priority so that a local value on the panel can override it.
                 root.SetValue(StackPanel.OrientationProperty, Orientation.Vertical, BindingPriority.Template);
                 return root;
             }
 
-            public static object Build_9(IServiceProvider serviceProvider) => BuildPrintFileRow();
+            public static object PrintFileRow(IServiceProvider serviceProvider) => BuildPrintFileRow();
         }
     }
 }

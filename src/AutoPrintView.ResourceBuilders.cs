@@ -11,7 +11,7 @@ namespace DalveTro;
 
 /// <summary>
 /// What the missing AutoPrintView.axaml would have given the code-built view (PopulateLayout in
-/// AutoPrintView.2): InitializeComponent, the two named fields and the XamlClosure_6 builders of
+/// AutoPrintView.Layout.axaml.cs): InitializeComponent, the two named fields and the builders of
 /// its resources and cells.
 /// </summary>
 public partial class AutoPrintView
@@ -35,18 +35,18 @@ public partial class AutoPrintView
         public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(View) ? View : null;
     }
 
-    private static class XamlClosure_6
+    private static class ResourceBuilders
     {
         private static AutoPrintView View(IServiceProvider serviceProvider) => ((ViewServices)serviceProvider).View;
 
         // Resources: the status converters and the source switches' opacity and ON/OFF text.
-        public static object Build_1(IServiceProvider serviceProvider) => CreateStatusBackgroundConverter();
-        public static object Build_2(IServiceProvider serviceProvider) => CreateStatusForegroundConverter();
-        public static object Build_3(IServiceProvider serviceProvider) => CreateEnabledOpacityConverter();
-        public static object Build_4(IServiceProvider serviceProvider) => CreateOnOffConverter();
+        public static object StatusBackgroundConverter(IServiceProvider serviceProvider) => CreateStatusBackgroundConverter();
+        public static object StatusForegroundConverter(IServiceProvider serviceProvider) => CreateStatusForegroundConverter();
+        public static object EnabledOpacityConverter(IServiceProvider serviceProvider) => CreateEnabledOpacityConverter();
+        public static object OnOffConverter(IServiceProvider serviceProvider) => CreateOnOffConverter();
 
         /// <summary>A main event in the dropdowns: its name over its code and location.</summary>
-        public static object Build_5(IServiceProvider serviceProvider) => new FuncDataTemplate<MainEvents>((_, _) =>
+        public static object MainEventDropdownItem(IServiceProvider serviceProvider) => new FuncDataTemplate<MainEvents>((_, _) =>
         {
             var panel = new StackPanel { Spacing = 2, Margin = new Thickness(2, 4) };
             var name = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
@@ -64,7 +64,7 @@ public partial class AutoPrintView
         }, supportsRecycling: true);
 
         /// <summary>A picked main event (a tag, or the closed combo box): its name.</summary>
-        public static object Build_7(IServiceProvider serviceProvider) => new FuncDataTemplate<MainEvents>((_, _) =>
+        public static object MainEventSelectedItem(IServiceProvider serviceProvider) => new FuncDataTemplate<MainEvents>((_, _) =>
         {
             var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
             text.Bind(TextBlock.TextProperty, new Binding(nameof(MainEvents.MainEventName)));
@@ -72,7 +72,7 @@ public partial class AutoPrintView
         }, supportsRecycling: true);
 
         /// <summary>A main event's location line.</summary>
-        public static object Build_9(IServiceProvider serviceProvider) => new FuncDataTemplate<MainEvents>((_, _) =>
+        public static object MainEventLocation(IServiceProvider serviceProvider) => new FuncDataTemplate<MainEvents>((_, _) =>
         {
             var text = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
             text.Bind(TextBlock.TextProperty, new Binding(nameof(MainEvents.MainEventLocation)));
@@ -80,7 +80,7 @@ public partial class AutoPrintView
         }, supportsRecycling: true);
 
         /// <summary>A Templified print location: its name and routing code.</summary>
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object PrintLocationItem(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
             var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
@@ -93,16 +93,16 @@ public partial class AutoPrintView
         }
 
         // Print queue cells: Order, Status badge, Time, Cancel/Redo.
-        public static object Build_12(IServiceProvider serviceProvider) => BuildOrderText();
-        public static object Build_13(IServiceProvider serviceProvider) => View(serviceProvider).CreateStatusBadge();
+        public static object OrderCell(IServiceProvider serviceProvider) => BuildOrderText();
+        public static object StatusBadgeCell(IServiceProvider serviceProvider) => View(serviceProvider).CreateStatusBadge();
 
-        public static object Build_14(IServiceProvider serviceProvider)
+        public static object TimeCell(IServiceProvider serviceProvider)
         {
             var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
             text.Bind(TextBlock.TextProperty, new Binding("Time"));
             return text;
         }
 
-        public static object Build_15(IServiceProvider serviceProvider) => BuildOrderActions();
+        public static object ActionsCell(IServiceProvider serviceProvider) => BuildOrderActions();
     }
 }

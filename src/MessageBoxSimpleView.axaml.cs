@@ -108,10 +108,10 @@ namespace DalveTro
         }
         private class Relay : ICommand
         {
-            private readonly Action _a;
-            public Relay(Action a) { _a = a; }
+            private readonly Action _execute;
+            public Relay(Action execute) { _execute = execute; }
             public bool CanExecute(object? parameter) => true;
-            public void Execute(object? parameter) => _a();
+            public void Execute(object? parameter) => _execute();
             /// <summary>
             /// Never raised, since CanExecute always returns true.
             /// </summary>

@@ -100,13 +100,13 @@ public partial class MessageBoxView : UserControl
 
     private class Relay : ICommand
     {
-        private readonly Action _a;
-        public Relay(Action a) => _a = a;
+        private readonly Action _execute;
+        public Relay(Action execute) => _execute = execute;
         /// <summary>
         /// Always executable, so neither button is ever disabled.
         /// </summary>
         public bool CanExecute(object? p) => true;
-        public void Execute(object? p) => _a();
+        public void Execute(object? p) => _execute();
         public event EventHandler? CanExecuteChanged;
     }
 }

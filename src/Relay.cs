@@ -5,11 +5,11 @@ namespace DalveTro;
 
 public class Relay : ICommand
 {
-    private readonly Action _a;
+    private readonly Action _execute;
 
-    public Relay(Action a)
+    public Relay(Action execute)
     {
-        _a = a;
+        _execute = execute;
     }
 
     public event EventHandler? CanExecuteChanged;
@@ -19,5 +19,5 @@ public class Relay : ICommand
     /// </summary>
     public bool CanExecute(object? parameter) => true;
 
-    public void Execute(object? parameter) => _a();
+    public void Execute(object? parameter) => _execute();
 }

@@ -63,13 +63,13 @@ public partial class SkiaSharpConverter
                 return null;
             }
             
-            // Calculate aspect ratio and new size
-            float aspectRatio = (float)imageSize / original.Width;
-            float aspectRatio2 = (float)imageSize / original.Height;
+            // Calculate the scale and new size
+            float widthScale = (float)imageSize / original.Width;
+            float heightScale = (float)imageSize / original.Height;
             // The smaller ratio makes the longer side fit. Example: 4000x3000 with imageSize 150
             // gives 0.0375 and 0.05, so the scale is 0.0375 and the size 150x112, because the cast
             // truncates 112.5.
-            float scale = Math.Min(aspectRatio, aspectRatio2);
+            float scale = Math.Min(widthScale, heightScale);
             int newWidth = (int)(original.Width * scale);
             int newHeight = (int)(original.Height * scale);
 
@@ -143,10 +143,10 @@ public partial class SkiaSharpConverter
                 return null;
             }
             
-            // Calculate aspect ratio and new size
-            float aspectRatio = (float)imageSize / original.Width;
-            float aspectRatio2 = (float)imageSize / original.Height;
-            float scale = Math.Min(aspectRatio, aspectRatio2);
+            // Calculate the scale and new size
+            float widthScale = (float)imageSize / original.Width;
+            float heightScale = (float)imageSize / original.Height;
+            float scale = Math.Min(widthScale, heightScale);
             int newWidth = (int)(original.Width * scale);
             int newHeight = (int)(original.Height * scale);
 
@@ -309,12 +309,12 @@ public partial class SkiaSharpConverter
 
     private async Task ResizeAndSaveImage(SKBitmap original, string outputFilePath, int maxWidth, int maxHeight, MetaData? metaData = null)
     {
-        float aspectRatio = (float)maxWidth / original.Width;
-        float aspectRatio2 = (float)maxHeight / original.Height;
+        float widthScale = (float)maxWidth / original.Width;
+        float heightScale = (float)maxHeight / original.Height;
         // Example: 4000x3000 gives 0.25 for the preview and 0.075 for the thumbnail, which means
         // 1000x750 and 300x225. Images smaller than the box are enlarged, because the scale can
         // exceed 1.
-        float scale = Math.Min(aspectRatio, aspectRatio2);
+        float scale = Math.Min(widthScale, heightScale);
         int newWidth = (int)(original.Width * scale);
         int newHeight = (int)(original.Height * scale);
 

@@ -606,7 +606,6 @@ namespace DalveTro.ViewModels
                 IsBusy = true;
                 var basePath = _settingsService.GraphicsWorkspaceFolder;
                 var baseSourcePath = _settingsService.PhotoStorageFolder; ///for getting from local drive
-                var tenantInit = Global.TenantInitials;
                 var tenantID = Global.TenantID;
                 string prSuffix = "";
                 if (order.PhotoRelease == 1)
@@ -630,8 +629,8 @@ namespace DalveTro.ViewModels
                 // PhotoStorageFolder\Events\TenantID\MainEventCode\eventNumber\HiRes.
                 string fullSource = Path.Combine(baseSourcePath, localStorageBaseFolder, order.MainEventCode,
                     eventNumber, "HiRes");
-                string returnFullSource = "";
-                string FolderPathForImage = "";
+                string sourceImagePath = "";
+                string imageFileName = "";
                 string imageFullPath = "";
 
                 if (Directory.Exists(fullSource))
@@ -640,15 +639,15 @@ namespace DalveTro.ViewModels
                     // If the folder exists but holds no matching file, indexing [0] throws and the
                     // catch reports the photo missing. The cloud is searched only when the local
                     // folder itself is absent.
-                    returnFullSource = Path.GetFullPath(Directory.GetFiles(fullSource, filename)[0]);
+                    sourceImagePath = Path.GetFullPath(Directory.GetFiles(fullSource, filename)[0]);
 
-                    FolderPathForImage = Path.GetFileName(returnFullSource);
-                    imageFullPath = Path.Combine(destPath, FolderPathForImage);
+                    imageFileName = Path.GetFileName(sourceImagePath);
+                    imageFullPath = Path.Combine(destPath, imageFileName);
 
-                    if (File.Exists(returnFullSource))
+                    if (File.Exists(sourceImagePath))
                     {
                         CreateDirectory(destPath);
-                        File.Copy(returnFullSource, imageFullPath, true);
+                        File.Copy(sourceImagePath, imageFullPath, true);
                     }
                 }
                 else

@@ -703,7 +703,7 @@ namespace DalveTro.ViewModels
                     !Directory.Exists(uploadJob.SourceDirectory))
                 return null;
 
-            IEnumerable<FileInfo> photos2 = uploadJob.UploadType switch
+            IEnumerable<FileInfo> localPhotos = uploadJob.UploadType switch
             {
                 UploadType.LowRes => GetLowResPhotosFiles(uploadJob.SourceDirectory),
                 UploadType.HiRes => GetHiResPhotosFiles(uploadJob.SourceDirectory),
@@ -713,7 +713,7 @@ namespace DalveTro.ViewModels
 
             // Names are mapped by S3Helper.GenerateUniqueFileName. Intersect compares them to the
             // bucket names with ordinal, case-sensitive equality.
-            return photos2
+            return localPhotos
                 .Select(x => S3Helper.GenerateUniqueFileName(x.FullName))
                 .ToList();
 
@@ -973,11 +973,10 @@ namespace DalveTro.ViewModels
                 }
                 else if (uploadJob.JobStatus == JobStatus.Paused || uploadJob.JobStatus == JobStatus.Failed)
                 {
-                    var eventIdOrCode = uploadJob.EventCode.ToString();
-                    var failedText = IsLiteMember ? string.Empty : uploadJob.UploadType.ToString();
+                    var uploadTypeText = IsLiteMember ? string.Empty : uploadJob.UploadType.ToString();
 
                     var result = await _messageBoxService.ShowConfirm("Confirm delete",
-                        $"Are you sure you want to delete this event {eventIdOrCode} {failedText} upload?"
+                        $"Are you sure you want to delete this event {uploadJob.EventCode} {uploadTypeText} upload?"
                         , "Yes", "No");
 
                     if (!result)

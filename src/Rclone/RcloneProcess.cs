@@ -10,7 +10,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Avalonia;
 using Serilog;
-using SmbUploadJob = DalveTro.Models.UploadJob;
 
 namespace DalveTro.Rclone
 {

@@ -4,8 +4,7 @@ using Avalonia.Controls.Notifications;
 using Avalonia.Threading;
 using Serilog;
 using System;
-using WindowExt = Ursa.Controls.WindowNotificationManager;
-using Notification = Ursa.Controls.Notification;
+using UrsaNotificationManager = Ursa.Controls.WindowNotificationManager;
 
 namespace DalveTro.Services
 {
@@ -15,7 +14,7 @@ namespace DalveTro.Services
     /// </summary>
     public sealed class NotificationService : INotificationService
     {
-        private WindowExt? _ursaNotificationManager;
+        private UrsaNotificationManager? _ursaNotificationManager;
         private WindowNotificationManager? _avaloniaNotificationManager;
         private TimeSpan _defaultExpiration = TimeSpan.FromSeconds(5);
         private bool _defaultShowIcon = true;
@@ -30,7 +29,7 @@ namespace DalveTro.Services
             int maxItems = 3,
             NotificationPosition position = NotificationPosition.TopRight)
         {
-            _ursaNotificationManager = new WindowExt(topLevel)
+            _ursaNotificationManager = new UrsaNotificationManager(topLevel)
             {
                 MaxItems = maxItems,
                 Position = position,

@@ -43,7 +43,6 @@ public partial class LabeledTextBox : UserControl
         textBoxLabeled.Focus();
     }
 
-    private bool _updating =false;
 
     public bool IsNumericOnly
     {

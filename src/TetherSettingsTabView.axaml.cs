@@ -62,8 +62,7 @@ namespace DalveTro
 
             // Unlike the other two pickers, the chosen root is passed through DirectoryHelper
             // together with the current sorted path instead of being assigned directly.
-            var updated = DirectoryHelper.RebaseSortedKeepPlaceholders(vm.SortedDestinationPath, newRoot);
-            vm.SortedDestinationPath = updated;
+            vm.SortedDestinationPath = DirectoryHelper.RebaseSortedKeepPlaceholders(vm.SortedDestinationPath, newRoot);
         }
 
         private async void ButtonBrowseHotFolder_Click(object? sender, RoutedEventArgs e)

@@ -148,8 +148,7 @@ namespace DalveTro.Clients
                         return new ValueTask<TimeSpan?>(TimeSpan.FromSeconds(5));
                     }
                 }
-                var attemptNumber = args.AttemptNumber;
-                return new ValueTask<TimeSpan?>(TimeSpan.FromSeconds(Math.Pow(2, attemptNumber) * baseDelay));
+                return new ValueTask<TimeSpan?>(TimeSpan.FromSeconds(Math.Pow(2, args.AttemptNumber) * baseDelay));
             }
             catch (Exception ex)
             {

@@ -275,7 +275,7 @@ public partial class SkiaSharpConverter
                 // delete possible corrupt file
                 try
                 {
-                    File.Delete(file.FullName.ToString());
+                    File.Delete(file.FullName);
                 }
                 catch (Exception exception)
                 {

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using DalveTro.Helpers;
+using DalveTro.Services.AutoPrint;
 
 namespace DalveTro.ViewModels;
 
@@ -703,7 +704,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 
 		if (pkgSettings.AddAditionalStrip)
 		{
-			builder.AddStrip(4f, 6f, 2f);
+			builder.AddStrip(AutoPrintPackageOutput.PhotoShortInches, AutoPrintPackageOutput.PhotoLongInches, AutoPrintPackageOutput.StripInches);
 
 			switch (pkgSettings.SelectedFileNameOption.Value)
 			{
@@ -779,7 +780,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 
 			if (pkgSettings.AddAditionalStrip)
 			{
-				builder.AddStrip(4f, 6f, 2f);
+				builder.AddStrip(AutoPrintPackageOutput.PhotoShortInches, AutoPrintPackageOutput.PhotoLongInches, AutoPrintPackageOutput.StripInches);
 
 				switch (pkgSettings.SelectedFileNameOption.Value)
 				{
@@ -875,7 +876,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 			builder.AddWatermark(pkgSettings.WatermarkFilePath);
 		if (pkgSettings.AddAditionalStrip)
 		{
-			builder.AddStrip(4f, 6f, 2f);
+			builder.AddStrip(AutoPrintPackageOutput.PhotoShortInches, AutoPrintPackageOutput.PhotoLongInches, AutoPrintPackageOutput.StripInches);
 			switch (pkgSettings.SelectedFileNameOption.Value)
 			{
 				case FileNameOption.NoText:
@@ -899,22 +900,18 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 	
 	private string GetAdditionalStripText(FileInfo photoFileInfo, PrintPagePackageConfigViewModel pkgSettings)
 	{
-		var additionalStripText = string.Empty;
-
 		if (photoFileInfo == null || pkgSettings == null)
-			return additionalStripText;
+			return string.Empty;
 
 		var option = pkgSettings.SelectedFileNameOption?.Value;
 
-		additionalStripText = option switch
+		return option switch
 		{
 			FileNameOption.AddFileName => photoFileInfo.Name,
 			FileNameOption.AddPathAndFileName => photoFileInfo.FullName,
 			FileNameOption.GraphicsAndFileName => photoFileInfo.Name,
 			_ => string.Empty
 		};
-
-		return additionalStripText;
 	}
 	
 	/// <summary>
@@ -1190,7 +1187,7 @@ public partial class OnSitePrintingViewModel : ViewModelBase
 		{
 			if (PdfPreviewHelper.IsPdf(filePath))
 			{
-				return PdfPreviewHelper.CreateFirstPagePreviewOrPlaceholder(filePath, maxDimension: 256);
+				return PdfPreviewHelper.CreateFirstPagePreviewOrPlaceholder(filePath, maxDimension: PdfPreviewHelper.ThumbnailMaxDimension);
 			}
 
 			// Fallback order is PDF first-page preview, then the system thumbnail, then a Skia

@@ -735,8 +735,7 @@ namespace DalveTro.ViewModels
                     // We are last player, or no current selection (-1)
                     return false;
 
-                var nextPlayer = coll[nextIndex];
-                SelectedPlayer = nextPlayer;
+                SelectedPlayer = coll[nextIndex];
 
                 return true;
             }

@@ -397,7 +397,7 @@ namespace DalveTro.ViewModels
                 var syncId = Guid.NewGuid().ToString();
                 // Example: 2500 players gives Ceiling(2.5) = 3 chunks. Max(1, …) keeps at least
                 // one chunk, although an empty list has already returned above.
-                var totalChunks = Math.Max(1, (int)Math.Ceiling(allPlayers.Count / 1000d));
+                var totalChunks = Math.Max(1, (int)Math.Ceiling(allPlayers.Count / (double)PlayerDataChunkSize));
 
                 // Chunks are sent one at a time, in order, under one shared syncId so the receiver
                 // can group them. A failure stops the remaining chunks, and the catch below logs
@@ -566,7 +566,7 @@ namespace DalveTro.ViewModels
         {
             // Any exception gets exactly one retry, so there are at most two attempts. With a
             // single retry the linear backoff is just the 2-second delay, varied by jitter.
-            RetryStrategyOptions RetryOptions = new RetryStrategyOptions
+            RetryStrategyOptions retryOptions = new RetryStrategyOptions
             {
 
                 ShouldHandle = new PredicateBuilder().Handle<Exception>(),
@@ -581,8 +581,7 @@ namespace DalveTro.ViewModels
                     return default;
                 }
             };
-            ResiliencePipeline pipeline = new ResiliencePipelineBuilder().AddRetry(RetryOptions).Build();
-            return pipeline;
+            return new ResiliencePipelineBuilder().AddRetry(retryOptions).Build();
         }
         private void InitilizeSettings()
         {

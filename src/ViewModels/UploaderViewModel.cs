@@ -250,8 +250,8 @@ namespace DalveTro.ViewModels
             OnUi(() =>
             {
                 // tell each command to re-evaluate CanExecute
-                ((IRelayCommand)DeleteAllCompletedJobsCommand).NotifyCanExecuteChanged();
-                ((IRelayCommand)PauseJobsCommand).NotifyCanExecuteChanged();
+                DeleteAllCompletedJobsCommand.NotifyCanExecuteChanged();
+                PauseJobsCommand.NotifyCanExecuteChanged();
             });
         }
 
@@ -1321,8 +1321,7 @@ namespace DalveTro.ViewModels
                            .Where(d => d.EndsWith("Thumbs", StringComparison.OrdinalIgnoreCase)
                                        || d.EndsWith("Preview", StringComparison.OrdinalIgnoreCase)).ToList())
                 {
-                    var result = DirectoryHelper.GetNonHiddenPhotos(dir);
-                    photos.AddRange(result);
+                    photos.AddRange(DirectoryHelper.GetNonHiddenPhotos(dir));
                 }
             }
             return photos;
@@ -1340,8 +1339,7 @@ namespace DalveTro.ViewModels
                 foreach (var dir in Directory.GetDirectories(folder, "*", SearchOption.AllDirectories)
                            .Where(d => d.EndsWith("HiRes", StringComparison.OrdinalIgnoreCase)).ToList())
                 {
-                    var result = DirectoryHelper.GetNonHiddenPhotos(dir);
-                    photos.AddRange(result);
+                    photos.AddRange(DirectoryHelper.GetNonHiddenPhotos(dir));
                 }
             }
             return photos;

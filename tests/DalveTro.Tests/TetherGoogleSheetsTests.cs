@@ -43,6 +43,12 @@ public class TetherGoogleSheetsTests
             dana.JerseyNumber = jersey;
             await service.SavePlayerAsync(dana, TimeSpan.FromSeconds(10));
             Assert.Equal(jersey, (await client.GetPlayersAsync("standin-roster-1")).Single(p => p.Barcode == "10001").JerseyNumber);
+
+            // A team rename writes the Team cell alone; the row's other cells stay.
+            await service.UpdateTeamNameAsync([dana], "Gold Stars", TimeSpan.FromSeconds(10));
+            var renamed = (await client.GetPlayersAsync("standin-roster-1")).Single(p => p.Barcode == "10001");
+            Assert.Equal(("Gold Stars", jersey, dana.LastName), (renamed.Team, renamed.JerseyNumber, renamed.LastName));
+            await service.UpdateTeamNameAsync([dana], dana.Team, TimeSpan.FromSeconds(10));
         }
         finally
         {

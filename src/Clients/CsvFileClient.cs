@@ -375,11 +375,9 @@ public class CsvFileClient
         // same way UpdatePlayerAsync relies on it.
         var playerItems = await GetAllPlayersDataAsync( filePath );
 
-        // Update player objects and write back to original lines
+        // Patch the Team field of each chosen row's original line
         foreach( var player in playerItems.Where( p => rowsToUpdate.Contains( p.RowNumber ) ) )
         {
-            player.Team = newTeamName;
-
             using( var stringWriter = new StringWriter() )
             {
                 var config = new CsvConfiguration( System.Globalization.CultureInfo.InvariantCulture ) { HasHeaderRecord = false };

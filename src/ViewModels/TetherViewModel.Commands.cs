@@ -150,10 +150,7 @@ namespace DalveTro.ViewModels
                 {
                     // The list is copied before the await so changes to the collection during the
                     // save do not affect the players being renamed.
-                    teamPlayers = playersListUnfiltered?
-                        .Where(p => string.Equals(p.AgeGroup?.Trim(), SelectedAgeGroup?.Trim(), StringComparison.OrdinalIgnoreCase)
-                            && string.Equals(p.Team?.Trim(), SelectedTeam?.Trim(), StringComparison.OrdinalIgnoreCase))
-                        .ToList() ?? new List<PlayerItem>();
+                    teamPlayers = playersListUnfiltered?.Where(IsInSelectedTeam).ToList() ?? new List<PlayerItem>();
                     if (teamPlayers.Any())
                     {
                         await _retryPipeline.ExecuteAsync(async token =>

@@ -185,8 +185,7 @@ public partial class TetherViewModel
 
             filteredPlayers = playersListUnfiltered
                 .Where(player =>
-                    (string.IsNullOrWhiteSpace(SelectedAgeGroup) || string.Equals(player.AgeGroup?.Trim(), SelectedAgeGroup?.Trim(), StringComparison.OrdinalIgnoreCase)) &&
-                    (string.IsNullOrWhiteSpace(SelectedTeam) || string.Equals(player.Team?.Trim(), SelectedTeam?.Trim(), StringComparison.OrdinalIgnoreCase)) &&
+                    IsInSelectedTeam(player) &&
                     (string.IsNullOrWhiteSpace(SearchText) || player.LastName.StartsWith(SearchText, StringComparison.OrdinalIgnoreCase) || player.Barcode.StartsWith(SearchText, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
         }
@@ -196,6 +195,11 @@ public partial class TetherViewModel
         // last name.
         PlayerItemsCollection = new ObservableCollection<PlayerItem>(filteredPlayers.OrderBy(x => x.LastName));
     }
+
+    /// <summary>Whether the player is in the chosen age group and team, compared trimmed and ignoring case.</summary>
+    bool IsInSelectedTeam(PlayerItem player) =>
+        string.Equals(player.AgeGroup?.Trim(), SelectedAgeGroup?.Trim(), StringComparison.OrdinalIgnoreCase) &&
+        string.Equals(player.Team?.Trim(), SelectedTeam?.Trim(), StringComparison.OrdinalIgnoreCase);
 
     void UpdatePhotoNumberFromPhotographedCount()
     {

@@ -89,6 +89,10 @@ namespace DalveTro.ViewModels
             {
                 IsLoading = true;
                 ProgressStatus = null;
+                // A new load (the view loads again each time it is attached) starts from empty
+                // lists, so the photos and the selection are not added twice.
+                PhotoCollection.Clear();
+                SelectedPhotoCollection.Clear();
 
                 var total = _photos.Count;
 

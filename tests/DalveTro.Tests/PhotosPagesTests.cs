@@ -248,6 +248,9 @@ public class PhotosPagesTests : IDisposable
             Assert.True(vm.IsChildPageOpen);
             var tag = Assert.IsType<TagPhotosViewModel>(vm.CurrentChildViewModel);
             await TestWait.Until(() => tag.PhotoCollection.Count == 2 && !tag.IsLoading);
+            // The view loads again each time it is attached; the list is not doubled.
+            await tag.LoadImagesCommand.ExecuteAsync(null);
+            Assert.Equal(2, tag.PhotoCollection.Count);
             foreach (var p in tag.PhotoCollection.ToList()) tag.SelectedPhotoCollection.Add(p);
             tag.SubmitCommand.Execute(null);
             Assert.False(vm.IsChildPageOpen);
